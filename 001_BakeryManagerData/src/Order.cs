@@ -44,7 +44,7 @@ public class Order
 	public decimal Discount { get; set; }
 
 	// ------------------------------------------------------------------ status & documents
-	public OrderStatus Status { get; set; } = OrderStatus.New;
+	public OrderStatus Status { get; set; } = OrderStatus.Enquiry;
 
 	/// <summary>The document numbers and dates given to this order.</summary>
 	[JsonIgnore] public int? QuoteNumber { get; set; }
@@ -105,7 +105,7 @@ public class Order
 	[NotMapped, JsonIgnore] public string? PrintPicture => Images.FirstOrDefault(i => i.Kind == ImageKind.Print)?.FileName;
 
 	/// <summary>A balance is left on a booked order. A new, quoted or cancelled order never owes.</summary>
-	[NotMapped, JsonIgnore] public bool Owes => Balance > 0 && Status is not (OrderStatus.New or OrderStatus.Quote or OrderStatus.Cancelled);
+	[NotMapped, JsonIgnore] public bool Owes => Balance > 0 && Status is not (OrderStatus.Enquiry or OrderStatus.Quoted or OrderStatus.Cancelled);
 
 	/// <summary>"Tel 7xxxxxxx" and "@username" on separate lines, from the customer. The username is left out when it is just the customer's name. Null when there is neither.</summary>
 	[NotMapped, JsonIgnore] public string? ContactLine => string.Join(Environment.NewLine, new[]
@@ -128,10 +128,10 @@ public class Order
 	[NotMapped, JsonIgnore] public bool Unpaid => Owes && Paid <= 0;
 
 	// New, quoted or cancelled — not a booked order.
-	[NotMapped, JsonIgnore] public bool NotBooked => Status is OrderStatus.Quote or OrderStatus.New or OrderStatus.Cancelled;
+	[NotMapped, JsonIgnore] public bool NotBooked => Status is OrderStatus.Quoted or OrderStatus.Enquiry or OrderStatus.Cancelled;
 
 	/// <summary>The cake size wording, worked out by CakeOptions.</summary>
-	[NotMapped, JsonIgnore] public string BigCake => CakeOptions.BigCake(this);
+	[NotMapped, JsonIgnore] public string? BigCake => CakeOptions.BigCake(this);
 
 	// ------------------------------------------------------------------ money
 	[NotMapped, JsonIgnore] public decimal Subtotal => Items.Sum(i => i.Amount);

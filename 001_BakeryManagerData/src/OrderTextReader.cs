@@ -550,8 +550,8 @@ public static class OrderTextReader
                 m => { var day = int.Parse(m.Groups[1].Value);
                        // An ordinal day already past this month moves to next month; "30th" in a
                        // shorter next month gives null.
-                       found = Make(today, day, today.Month, null) is { } d && d >= today
-                           ? d : Make(today.AddMonths(1), day, today.AddMonths(1).Month, null); return ""; });
+                       found = Make(today, day, today.Month, today.Year) is { } d && d >= today
+                           ? d : Make(today.AddMonths(1), day, today.AddMonths(1).Month, today.AddMonths(1).Year); return ""; });
         }
 
         return found;
