@@ -11,6 +11,9 @@ using BakeryManager.Windows;
 
 namespace BakeryManager;
 
+/// <summary>A screen that reloads what it shows when the main window shows it again.</summary>
+public interface IRefreshable { void Refresh(); }
+
 /// <summary>
 /// The frame around the screens: a menu down the side, and one screen shown at a time in the box on the right.
 ///
@@ -224,7 +227,7 @@ public partial class MainWindow : Window
         var live = Store.Orders.Where(o => o.Status != OrderStatus.Cancelled).ToList();
         // Cancelled orders are left out above; here orders already done and ones marked as not
         // booked are left out too.
-        var today = live.Count(o => o.DueAt.Date == DateTime.Today && !o.NotBooked && o.Status != OrderStatus.Done);
+        var today = live.Count(o => o.DueAt.Date == DateTime.Today && !o.NotBooked && o.Status != OrderStatus.Completed);
         // One order can need chasing for more than one reason, so orders are counted once each by
         // Id.
         var needDueDate = FollowUps.For(live).Select(f => f.Order.Id).Distinct().Count();
@@ -388,7 +391,7 @@ public partial class MainWindow : Window
             /// <summary>
             /// Not downloaded yet: put it on then, when it is.
             /// </summary>
-            Pictures.FetchAsync(logo).ContinueWith(_ => Dispatcher.BeginInvoke(() =>
+            Pictures.FetchAsync([logo]).ContinueWith(_ => Dispatcher.BeginInvoke(() =>
             {
                 // Only tried again once the file is really on disk, so a failed download does not
                 // lead to a loop of fetches.
@@ -472,7 +475,7 @@ public partial class MainWindow : Window
             nameof(NavGiveaways) => new GiveawaysView(),
             nameof(NavGallery) => new GalleryView(),
             nameof(NavCalendar) => new CalendarView(),
-            nameof(NavStats) => new DashboardView(initialStats: true),
+            nameof(NavStats) => new DashboardView(stats: true),
             nameof(NavSales) => new SalesView(),
             nameof(NavCafes) => new CafesView(),
             nameof(NavPrices) => new PricesView(),

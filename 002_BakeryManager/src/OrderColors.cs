@@ -3,6 +3,9 @@ using BakeryManager.Data;
 
 namespace BakeryManager;
 
+/// <summary>How cake cards are coloured. Saved by name in AppSettings.ColorBy.</summary>
+public enum ColorBy { Status, Location, Payment, Label, Flavor }
+
 /// <summary>
 /// Every list here is read by position, so reordering Labels changes which zone and which label
 /// gets which colour, and Labels must keep at least seven entries for the "Other zone" slot.
@@ -122,7 +125,7 @@ public static class OrderColors
 
         // The status colours a card is actually painted in, never abandoned.
         _ => Enum.GetValues<OrderStatus>()
-            .Where(s => s != OrderStatus.Abandoned)
+            .Where(s => s != OrderStatus.Cancelled)
             .Select(s => (s.ToString(), Ui.StatusBrush(s).Color.ToString())).ToList(),
     };
 }

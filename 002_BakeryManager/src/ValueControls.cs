@@ -533,14 +533,14 @@ public static class Ui
     // The measured point of this app: the three stations read a status by hue before a word,
     // and the Workshop must come up the same RGB as the cake card. Themed brushes cannot keep
     // that promise, so this palette stays fixed in either theme, as a customer's fondant is.
-    private static readonly System.Collections.Generic.Dictionary<OrderStatus, Brush> StatusBrushes = new()
+    private static readonly System.Collections.Generic.Dictionary<OrderStatus, SolidColorBrush> StatusBrushes = new()
     {
         [OrderStatus.Enquiry] = Frozen("#6D6D6D"),
         [OrderStatus.Quoted] = Frozen("#7E57C2"),
-        [OrderStatus.Booked] = Frozen("#1565C0"),
+        [OrderStatus.Confirmed] = Frozen("#1565C0"),
         [OrderStatus.Baking] = Frozen("#B45309"),
-        [OrderStatus.ReadyToCollect] = Frozen("#2E7D32"),
-        [OrderStatus.Delivered] = Frozen("#546E7A"),
+        [OrderStatus.Ready] = Frozen("#2E7D32"),
+        [OrderStatus.Completed] = Frozen("#546E7A"),
         [OrderStatus.Cancelled] = Frozen("#C62828"),
     };
 
@@ -548,10 +548,10 @@ public static class Ui
     /// Each brush is frozen once here. That makes it read-only, so the same instance can be shared
     /// across cards and threads.
     /// </summary>
-    private static Brush Frozen(string hex) { var b = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex)); b.Freeze(); return b; }
+    private static SolidColorBrush Frozen(string hex) { var b = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex)); b.Freeze(); return b; }
 
     /// <summary>A frozen shared brush: cards and the Workshop can share an instance.</summary>
-    public static Brush StatusBrush(OrderStatus status) => StatusBrushes[status];
+    public static SolidColorBrush StatusBrush(OrderStatus status) => StatusBrushes[status];
 }
 
 public class MoneyConverter : IValueConverter

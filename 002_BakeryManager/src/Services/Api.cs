@@ -1,5 +1,6 @@
 using System.IO;
 using System.Net;
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Reflection;
@@ -28,11 +29,14 @@ public partial class ConflictException : ApiException
 {
     /// <summary>What's on the server now.</summary>
     public Order Current { get; }
+
+    public ConflictException(Order current)
+        : base("Someone else changed this order while you were editing it.", HttpStatusCode.Conflict) => Current = current;
 }
 
 /// <summary>The last sign-in this computer remembers: which server and who. The password itself is never
 /// stored, only a token protected for the current Windows user.</summary>
-public record SavedConnection(string ServerUrl, string Username, string ProtectedToken);
+public record SavedConnection(string ServerUrl, string Username, string? ProtectedToken);
 
 /// <summary>Talks to the bakery server. Sign in once and the token is remembered on this computer, so the
 /// next start gets straight back in -- until you sign out.</summary>
@@ -60,7 +64,7 @@ public static class Api
     /// <summary>
     /// Owner counts as Manager too, so checks for manager rights let the owner through.
     /// </summary>
-    public static bool IsManager => Me?.Role is Role.Owner or Role.Manager;
+    public static bool IsManager => Me?.Role is Role.Owner or Role.Admin;
 
     /// <summary>While set, everything that would go to the server no longer tries and reports it unreachable.</summary>
     public static bool ServerAway { get; set; }
@@ -133,7 +137,7 @@ public static class Api
             // returning false, so an unreachable server doesn't throw away the remembered sign-in.
             Me = await SendAsync<User>(HttpMethod.Get, "api/me");
             // A disabled account counts as not resumed, though the token and Me stay set.
-            return Me.Role != Role.Disabled;
+            return Me.IsActive;
         }
         // Only the server answering no says the remembered sign-in is dead.
         catch (ApiException ex) when (ex.Status == HttpStatusCode.Unauthorized)
@@ -167,7 +171,9 @@ public static class Api
     /// <summary>Blocking: each waits for the server's answer.</summary>
     public static T Get<T>(string path) => Run(() => SendAsync<T>(HttpMethod.Get, path));
     public static T Post<T>(string path, object? body = null) => Run(() => SendAsync<T>(HttpMethod.Post, path, body));
+    public static void Post(string path, object? body = null) => Run(() => SendAsync<object>(HttpMethod.Post, path, body));
     public static T Put<T>(string path, object body) => Run(() => SendAsync<T>(HttpMethod.Put, path, body));
+    public static void Put(string path, object body) => Run(() => SendAsync<object>(HttpMethod.Put, path, body));
     public static void Delete(string path) => Run(() => SendAsync<object>(HttpMethod.Delete, path));
     public static T Delete<T>(string path) => Run(() => SendAsync<T>(HttpMethod.Delete, path));
 

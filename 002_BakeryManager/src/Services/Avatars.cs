@@ -103,7 +103,7 @@ public static partial class Avatars
             };
 
         // StableHash is never negative, so the remainder is always a valid index into the labels.
-        var colour = OrderColors.Labels[StableHash(customer.Name) % OrderColors.Labels.Length].Colour;
+        var colour = OrderColors.Labels[StableHash(customer.Name) % OrderColors.Labels.Length].Hex;
         return new Border
         {
             Width = size, Height = size, CornerRadius = new CornerRadius(size / 2),

@@ -139,7 +139,7 @@ body.compact {{ font-size: 11.5px; }} @media screen {{ body.compact {{ padding: 
         h.Append($"<tr><td>Date</td><td>{doc.IssuedOn:d MMM yyyy}</td></tr>");
         // A receipt never shows a due date. A quote labels the same date "Valid until".
         if (doc.DueOn is { } due && doc.Kind != DocumentKind.Receipt)
-            h.Append($"<tr><td>{(doc.Kind == DocumentKind.Quote ? "Valid until" : "Due")}</td><td>{due:d MMM yyyy}</td></tr>");
+            h.Append($"<tr><td>{(doc.Kind == DocumentKind.Quotation ? "Valid until" : "Due")}</td><td>{due:d MMM yyyy}</td></tr>");
         if (doc.Kind == DocumentKind.Receipt && doc.ReceiptMethod is { } how)
             h.Append($"<tr><td>Paid by</td><td>{E(how)}</td></tr>");
         if (o.ShowOrderNumber) h.Append($"<tr><td>Order</td><td>#{doc.OrderId}</td></tr>");
@@ -163,7 +163,7 @@ body.compact {{ font-size: 11.5px; }} @media screen {{ body.compact {{ padding: 
         // The label div is left open here. Each branch below closes it with "</div>" before the
         // customer's name, so all paths must keep that closing tag.
         h.Append(doc.Kind == DocumentKind.Receipt ? "Received from"
-               : doc.Kind == DocumentKind.Quote ? "Prepared for" : "Bill to");
+               : doc.Kind == DocumentKind.Quotation ? "Prepared for" : "Bill to");
         if (!string.IsNullOrWhiteSpace(doc.CustomerCompany))
         {
             h.Append($"</div><b>{E(doc.CustomerCompany)}</b>");
@@ -251,7 +251,7 @@ body.compact {{ font-size: 11.5px; }} @media screen {{ body.compact {{ padding: 
         // Cake pictures appear on quotes only. Invoices never show them, whatever the setting.
         if (o.ShowPictures && !isInvoice && order is not null)
         {
-            foreach (var (kind, title) in new[] { (ImageKind.Reference, "Design reference"), (ImageKind.OnCake, "Picture to print on the cake") })
+            foreach (var (kind, title) in new[] { (ImageKind.Reference, "Design reference"), (ImageKind.Print, "Picture to print on the cake") })
             {
                 var files = order.Images.Where(i => i.Kind == kind).OrderBy(i => i.AddedAt)
                                  .Select(i => Pictures.SmallDataUri(Picture(i.FileName), 600)).OfType<string>().ToList();
@@ -336,9 +336,7 @@ body.compact {{ font-size: 11.5px; }} @media screen {{ body.compact {{ padding: 
     /// <summary>A receipt: one payment, the order it was against, what's left.</summary>
     private static void AppendReceipt(StringBuilder h, Document doc, Order? order)
     {
-        // A receipt is expected to carry ReceiptAmount. The null-forgiving Value throws if it is
-        // missing.
-        h.Append($@"<div class=""received""><div class=""label"">Amount received</div><div class=""amount"">{Ui.Money(doc.ReceiptAmount!.Value)}</div>");
+        h.Append($@"<div class=""received""><div class=""label"">Amount received</div><div class=""amount"">{Ui.Money(doc.ReceiptAmount)}</div>");
         // The USD note is shown only when the order holds the payment this receipt was made for.
         if (order?.Payments.FirstOrDefault(p => p.Id == doc.PaymentId)?.UsdText is { } usd)
             h.Append($"<div>Paid as {usd}</div>");
@@ -378,7 +376,7 @@ body.compact {{ font-size: 11.5px; }} @media screen {{ body.compact {{ padding: 
         DocumentOptions o = settings.Documents;
         string tpl = doc.Kind switch
         {
-            DocumentKind.Quote   => o.ShareQuote,
+            DocumentKind.Quotation   => o.ShareQuote,
             DocumentKind.Invoice => o.ShareInvoice,
             _                    => o.ShareReceipt,
         };

@@ -141,7 +141,7 @@ td { padding: 6px; border-bottom: 1px solid #EADBCF; vertical-align: top; }
         // Finished orders are left out as well as cancelled ones, since the kitchen has nothing
         // more to do for them. The due-time sort also sets the order of the decorating rows.
         var orders = Store.Orders
-            .Where(o => o.DueAt >= day.Date && o.DueAt < day.Date.AddDays(1) && o.Status != OrderStatus.Cancelled && o.Status != OrderStatus.Done)
+            .Where(o => o.DueAt >= day.Date && o.DueAt < day.Date.AddDays(1) && o.Status != OrderStatus.Cancelled && o.Status != OrderStatus.Completed)
             .OrderBy(o => o.DueAt)
             .ToList();
 
@@ -193,7 +193,7 @@ th { font-size: 11px; color: #795548; border-bottom-color: #CDB4A3; }
             if (o.BigCake is { } big) html.Append($"<br><b style=\"color:#8D5B00\">★ {Enc(big)}</b>");
             if (!string.IsNullOrWhiteSpace(o.Flags)) html.Append($"<br><b style=\"color:#C62828\">⚠ {Enc(o.Flags)}</b>");
             // The print marker shows once per order, however many printable images it has.
-            if (o.Images.Any(i => i.Kind == ImageKind.Printable)) html.Append("<br><span class=\"print\">🖨 Print topper</span>");
+            if (o.Images.Any(i => i.Kind == ImageKind.Print)) html.Append("<br><span class=\"print\">🖨 Print topper</span>");
             html.Append("</td><td>");
             if (!string.IsNullOrWhiteSpace(o.CakeText)) html.Append($"<span class=\"text\">{Enc(Ui.Quoted(o.CakeText))}</span><br>");
             if (!string.IsNullOrWhiteSpace(o.Color)) html.Append($"<span class=\"muted\">Colour: {Enc(o.Color)}</span><br>");

@@ -18,7 +18,7 @@ public static class ExcelExport
 
         // Past orders never reach any sheet, and their values are not offered in the dropdowns
         // either.
-        var live = orders.Where(order => order.Status != OrderStatus.Past).ToList();
+        var live = orders.Where(order => order.Status != OrderStatus.Cancelled).ToList();
         var lists = DropdownLists(book, live);
         // Months are grouped by the first of the month, so a sheet holds a calendar month whatever
         // the day, and the newest month becomes the first tab.

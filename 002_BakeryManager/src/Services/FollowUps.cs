@@ -29,23 +29,23 @@ public static class FollowUps
         {
             // The later button silences everything about an order until FollowUpAfter, including a
             // missing-details note.
-            if (order.Status == OrderStatus.Past || order.FollowUpAfter > now) continue;
+            if (order.Status == OrderStatus.Cancelled || order.FollowUpAfter > now) continue;
             switch (order.Status)
             {
                 // The date's gone by and none of it was ever a sale.
                 case OrderStatus.Enquiry:
-                case OrderStatus.Quote:
+                case OrderStatus.Quoted:
                     if (order.DueAt.Date < today)
-                        open.Add(new(order, FollowUpKind.DatePassed, $"{(order.Status == OrderStatus.Quote ? "Quote" : "Enquiry")}, never confirmed"));
+                        open.Add(new(order, FollowUpKind.DatePassed, $"{(order.Status == OrderStatus.Quoted ? "Quote" : "Enquiry")}, never confirmed"));
                     // ...and the quote that got no answer from a client either.
-                    else if ((now - ((order.Status == OrderStatus.Quote ? order.QuotedOn : null) ?? order.CreatedAt)).TotalDays >= QuoteWaitDays)
-                        open.Add(new(order, FollowUpKind.NotConfirmed, $"{(order.Status == OrderStatus.Quote ? "Quote sent" : "Asked")} {Ago(order.Status == OrderStatus.Quote ? order.QuotedOn ?? order.CreatedAt : order.CreatedAt)}, no answer yet"));
+                    else if ((now - ((order.Status == OrderStatus.Quoted ? order.QuotedOn : null) ?? order.CreatedAt)).TotalDays >= QuoteWaitDays)
+                        open.Add(new(order, FollowUpKind.NotConfirmed, $"{(order.Status == OrderStatus.Quoted ? "Quote sent" : "Asked")} {Ago(order.Status == OrderStatus.Quoted ? order.QuotedOn ?? order.CreatedAt : order.CreatedAt)}, no answer yet"));
                     break;
                 default: // Confirmed, or Done and paid short
                     // A balance shows from two days before the due date onward, and stays as long
                     // as anything is owed.
                     if (order.Balance > 0 && order.DueAt.Date <= today.AddDays(BalanceWarnDays))
-                        open.Add(new(order, FollowUpKind.BalanceOwed, Ui.Money(order.Balance) + (order.DueAt.Date < today || order.Status == OrderStatus.Done ? " still unpaid, cake already handed over" : " to collect")));
+                        open.Add(new(order, FollowUpKind.BalanceOwed, Ui.Money(order.Balance) + (order.DueAt.Date < today || order.Status == OrderStatus.Completed ? " still unpaid, cake already handed over" : " to collect")));
                     break;
             }
         }

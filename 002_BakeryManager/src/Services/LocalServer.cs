@@ -1,3 +1,6 @@
+using System.IO;
+using System.Net.Http;
+
 namespace BakeryManager.Services;
 
 /// <summary>Starts the bundled server when the configured address is on this machine and

@@ -45,7 +45,7 @@ public static class SheetFallback
                 key = settings.SheetKey,
                 action = "append",
                 month = SheetLayout.MonthName(order.DueAt),
-                header = SheetLayout.Columns.Select(c => c.Label),
+                header = SheetLayout.Columns.Select(c => c.Title),
                 values = SheetLayout.Row(order, order.Customer).Select(SheetLayout.ForGoogle),
                 color = SheetLayout.PayeeColor(order),
             }, ApiJson.Options);

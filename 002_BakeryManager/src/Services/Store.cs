@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Text.Json;
@@ -741,7 +742,7 @@ public static class Store
             // The quote is replaced with a copy instead of being edited, so anyone still holding
             // the old object keeps its earlier status.
             var changed = Copy(quote);
-            changed.Status = DocumentStatus.Invoice;
+            changed.Status = DocumentStatus.Accepted;
             DocumentsById[quoteId] = changed;
         }
 

@@ -199,7 +199,7 @@ public partial class CalendarView
         {
             Text = Ui.PaymentLine(order),
             FontWeight = System.Windows.FontWeights.SemiBold,
-            Foreground = order.Balance > 0 ? Brush("Accent") : Ui.StatusBrush(OrderStatus.Paid),
+            Foreground = order.Balance > 0 ? Brush("Accent") : Ui.StatusBrush(OrderStatus.Ready),
             VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(10, 0, 0, 0)
         };
         DockPanel.SetDock(balanceLine, Dock.Right);

@@ -50,7 +50,7 @@ public partial class CalendarView
         text.Children.Add(new TextBlock
         {
             Text = Ui.PaymentLine(order),
-            Foreground = order.Balance > 0 ? Brush("Accent") : Ui.StatusBrush(OrderStatus.Paid),
+            Foreground = order.Balance > 0 ? Brush("Accent") : Ui.StatusBrush(OrderStatus.Ready),
             FontSize = 12, FontWeight = System.Windows.FontWeights.SemiBold, Margin = new Thickness(0, 3, 0, 0)
         });
 

@@ -246,7 +246,7 @@ public partial class CalendarView : UserControl, IRefreshable
     }
 
     private IEnumerable<Order> Shown =>
-        HideDoneCheck.IsChecked == true ? _orders.Where(o => o.Status != OrderStatus.Done) : _orders;
+        HideDoneCheck.IsChecked == true ? _orders.Where(o => o.Status != OrderStatus.Completed) : _orders;
 
     private List<Order> OrdersOn(DateTime day)
     {

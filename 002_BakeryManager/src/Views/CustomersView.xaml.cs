@@ -47,7 +47,7 @@ public partial class CustomersView : UserControl, IRefreshable
     {
         // Void orders count toward neither the order total, the spend nor the last date; a
         // customer with only void orders shows 0 orders and a blank last order.
-        var byCustomer = Store.Orders.Where(o => o.Status != OrderStatus.Void).GroupBy(o => o.CustomerId).ToDictionary(g => g.Key, g => g.ToList());
+        var byCustomer = Store.Orders.Where(o => o.Status != OrderStatus.Cancelled).GroupBy(o => o.CustomerId).ToDictionary(g => g.Key, g => g.ToList());
         _rows = [.. Store.Customers.Select(c =>
         {
             // Customers with no orders get an empty list, giving 0 orders, zero spend and no last

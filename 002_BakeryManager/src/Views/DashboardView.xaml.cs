@@ -278,7 +278,7 @@ public partial class DashboardView : UserControl, IRefreshable
         // Enquiries and quotes are left out of what is owed, because nothing has been agreed for
         // them yet.
         var owing = _orders
-            .Where(o => o.Balance > 0 && o.Status is not (OrderStatus.Enquiry or OrderStatus.Quote))
+            .Where(o => o.Balance > 0 && o.Status is not (OrderStatus.Enquiry or OrderStatus.Quoted))
             .ToList();
 
         Kpis.Children.Add(Kpi("Still to collect", Ui.Money(owing.Sum(o => o.Balance)), null,
@@ -386,7 +386,7 @@ public partial class DashboardView : UserControl, IRefreshable
             var up = delta >= 0;
             foot.Inlines.Add(new Run($"{(up ? "▲" : "▼")} {Math.Abs(delta):P0} ")
             {
-                Foreground = up ? Ui.StatusBrush(OrderStatus.ReadyOrOut) : Brush("Danger"),
+                Foreground = up ? Ui.StatusBrush(OrderStatus.Ready) : Brush("Danger"),
                 FontWeight = FontWeights.SemiBold,
             });
         }
@@ -484,7 +484,7 @@ public partial class DashboardView : UserControl, IRefreshable
         else
         {
             var todayCount = _orders.Count(o => o.DueAt.Date == DateTime.Today
-                && o.Status is OrderStatus.Booked or OrderStatus.InProgress);
+                && o.Status is OrderStatus.Confirmed or OrderStatus.Baking);
             DateText.Inlines.Clear();
             if (todayCount == 0)
             {
@@ -516,6 +516,7 @@ public partial class DashboardView : UserControl, IRefreshable
         }
 
         BuildBoard();
+        BuildDeliveries();
         BuildWeekAhead();
     }
 
@@ -547,10 +548,10 @@ public partial class DashboardView : UserControl, IRefreshable
         var today = DateTime.Today;
         IEnumerable<Order> found = tab switch
         {
-            BoardTab.ToBake => _orders.Where(o => o.Status is OrderStatus.Booked or OrderStatus.InProgress
+            BoardTab.ToBake => _orders.Where(o => o.Status is OrderStatus.Confirmed or OrderStatus.Baking
                 && !TimeDone(o) && o.DueAt.Date < today.AddDays(7)),
-            BoardTab.Ready => _orders.Where(o => o.Status == OrderStatus.ReadyOrOut && !TimeDone(o)),
-            BoardTab.NewRequests => _orders.Where(o => o.Status is OrderStatus.Enquiry or OrderStatus.Quote
+            BoardTab.Ready => _orders.Where(o => o.Status == OrderStatus.Ready && !TimeDone(o)),
+            BoardTab.NewRequests => _orders.Where(o => o.Status is OrderStatus.Enquiry or OrderStatus.Quoted
                 && o.DueAt.Date >= today),
             _ => _orders.Where(o => issues.ContainsKey(o.Id)),
         };
@@ -814,10 +815,10 @@ public partial class DashboardView : UserControl, IRefreshable
             Action("Later", () => FollowUps.Later(order.Id, Refresh));
             switch (why.Kind)
             {
-                case FollowUpKind.MoneyOwed:
+                case FollowUpKind.BalanceOwed:
                     Action("Mark paid", () => OrderActions.MarkPaid(order.Id, Refresh), primary: true); break;
                 case FollowUpKind.NotConfirmed:
-                    Action("Confirm", () => OrderActions.SetStatus(order.Id, OrderStatus.Booked, Refresh), primary: true); break;
+                    Action("Confirm", () => OrderActions.SetStatus(order.Id, OrderStatus.Confirmed, Refresh), primary: true); break;
                 case FollowUpKind.DatePassed:
                     Action("Cancel it", () => OrderActions.SetStatus(order.Id, OrderStatus.Cancelled, Refresh), primary: true); break;
                 default:
@@ -832,7 +833,7 @@ public partial class DashboardView : UserControl, IRefreshable
             // A quote or enquiry's one job is to find out whether the cake is
             // wanted: saving its details changes nothing about that.
             if (order.NotBooked)
-                Action("Confirm", () => OrderActions.SetStatus(order.Id, OrderStatus.Booked, Refresh), primary: true);
+                Action("Confirm", () => OrderActions.SetStatus(order.Id, OrderStatus.Confirmed, Refresh), primary: true);
             else
             {
                 if (order.Owes)

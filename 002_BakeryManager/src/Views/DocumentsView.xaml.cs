@@ -224,7 +224,7 @@ namespace BakeryManager.Views
         private void Share_Click(object sender, RoutedEventArgs e)
         {
             if (Selected() is not { } document) return;
-            DocumentWindow.Open(document, Window.GetWindow(this), openShareFirst: true);
+            DocumentWindow.Open(document, Window.GetWindow(this), share: true);
             Refresh();
         }
 

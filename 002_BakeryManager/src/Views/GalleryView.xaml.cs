@@ -74,7 +74,7 @@ public partial class GalleryView : UserControl, IRefreshable
         var words = Search.Text.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
         // Only orders with at least one cake photo count. This also guarantees that Card always
         // finds a photo to show.
-        var cakes = Store.Orders.Where(o => o.Images.Any(i => i.Kind == ImageKind.Cake)).ToList();
+        var cakes = Store.Orders.Where(o => o.Images.Any(i => i.Kind == ImageKind.Finished)).ToList();
         // An empty search has no words, and All over no words is true, so every cake matches.
         var orders = cakes.Where(o => words.All(w => SearchText(o).Contains(w, System.StringComparison.OrdinalIgnoreCase)))
                           .OrderByDescending(o => o.DueAt)
@@ -109,7 +109,7 @@ public partial class GalleryView : UserControl, IRefreshable
     private FrameworkElement Card(Order order)
     {
         // The most recently added photo of the finished cake.
-        var photo = order.Images.Where(i => i.Kind == ImageKind.Cake).OrderBy(i => i.AddedAt).Last();
+        var photo = order.Images.Where(i => i.Kind == ImageKind.Finished).OrderBy(i => i.AddedAt).Last();
 
         var picture = new Border { Width = Size, Height = Size, CornerRadius = new System.Windows.CornerRadius(12), Background = (Brush)FindResource("Blush") };
         var card = new StackPanel
@@ -140,7 +140,7 @@ public partial class GalleryView : UserControl, IRefreshable
         });
 
         card.MouseLeftButtonUp += (_, _) =>
-            PictureViewerWindow.Show(Window.GetWindow(this), order, ImageKind.Cake);
+            PictureViewerWindow.Show(Window.GetWindow(this), order, ImageKind.Finished);
 
         // Decoding is the slow part, so each thumbnail is decoded on a
         // background thread at the card's size and kept while the screen is

@@ -375,7 +375,7 @@ public partial class OrdersView : UserControl, IRefreshable
             Action("Mark paid", "\uE8C7", () => OrderActions.MarkPaid(order.Id, Refresh), primary: true);
         // Recess and waitlist orders are confirmed with one press; a cake order does that by
         // moving through its stages instead.
-        if (order.NotBooked && order.Status != OrderStatus.Collected)
+        if (order.NotBooked && order.Status != OrderStatus.Completed)
             Action("Confirm", "\uE73E", () => OrderActions.SetStatus(order.Id, OrderStatus.Confirmed, Refresh), primary: true);
         if (OrderActions.NextStep(order.Status) is (var status, var wording))
             Action(wording, "\uE73E", () => OrderActions.SetStatus(order.Id, status, Refresh));
@@ -481,7 +481,7 @@ public partial class OrdersView : UserControl, IRefreshable
         IEnumerable<Order> rows = _all;
         // Active leaves out collected orders and on-the-day orders except today's. An on-the-day
         // order due yesterday is hidden, but one due today shows.
-        if (filter == Active) rows = rows.Where(o => o.Status != OrderStatus.Collected && (o.Status != OrderStatus.OnTheDay || o.DueAt.Date == DateTime.Today));
+        if (filter == Active) rows = rows.Where(o => o.Status != OrderStatus.Completed && (o.Status != OrderStatus.Ready || o.DueAt.Date == DateTime.Today));
         else if (filter == Owing) rows = rows.Where(o => o.Owes);
         else if (Enum.TryParse<OrderStatus>(filter, out var status)) rows = rows.Where(o => o.Status == status);
 
@@ -526,7 +526,7 @@ public partial class OrdersView : UserControl, IRefreshable
 
         // The count includes collected orders, but both money figures come only from orders not
         // yet collected.
-        var open = list.Where(o => o.Status != OrderStatus.Collected).ToList();
+        var open = list.Where(o => o.Status != OrderStatus.Completed).ToList();
         // What is already paid does not count as still to come in; overpayments are not a debt,
         // and enquiries and quotes are not owed yet.
         var owed = open.Where(o => o.Status is not (OrderStatus.Enquiry or OrderStatus.Quoted)).Sum(o => Math.Max(o.Balance, 0));
@@ -608,7 +608,7 @@ public partial class OrdersView : UserControl, IRefreshable
     {
         if (Selected() is { } order)
         {
-            DocumentWindow.OpenFor(order.Id, DocumentKind.Quote, Owner);
+            DocumentWindow.OpenFor(order.Id, DocumentKind.Quotation, Owner);
             Refresh();
         }
     }

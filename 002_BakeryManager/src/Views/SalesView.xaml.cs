@@ -60,13 +60,13 @@ public partial class SalesView : IRefreshable
 
         // Booked this month: orders due in the month that still count (confirmed on).
         var booked = orders.Where(o => o.DueAt >= _month && o.DueAt < end
-                                       && o.Status is not (OrderStatus.Draft or OrderStatus.Quoted or OrderStatus.Cancelled)).ToList();
+                                       && o.Status is not (OrderStatus.Enquiry or OrderStatus.Quoted or OrderStatus.Cancelled)).ToList();
         BookedValue.Text = Ui.Money(booked.Sum(o => o.Total));
         BookedSub.Text = $"{booked.Count} confirmed orders"
                          + (Order.UsdSplit(booked) is { } s ? "\n" + s : "");
 
         // A subset of booked, so only picked orders due in this month count as completed.
-        var completed = booked.Where(o => o.Status == OrderStatus.Picked).ToList();
+        var completed = booked.Where(o => o.Status == OrderStatus.Completed).ToList();
         CompletedValue.Text = completed.Count.ToString();
         // Average throws on an empty sequence, hence the count check.
         CompletedSub.Text = completed.Count > 0 ? "average " + Ui.Money(completed.Average(o => o.Total)) : "none yet";
@@ -74,7 +74,7 @@ public partial class SalesView : IRefreshable
         // Everything still owed, oldest first — the chase list. Payments are credited
         // to their orders, so this is the current ledger, not a per-month one.
         var owed = orders.Where(o => o.Balance > 0
-                                     && o.Status is not (OrderStatus.Draft or OrderStatus.Quoted or OrderStatus.Cancelled))
+                                     && o.Status is not (OrderStatus.Enquiry or OrderStatus.Quoted or OrderStatus.Cancelled))
                          .OrderBy(o => o.DueAt).ToList();
         OwedGrid.ItemsSource = owed;
         NothingOwed.Visibility = owed.Count == 0 ? Visibility.Visible : Visibility.Collapsed;

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -402,7 +403,7 @@ public partial class SettingsView : UserControl, IRefreshable
 	{
 		DocColorPicker.Children.Clear();
 		var options = new List<(string? Code, string Label)> { (null, "Same as the app") };
-		options.AddRange(OrderColors.Labels.Select(l => (l.Code, l.Name)));
+		options.AddRange(OrderColors.Labels.Select(l => (l.Hex, l.Name)));
 		options.AddRange(new[] { ("#231F1C", "Black"), ("#6D4C41", "Chocolate") });
 		foreach (var (code, name) in options)
 		{
@@ -436,7 +437,7 @@ public partial class SettingsView : UserControl, IRefreshable
 		var docs = _settings.Documents;
 		var year = DateTime.Today.Year;
 		NumberingExample.Text =
-			$"Next: {docs.Format(DocumentKind.Quote, _settings.NextQuoteNumber, year)}  ·  " +
+			$"Next: {docs.Format(DocumentKind.Quotation, _settings.NextQuoteNumber, year)}  ·  " +
 			$"{docs.Format(DocumentKind.Invoice, _settings.NextInvoiceNumber, year)}  ·  " +
 			$"{docs.Format(DocumentKind.Receipt, _settings.NextReceiptNumber, year)}";
 	}
@@ -504,9 +505,9 @@ public partial class SettingsView : UserControl, IRefreshable
 			return;
 		}
 		// A quote numbered as the next one would be.
-		var sample = DocumentWindow.NewFor(order, DocumentKind.Quote);
+		var sample = DocumentWindow.NewFor(order, DocumentKind.Quotation);
 		// Uses the next number without taking it, so previewing does not move the numbering on.
-		sample.Number = _settings.Documents.Format(DocumentKind.Quote, _settings.NextQuoteNumber, DateTime.Today.Year);
+		sample.Number = _settings.Documents.Format(DocumentKind.Quotation, _settings.NextQuoteNumber, DateTime.Today.Year);
 		new DocumentPreviewWindow(DocumentRenderer.Html(sample, order, _settings, true), "Preview " + sample.Number) { Owner = Window.GetWindow(this) }.ShowDialog();
 	}
 

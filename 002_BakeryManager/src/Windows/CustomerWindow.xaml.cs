@@ -64,9 +64,8 @@ public partial class CustomerWindow : Window
             ? new List<Order>()
             : Store.Orders.Where(o => o.CustomerId == _customer.Id).ToList();
         var ids = orders.Select(o => o.Id).ToHashSet();
-        // Delivery notes are left out of the history. A document whose order has gone shows its
-        // state as if nothing had been paid.
-        var documents = Store.Documents.Where(d => ids.Contains(d.OrderId) && d.Kind != DocumentKind.DeliveryNote).ToList();
+        // A document whose order has gone shows its state as if nothing had been paid.
+        var documents = Store.Documents.Where(d => ids.Contains(d.OrderId)).ToList();
 
         var rows = orders.Select(o => new HistoryRow(o.DueAt, o.DueAt.ToString("d MMM yyyy"), $"Order #{o.Id} · {o.Title}",
             o.Status.ToString(), Ui.Money(o.Total), o, null))

@@ -59,7 +59,7 @@ public partial class DocumentWindow : Window
 
     /// <summary>For an order that isn't saved to the server yet: fills it in from the tab and asks for the quotation, so the order is saved with its quotation once it's been sent.</summary>
     public static void OpenNew(Order newOrder, Window owner) =>
-        new DocumentWindow(NewFor(newOrder, DocumentKind.Quote), false, newOrder) { Owner = owner }.ShowDialog();
+        new DocumentWindow(NewFor(newOrder, DocumentKind.Quotation), false, newOrder) { Owner = owner }.ShowDialog();
 
     /// <summary>A new document for the order, with its customer and job filled in from the settings and the order.</summary>
     public static Document NewFor(Order order, DocumentKind kind)
@@ -83,7 +83,7 @@ public partial class DocumentWindow : Window
             Discount = order.Discount,
             DepositPercent = options.DepositPercent,
         };
-        if (kind == DocumentKind.Quote)
+        if (kind == DocumentKind.Quotation)
         {
             // A quotation is valid for at least one day, even when the setting is zero or
             // negative.
@@ -175,7 +175,7 @@ public partial class DocumentWindow : Window
         SubjectBox.Text = _doc.Subject;
         IssuedBox.SelectedDate = _doc.IssuedOn;
         DueBox.SelectedDate = _doc.DueOn;
-        DueLabel.Text = _doc.Kind == DocumentKind.Quote ? "Valid until" : "Payment due";
+        DueLabel.Text = _doc.Kind == DocumentKind.Quotation ? "Valid until" : "Payment due";
         _lines.Clear();
         foreach (OrderItem l in _doc.Lines) _lines.Add(l);
         DeliveryFeeBox.Text = _doc.DeliveryFee == 0 ? "" : _doc.DeliveryFee.ToString("0.##");
@@ -202,7 +202,7 @@ public partial class DocumentWindow : Window
         DuePresets.Children.Clear();
         if (IsReceipt) return;
         DateTime? orderDate = Order?.DueAt.Date;
-        List<(string Text, DateTime? Date)> presets = _doc.Kind == DocumentKind.Quote
+        List<(string Text, DateTime? Date)> presets = _doc.Kind == DocumentKind.Quotation
             ?
             [
                 ("7 days", CurrentDueBase().AddDays(7)),
@@ -382,7 +382,7 @@ public partial class DocumentWindow : Window
         StatePill.Background = pill;
         StateText.Foreground = ink;
 
-        bool open = _doc.Kind == DocumentKind.Quote;
+        bool open = _doc.Kind == DocumentKind.Quotation;
         bool live = _doc.Status != DocumentStatus.Void;
         MarkSentButton.Visibility = Show(live && _doc.Status == DocumentStatus.Draft && !IsReceipt);
         AcceptButton.Visibility = Show(live && open && _doc.Status is not (DocumentStatus.Accepted or DocumentStatus.Declined));
@@ -413,7 +413,7 @@ public partial class DocumentWindow : Window
     {
         CoreWebView2? core = Web.CoreWebView2;
         if (core is null) return;
-        string html = DocumentRenderer.Html(Current(), Order, Prefs.Current, includePictures: false);
+        string html = DocumentRenderer.Html(Current(), Order, Prefs.Current, download: false);
         File.WriteAllText(_tempFile, html);
         _ = KeepScrollAndNavigate(core);
     }

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Input;
 using BakeryManager.Data;
 using BakeryManager.Services;
-using BakeryManager.Theme;
 using Microsoft.Win32;
 
 namespace BakeryManager.Windows;

@@ -37,8 +37,8 @@ public partial class KitchenWindow : Window
         new("Baking",  "In the oven or being decorated", o => o.Status == OrderStatus.Baking,
             OrderStatus.Ready,    "Ready",   OrderStatus.Confirmed),
         new("Ready",   "Waiting for pick-up or delivery", o => o.Status == OrderStatus.Ready,
-            OrderStatus.Complete, "Handed over", OrderStatus.Baking),
-        new("Done",    "Picked up or delivered", o => o.Status == OrderStatus.Complete,
+            OrderStatus.Completed, "Handed over", OrderStatus.Baking),
+        new("Done",    "Picked up or delivered", o => o.Status == OrderStatus.Completed,
             null, null, OrderStatus.Ready),
     };
 
@@ -125,7 +125,7 @@ public partial class KitchenWindow : Window
             var latest = Store.Copy(Store.Find(o.Id) ?? o);
             latest.Images.Add(new OrderImage
             {
-                Kind = ImageKind.Produced,
+                Kind = ImageKind.Finished,
                 FileName = Pictures.ImportFile(dialog.FileName),
             });
             Store.Save(latest);
@@ -145,13 +145,13 @@ public partial class KitchenWindow : Window
         // column.
         var due = Store.Orders
             .Where(o => o.DueAt.Date == Day &&
-                        o.Status is OrderStatus.Confirmed or OrderStatus.Baking or OrderStatus.Ready or OrderStatus.Complete)
+                        o.Status is OrderStatus.Confirmed or OrderStatus.Baking or OrderStatus.Ready or OrderStatus.Completed)
             .OrderBy(o => o.DueAt)
             .ToList();
 
         Heading.Text = $"{(_dayOffset == 0 ? "Today" : "Tomorrow")} · {Day:dddd d MMMM}";
         // For example, 7 cakes due with 2 handed over reads "7 cakes · 5 still to hand over".
-        int left = due.Count(o => o.Status != OrderStatus.Complete);
+        int left = due.Count(o => o.Status != OrderStatus.Completed);
         SubHeading.Text = due.Count == 0
             ? "Nothing booked."
             : $"{due.Count} cakes · {left} still to hand over";
@@ -198,7 +198,7 @@ public partial class KitchenWindow : Window
     private FrameworkElement Card(Order o, Stage stage)
     {
         // Completed cards are dimmed, and their outstanding balance is no longer shown.
-        bool done = o.Status == OrderStatus.Complete;
+        bool done = o.Status == OrderStatus.Completed;
         var card = new StackPanel();
 
         // Time, colour family, and room. Picture counts, if there are any, are chips that
@@ -303,7 +303,7 @@ public partial class KitchenWindow : Window
 
         var addPhoto = new Button
         {
-            Content = o.Images.Any(i => i.Kind == ImageKind.Produced)
+            Content = o.Images.Any(i => i.Kind == ImageKind.Finished)
                 ? "Add another finished photo"
                 : "Add finished photo",
             Tag = "\uE722",
@@ -374,7 +374,7 @@ public partial class KitchenWindow : Window
     private void Move(Order o, OrderStatus status)
     {
         // The idea behind this board: the kitchen never has to ask whether a cake has been paid.
-        if (status == OrderStatus.Complete && o.Balance > 0 &&
+        if (status == OrderStatus.Completed && o.Balance > 0 &&
             !Ui.Confirm($"{o.Customer.Name} still owes {Ui.Money(o.Balance)}. Mark it handed over anyway?")) return;
 
         // The board redraws itself straight away and also asks the main window to refresh, since

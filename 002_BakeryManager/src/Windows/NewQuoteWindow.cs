@@ -79,7 +79,7 @@ public partial class NewQuoteWindow : Window
             IsDelivery = isDelivery,
             DeliveryAddress = isDelivery ? Ui.Blank(AddressBox.Text) ?? customer.Address
                                          : null,
-            Status = OrderStatus.Quote,
+            Status = OrderStatus.Quoted,
         };
         // Setting DialogResult closes the window; Start opens the editor only when this is true
         // and the order is set.

@@ -31,7 +31,7 @@ public partial class OrderWindow : Window
     private decimal _zoneFee;
     private bool _changed;
 
-    public static bool Edit(int? orderId, DateTime? day, Window owner)
+    public static bool Edit(int? orderId = null, DateTime? day = null, Window? owner = null)
     {
         // An order that was saved on this PC and hasn't reached the server yet can't be
         // opened here, and one that the server wouldn't accept can't be edited either.
@@ -415,7 +415,7 @@ public partial class OrderWindow : Window
         // Money recorded against a quote is money taken, so the quote is no
         // longer one: it's the order it has become.
         if (StatusBox.SelectedItem is OrderStatus shown && shown <= OrderStatus.Confirmed)
-            StatusBox.SelectedItem = OrderStatus.Deposit;
+            StatusBox.SelectedItem = OrderStatus.Confirmed;
 
         Recalc();
     }
@@ -439,7 +439,7 @@ public partial class OrderWindow : Window
         _payments.Add(new Payment { Amount = balance, Method = PaymentMethod.Cash, PaidOn = DateTime.Today });
         // Same rule as taking a payment above: money against a quote means it's an order now.
         if (StatusBox.SelectedItem is OrderStatus shown && shown <= OrderStatus.Confirmed)
-            StatusBox.SelectedItem = OrderStatus.Deposit;
+            StatusBox.SelectedItem = OrderStatus.Confirmed;
         Recalc();
     }
 
@@ -691,7 +691,7 @@ public partial class OrderWindow : Window
 
     private void RenderPictures()
     {
-        foreach (var (panel, kind) in new[] { (ReferencePanel, ImageKind.Reference), (PrintPanel, ImageKind.ForPrinting), (SlipPanel, ImageKind.GelatineSlip), (OtherPanel, ImageKind.Other), (FinishedPanel, ImageKind.Finished) })
+        foreach (var (panel, kind) in new[] { (ReferencePanel, ImageKind.Reference), (PrintPanel, ImageKind.Print), (SlipPanel, ImageKind.Slip), (OtherPanel, ImageKind.Other), (FinishedPanel, ImageKind.Finished) })
         {
             panel.Children.Clear();
             var inKind = _images.Where(i => i.Kind == kind).ToList();
@@ -780,7 +780,7 @@ public partial class OrderWindow : Window
             // that can't be shown doesn't open.
             frame.MouseLeftButtonUp += (_, _) => Ui.OpenExternal(path);
 
-            if (image.Kind == ImageKind.ForPrinting)
+            if (image.Kind == ImageKind.Print)
                 actions.Children.Insert(0, SmallButton("\uE749", "Print this picture", () => Pictures.Print(path)));
         }, TaskScheduler.FromCurrentSynchronizationContext());
 

@@ -49,7 +49,7 @@ public partial class PaymentWindow : Window
         CurrencyBox.SelectedIndex = 0;
         DateBox.SelectedDate = DateTime.Today;
         MethodBox.ItemsSource = Enum.GetValues<PaymentMethod>();
-        MethodBox.SelectedItem = PaymentMethod.BankTransfer;
+        MethodBox.SelectedItem = PaymentMethod.Transfer;
         Loaded += delegate { AmountBox.Focus(); AmountBox.SelectAll(); };
     }
 

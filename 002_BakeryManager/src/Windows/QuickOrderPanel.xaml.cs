@@ -437,7 +437,7 @@ namespace BakeryManager.Windows
             InitializeComponent();
             TimeBox.ItemsSource = CakeOptions.TimeSlots;
             MethodBox.ItemsSource = Enum.GetValues<PaymentMethod>();
-            MethodBox.SelectedItem = PaymentMethod.BankTransfer;
+            MethodBox.SelectedItem = PaymentMethod.Transfer;
             PaidBox.ItemsSource = PaidChoices;
             CurrencyBox.ItemsSource = new[] { "MVR", "USD" };
             PaidBox.SelectionChanged += (_, _) =>
@@ -655,7 +655,7 @@ namespace BakeryManager.Windows
             PaidBox.SelectedIndex = Prefs.Current.QuickAddPaid ? 0 : 2;
             CurrencyBox.SelectedIndex = 0;
             PaidAmountBox.Text = "";
-            MethodBox.SelectedItem = PaymentMethod.BankTransfer;
+            MethodBox.SelectedItem = PaymentMethod.Transfer;
             _slipTotal = 0;
             _formNumber++;
             _priceFromSlip = null;
@@ -709,7 +709,7 @@ namespace BakeryManager.Windows
 
             var upcoming = Store.Orders
                 .Where(o => (o.CustomerId == customer.Id || SamePerson(o.Customer)) && o.Id > 0 && o.DueAt >= DateTime.Today
-                            && o.Status is not (OrderStatus.Delivered or OrderStatus.Cancelled))
+                            && o.Status is not (OrderStatus.Completed or OrderStatus.Cancelled))
                 .OrderBy(o => o.DueAt)
                 .ToList();
             if (upcoming.Count == 0) return;
@@ -915,7 +915,7 @@ namespace BakeryManager.Windows
             order.Customer = customer;
             order.CustomerId = customer.Id;
             order.DueAt = dueAt;
-            if (order.Status < OrderStatus.New) order.Status = OrderStatus.New;
+            if (order.Status < OrderStatus.Enquiry) order.Status = OrderStatus.Enquiry;
             order.Size = Ui.Blank(SizeBox.Text);
             order.Shape = Ui.Blank(ShapeBox.Text);
             order.Flavor = Ui.Blank(FlavorBox.Text);
@@ -1126,7 +1126,7 @@ namespace BakeryManager.Windows
             // set. For example, USD 50 at 15.42 is 771.00.
             var paid = _slipUsd ? Math.Round(left * rate, 2) : left;
             CurrencyBox.SelectedIndex = _slipUsd ? 1 : 0;
-            MethodBox.SelectedItem = PaymentMethod.BankTransfer;
+            MethodBox.SelectedItem = PaymentMethod.Transfer;
 
             // Update the suggested price (or one filled in from this same slip) with what it's
             // left for; a typed price is what was asked.
@@ -1323,7 +1323,7 @@ namespace BakeryManager.Windows
                     Flavor = Ui.Blank(FlavorBox.Text), Packaging = Ui.Blank(PackagingBox.Text),
                     CakeText = Ui.Blank(CakeTextBox.Text), Flags = FlagChips.Get(FlagsPanel),
                     Details = Ui.Blank(NotesBox.Text), Zone = Ui.Blank(ZoneBox.Text),
-                    Status = OrderStatus.New,
+                    Status = OrderStatus.Enquiry,
                 };
             }
             // UpdatedOrder has already set the fee, items and payment on an order being updated,

@@ -124,7 +124,7 @@ public partial class ReminderWindow : Window
     FrameworkElement Card(Order order)
     {
         var panel = new StackPanel();
-        Avatars.Request(order.Customer);//lazy-generate if stored file missing
+        Avatars.Request([order.Customer]);//lazy-generate if stored file missing
         //Identity row -- avatar · live countdown · due time. Top-right so the time-critical signal isn't on the bottom row next to Open/Mark-ready.
         var top = new DockPanel();
         var avatar = Avatars.View(order.Customer, 38);
@@ -150,7 +150,7 @@ public partial class ReminderWindow : Window
         panel.Children.Add(new TextBlock { Text = where, Foreground = Brush("Muted"), FontSize = 12.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) });
         // Any positive balance shows in the danger color; zero or credit uses the done-status
         // color.
-        panel.Children.Add(new TextBlock { Text = Ui.PaymentLine(order), FontWeight = FontWeights.SemiBold, FontSize = 12.5, Foreground = order.Balance > 0 ? Brush("Danger") : Ui.StatusBrush(OrderStatus.Done) });
+        panel.Children.Add(new TextBlock { Text = Ui.PaymentLine(order), FontWeight = FontWeights.SemiBold, FontSize = 12.5, Foreground = order.Balance > 0 ? Brush("Danger") : Ui.StatusBrush(OrderStatus.Completed) });
 
         //Open jumps into the full editor for this order; Mark ready sets the status and takes the order off this reminder.
         var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
@@ -167,12 +167,12 @@ public partial class ReminderWindow : Window
         };
         actions.Children.Add(open);
         // Done or cancelled orders get no "Mark ready", only "Open".
-        if (order.Status is not (OrderStatus.Done or OrderStatus.Cancelled))
+        if (order.Status is not (OrderStatus.Completed or OrderStatus.Cancelled))
         {
             var ready = new Button { Content = "Mark ready", Tag = "\uE73E", Padding = new Thickness(10, 5, 12, 5), MinHeight = 30 };
             ready.Click += (_, _) =>
             {
-                OrderActions.SetStatus(order.Id, OrderStatus.Done, () => (Application.Current.MainWindow as MainWindow)?.RefreshCurrentScreen());
+                OrderActions.SetStatus(order.Id, OrderStatus.Ready, () => (Application.Current.MainWindow as MainWindow)?.RefreshCurrentScreen());
                 // Removed locally right away, without waiting for the status change to finish.
                 Remove(order.Id);
             };
