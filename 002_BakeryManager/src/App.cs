@@ -65,6 +65,8 @@ public partial class App : Application {
 
     ShutdownMode = ShutdownMode.OnExplicitShutdown;    // sign-in may cancel; hold the app open for it
     if (new SignInWindow().ShowDialog() != true) { Shutdown(); return; }
+    Prefs.Load();                                      // now signed in, with the shared settings loaded
+    Theme.Apply();
 
     var kicked = false;
     Api.SignedOut += () => Dispatcher.BeginInvoke(() => {
