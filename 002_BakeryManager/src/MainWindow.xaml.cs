@@ -128,8 +128,8 @@ public partial class MainWindow : Window
         OpenStartScreen();
 
         /// <summary>
-        /// The unread count changed (kept fresh by Messages.SyncAsync on the Store's timer, even while
-        /// another screen is showing) - show it on the tab; 99+ past that.
+        /// The unread count changed (read off the Messages page's title, even while another screen is
+        /// showing) - show it on the tab; 99+ past that.
         /// </summary>
         MessagesView.UnreadChanged += count =>
             NavBadge.SetText(NavMessages, count > 0 ? (count > 99 ? "99+" : count.ToString()) : null);
