@@ -228,10 +228,10 @@ public class DocumentOptions
     public string? QrPicture { get; set; }
     public string? QrCaption { get; set; }
 
-    /// <summary>The message sent with a shared document.</summary>
-    public string? ShareQuote { get; set; }
-    public string? ShareInvoice { get; set; }
-    public string? ShareReceipt { get; set; }
+    /// <summary>The message sent with a shared document, with {name}, {number}, {total}, {due} and {business} filled in.</summary>
+    public string ShareQuote { get; set; } = "Hi {name}! Here is your quotation {number}. Total: {total}. Just let us know and we'll book it in. Thank you! – {business}";
+    public string ShareInvoice { get; set; } = "Hi {name}, here is your invoice {number}. Amount due: {due}. Thank you! – {business}";
+    public string ShareReceipt { get; set; } = "Hi {name}, here is your receipt {number} for {total}. Thank you for your order! – {business}";
 
     /// <summary>The prefix for a kind of document.</summary>
     public string Prefix(DocumentKind kind) => kind switch
