@@ -50,6 +50,7 @@ public partial class PictureViewerWindow : Window
             ImageKind.Print => "Print picture",
             ImageKind.Slip => "Payment slip",
             ImageKind.Other => "Other picture",
+            ImageKind.Finished => "Finished cake",
             _ => "Reference"
         };
         Title = kind + " for " + _customer;
