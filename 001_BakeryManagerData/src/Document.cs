@@ -171,7 +171,10 @@ public class DocumentOptions
     public static readonly string[] Papers = ["A4", "A5", "Letter"];
 
     public string Template { get; set; } = "Classic";
-    public string Color { get; set; } = "#8B2F3D";
+    /// <summary>Null is "Same as the app": written out as null, so it isn't left off and read
+    /// back as the default.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.Never)]
+    public string? Color { get; set; } = "#8B2F3D";
     public string Font { get; set; } = "Segoe UI";
     public string Paper { get; set; } = "A4";
 
