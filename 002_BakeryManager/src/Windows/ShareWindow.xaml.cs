@@ -15,8 +15,10 @@ public partial class ShareWindow : Window
 
     /// <param name="savePicture">Saves the picture of the document and gives its path, or null when it couldn't.</param>
     /// <param name="savePdf">The same for the PDF.</param>
+    /// <remarks>Owned and modeless: it is opened from inside a WebView2 event, and a modal loop there
+    /// would hold back the WebView2 callbacks that saving the picture and the PDF wait on.</remarks>
     public static void Show(Window owner, string number, string message, Func<Task<string?>> savePicture, Func<Task<string?>> savePdf) =>
-        new ShareWindow(number, message, savePicture, savePdf) { Owner = owner }.ShowDialog();
+        new ShareWindow(number, message, savePicture, savePdf) { Owner = owner }.Show();
 
     private ShareWindow(string number, string message, Func<Task<string?>> savePicture, Func<Task<string?>> savePdf)
     {
