@@ -3,7 +3,7 @@
 // Deploy → New deployment → Web app, execute as Me, access Anyone. Paste the web app address in
 // Bakery Manager's Settings → Data and save.
 var KEY = '__KEY__';
-var PAYEE_COLUMN = 4;
+var PAYEE_COLUMN = 4, DATE_COLUMN = 3, TIME_COLUMN = 18;
 
 function doPost(e) {
   var body = JSON.parse(e.postData.contents);
@@ -13,6 +13,9 @@ function doPost(e) {
   if (!sheet) {
     sheet = book.insertSheet(body.month);
     sheet.appendRow(body.header);
+    // Dates and times come as the sheet's day numbers: shown as the Excel export shows them
+    sheet.getRange(2, DATE_COLUMN, sheet.getMaxRows() - 1).setNumberFormat('d-mmm-yyyy');
+    sheet.getRange(2, TIME_COLUMN, sheet.getMaxRows() - 1).setNumberFormat('h:mm AM/PM');
   }
   sheet.appendRow(body.values.map(function (v) { return v === null ? '' : v; }));
   var row = sheet.getLastRow();
