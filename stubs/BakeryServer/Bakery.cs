@@ -261,6 +261,7 @@ public partial class Bakery(Db db)
       o.QuoteNumber = old.QuoteNumber;
       o.InvoiceNumber = old.InvoiceNumber;
       o.InvoicedOn = old.InvoicedOn;
+      Delivered(o, old.Status);
     }
     o.UpdatedAt = Clock.Now;
     o.UpdatedBy = me.DisplayName;
@@ -297,7 +298,14 @@ public partial class Bakery(Db db)
   {
     var was = o.Status;
     o.Status = status;
+    Delivered(o, was);
     return $"Status: {was} → {status}";
+  }
+
+  /// <summary>A delivery that has just become Completed was handed over now: the day's deliveries say when.</summary>
+  private static void Delivered(Order o, OrderStatus was)
+  {
+    if (o.IsDelivery && o.Status == OrderStatus.Completed && was != OrderStatus.Completed) o.DeliveredAt = Clock.Now;
   }
 
   public static string AddPayment(Order o, PaymentRequest r)
