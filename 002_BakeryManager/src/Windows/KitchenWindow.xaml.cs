@@ -22,20 +22,24 @@ public partial class KitchenWindow : Window
     private static KitchenWindow? _open;
 
     /// <summary>A production stage: the orders it holds and the one action it offers.</summary>
-    private record Stage(string Title, string Hint, OrderStatus Holds, OrderStatus? Back);
+    private record Stage(string Title, string Hint,
+        Func<Order, bool> Holds, OrderStatus? Next, string NextLabel, OrderStatus? Back);
 
     /// <summary>
-    /// The stages run in order. Each one's next step is OrderActions.NextStep of the status it
-    /// holds, and each Back names the status held by the stage before it, so a move always lands
-    /// the card in an adjacent column. The first stage has no Back and the last has no next step,
-    /// so those buttons are never shown.
+    /// The stages run in order, and each Next and Back must name the status held by the stage
+    /// beside it, so a move always lands the card in an adjacent column. The first stage has no
+    /// Back and the last has no Next, so those buttons are never shown.
     /// </summary>
     private static readonly Stage[] Stages =
     {
-        new("To make", "Confirmed orders", OrderStatus.Confirmed, null),
-        new("Baking",  "In the oven or being decorated", OrderStatus.Baking, OrderStatus.Confirmed),
-        new("Ready",   "Waiting for pick-up or delivery", OrderStatus.Ready, OrderStatus.Baking),
-        new("Done",    "Picked up or delivered", OrderStatus.Completed, OrderStatus.Ready),
+        new("To make", "Confirmed orders", o => o.Status == OrderStatus.Confirmed,
+            OrderStatus.Baking,   "Start baking", null),
+        new("Baking",  "In the oven or being decorated", o => o.Status == OrderStatus.Baking,
+            OrderStatus.Ready,    "Ready",   OrderStatus.Confirmed),
+        new("Ready",   "Waiting for pick-up or delivery", o => o.Status == OrderStatus.Ready,
+            OrderStatus.Completed, "Handed over", OrderStatus.Baking),
+        new("Done",    "Picked up or delivered", o => o.Status == OrderStatus.Completed,
+            null, null, OrderStatus.Ready),
     };
 
     /// <summary>
@@ -158,7 +162,7 @@ public partial class KitchenWindow : Window
         for (int s = 0; s < Stages.Length; s++)
         {
             var stage = Stages[s];
-            var held = due.Where(o => o.Status == stage.Holds).ToList();
+            var held = due.Where(stage.Holds).ToList();
 
             var column = new DockPanel { Margin = new Thickness(6, 0, 6, 0) };
 
@@ -340,14 +344,14 @@ public partial class KitchenWindow : Window
             move.Children.Add(backBtn);
         }
 
-        if (OrderActions.NextStep(stage.Holds) is { } next)
+        if (stage.Next is { } next)
         {
             var go = new Button
             {
-                Content = next.Label, Style = (Style)FindResource("PrimaryButton"),
+                Content = stage.NextLabel, Style = (Style)FindResource("PrimaryButton"),
                 Padding = new Thickness(18, 10, 18, 10), FontSize = 16, Margin = new Thickness(0),
             };
-            go.Click += (_, _) => Move(o, next.Status);
+            go.Click += (_, _) => Move(o, next);
             DockPanel.SetDock(go, Dock.Right);
             move.Children.Add(go);
         }
