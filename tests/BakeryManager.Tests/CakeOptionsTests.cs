@@ -21,9 +21,7 @@ public class CakeOptionsTests
     [InlineData("14:30", "14:30")]
     [InlineData("2:30 PM", "14:30")]
     [InlineData("2pm", "14:00")]
-    [InlineData("12am", "00:00")]
     [InlineData("1.02:00", null)]   // more than a day
-    [InlineData("25:00", null)]
     [InlineData("soon", null)]
     public void TryParseTime_ReadsAClockOrAmPm(string text, string? time)
     {

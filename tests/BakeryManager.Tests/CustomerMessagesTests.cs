@@ -50,6 +50,14 @@ public class CustomerMessagesTests
         Assert.StartsWith("Hi Aishath, your cake is ready!", CustomerMessages.For(CustomerMessages.Kind.Ready, Order(), shop, Time));
     }
 
+    [Fact]
+    public void For_TheReminderTakesTheSavedReminder()
+    {
+        var shop = new AppSettings { MessageReminder = "{name}, see you tomorrow at {time}" };
+
+        Assert.Equal("Aishath, see you tomorrow at 4:00 PM", CustomerMessages.For(CustomerMessages.Kind.Reminder, Order(), shop, Time));
+    }
+
     [Theory]
     [InlineData(true, null, "Phase 2", "Delivery to Phase 2")]  // no address: the zone
     [InlineData(false, "Lot 5\r\nHulhumale", "Pick up", "Pick up from Lot 5, Hulhumale")]

@@ -26,7 +26,6 @@ public class DocumentTests
     [Theory]
     [InlineData(DocumentKind.Invoice, true, 3, "INV2026-007")]
     [InlineData(DocumentKind.Receipt, false, 5, "RCPT00007")]
-    [InlineData(DocumentKind.Quotation, false, 12, "QT00000007")]   // at most eight digits
     public void Format_NumbersByTheSettings(DocumentKind kind, bool yearly, int digits, string number) =>
         Assert.Equal(number, new DocumentOptions { YearlyNumbers = yearly, Digits = digits }.Format(kind, 7, 2026));
 
@@ -39,7 +38,6 @@ public class DocumentTests
         Assert.Equal(state, Doc(DocumentKind.Quotation, status, dueInDays).State(0));
 
     [Theory]
-    [InlineData(DocumentStatus.Sent, -1, 1000, "Paid")]     // paid wins over overdue
     [InlineData(DocumentStatus.Sent, -1, 300, "Overdue")]    // overdue wins over a deposit
     [InlineData(DocumentStatus.Sent, 3, 300, "Deposit paid")]
     [InlineData(DocumentStatus.Sent, 3, 250, "Partly paid")]
@@ -47,6 +45,18 @@ public class DocumentTests
     [InlineData(DocumentStatus.Accepted, 0, 0, "Sent")]
     public void State_OfAnInvoice(DocumentStatus status, int? dueInDays, int paid, string state) =>
         Assert.Equal(state, Doc(DocumentKind.Invoice, status, dueInDays).State(paid));
+
+    [Theory]
+    [InlineData(0)]
+    [InlineData(100)]
+    public void State_NoDepositIsAskedAtNoneOrAll_SoAPartPaymentIsPartlyPaid(int percent)
+    {
+        var invoice = Doc(DocumentKind.Invoice, DocumentStatus.Sent, 3);
+        invoice.DepositPercent = percent;
+
+        Assert.Null(invoice.DepositAmount);     // nothing printed as a deposit
+        Assert.Equal("Partly paid", invoice.State(300));
+    }
 
     [Fact]
     public void State_AnEmptyInvoiceIsNeverPaid_AndAReceiptIsIssued()

@@ -23,6 +23,20 @@ public class GiveawayTests
     public void Entries_OnePerMatchingCakeOfAPaidOrder() => Assert.Equal(2, Mango.Entries(PaidOrder()));
 
     [Theory]
+    [InlineData(2.7, 2)]    // the whole cakes
+    [InlineData(0.5, 1)]    // never less than one
+    public void MatchingItems_CountsAQuantityByItsWholePart(double quantity, int cakes)
+    {
+        var order = PaidOrder();
+        order.Items[0].Quantity = (decimal)quantity;
+        Assert.Equal(cakes, Mango.MatchingItems(order));
+    }
+
+    [Fact]
+    public void MatchingItems_NoneForAGiveawayWithoutWords() =>
+        Assert.Equal(0, new Giveaway { StartsOn = Mango.StartsOn, EndsOn = Mango.EndsOn }.MatchingItems(PaidOrder()));
+
+    [Theory]
     [InlineData("part paid")]
     [InlineData("free")]
     [InlineData("cancelled")]

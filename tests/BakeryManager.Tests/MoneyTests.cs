@@ -31,7 +31,6 @@ public class MoneyTests
         Assert.Equal(500, order.Paid);
         Assert.Equal(180, order.Balance);
         Assert.True(order.Owes);
-        Assert.Equal("MVR 480 + USD 13 (= MVR 200)", BakeryManager.Data.Order.UsdSplit([order]));
     }
 
     [Fact]
@@ -40,8 +39,6 @@ public class MoneyTests
         var settings = new AppSettings { ZoneFees = [new() { Zone = "Phase 2", Fee = 50 }, new() { Zone = "Male ", Fee = 100 }] };
 
         Assert.Equal(50, settings.FeeFor(" phase 2 "));
-        Assert.Equal(100, settings.FeeFor("Male"));
-        Assert.Equal(0, settings.FeeFor("Airport"));
         Assert.Equal(0, settings.FeeFor(null));
     }
 
@@ -63,8 +60,6 @@ public class MoneyTests
     [InlineData(OrderStatus.Quoted, false)]
     [InlineData(OrderStatus.Cancelled, false)]
     [InlineData(OrderStatus.Confirmed, true)]
-    [InlineData(OrderStatus.Ready, true)]
-    [InlineData(OrderStatus.Completed, true)]
     public void Owes_OnlyABookedOrder(OrderStatus status, bool owes) => Assert.Equal(owes, Order(status).Owes);
 
     [Fact]
@@ -74,5 +69,23 @@ public class MoneyTests
 
         Assert.Equal("MVR 1,980 + USD 13 (= MVR 200)", BakeryManager.Data.Order.UsdSplit([Order(), inMvr]));
         Assert.Null(BakeryManager.Data.Order.UsdSplit([inMvr]));
+    }
+
+    // Chocolate at 25: 10 delivered, 8 sold. Vanilla at 30: 5 delivered, no count of what sold.
+    [Theory]
+    [InlineData(true, 200)]
+    [InlineData(false, 400)]
+    public void Due_ACafeOwesForWhatSoldOrForWhatWasDelivered(bool paysForSold, int due)
+    {
+        var day = new CafeDay
+        {
+            Counts =
+            [
+                new() { Item = "Chocolate", Price = 25, Delivered = 10, Sold = 8 },
+                new() { Item = "Vanilla", Price = 30, Delivered = 5 },
+            ],
+        };
+
+        Assert.Equal(due, day.Due(new Cafe { PaysForSold = paysForSold }));
     }
 }

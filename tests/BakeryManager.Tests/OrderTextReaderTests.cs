@@ -92,6 +92,7 @@ public class OrderTextReaderTests
 
     [Theory]
     [InlineData("cake for 3/4", "2027-04-03")]      // day first; a date already past is next year's
+    [InlineData("cake for 31/2", null)]             // no such day
     [InlineData("cake on 20 june", "2026-06-20")]
     [InlineData("cake for tomorrow", "2026-06-11")]
     [InlineData("cake for friday", "2026-06-12")]
@@ -101,6 +102,10 @@ public class OrderTextReaderTests
     [InlineData("cake for my 5th birthday", null)]
     public void Read_DateSaidInWords(string message, string? date) =>
         Assert.Equal(date is null ? null : DateTime.Parse(date, CultureInfo.InvariantCulture), Read(message).Date);
+
+    [Fact]
+    public void Read_AnOrdinalDayPastInDecemberIsInJanuaryOfNextYear() =>
+        Assert.Equal(new DateTime(2027, 1, 5), OrderTextReader.Read("cake on the 5th", new DateTime(2026, 12, 20), Choices).Date);
 
     [Theory]
     [InlineData("cake at 12am", "00:00")]

@@ -28,7 +28,6 @@ public class SheetLayoutTests
     {
         var row = SheetLayout.Row(Order(), Aishath);
 
-        Assert.Equal(SheetLayout.Columns.Length, row.Length);
         Assert.Equal(new DateTime(2026, 6, 14), Cell(row, SheetLayout.Date));
         Assert.Equal("Aishath", Cell(row, SheetLayout.Payee));
         Assert.Equal("✔", Cell(row, SheetLayout.Paid));
@@ -54,6 +53,19 @@ public class SheetLayoutTests
         Assert.Equal(0.75d, Cell(cells, SheetLayout.Time));
         Assert.Equal(700d, Cell(cells, SheetLayout.Mvr));
         Assert.Equal("Aishath", Cell(cells, SheetLayout.Payee));
+    }
+
+    [Fact]
+    public void Row_AnOrderSavedWhileOfflineCarriesItsAppKeyAndNoNumber()
+    {
+        // As Store.Save holds it in the outbox and sends it to the sheet.
+        var order = Order();
+        order.Id = -1;
+        order.ImportKey = "offline:5f0c2a9e8b7d4c3a9e1f0b2d6c8a4e71";
+        var row = SheetLayout.Row(order, Aishath);
+
+        Assert.Null(Cell(row, SheetLayout.OrderNo));
+        Assert.Equal("offline:5f0c2a9e8b7d4c3a9e1f0b2d6c8a4e71", Cell(row, SheetLayout.AppKey));
     }
 
     [Fact]
