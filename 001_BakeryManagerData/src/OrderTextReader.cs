@@ -143,8 +143,9 @@ public static class OrderTextReader
         // whether the reply mentioned pick up or delivery.
         var ownLinesSeen = lines.Where(OwnLine).Select(OrderTextReader.LineKey).ToList();
         text = string.Join("\n", lines.Where(l => !OwnLine(l) &&
-            // A line holding ten or more digits in a row is dropped as well.
-            !Regex.IsMatch(l, @"\d{10,}")));
+            // A line holding ten or more digits in a row is dropped as well, unless they are a
+            // phone written after 960.
+            !Regex.IsMatch(l, @"(?!960[79]\d{6}(?!\d))\d{10,}")));
         return (text, ownNumbers, ownLinesSeen);
     }
 
@@ -349,7 +350,7 @@ public static class OrderTextReader
         // Every other label that is not matched below is treated as a phone label.
         var writeup = new Regex(
             @"(?im)^[ \t]*(time|date|day|contact(?:[ \t]*(?:no|number))?\.?|phone|mobile|number|name(?![ \t]+on\b)|location|address|land[ \t]*mark)" +
-            @"[ \t]*[:\-–=]*[ \t]*(\S.*?)[ \t]*$");
+            @"[ \t]*[:\-–=]+[ \t]*(\S.*?)[ \t]*$");
         foreach (Match line in writeup.Matches(text))
         {
             // "5 . 30" and "5:30" are both made into "5:30" before the time is read.
@@ -507,7 +508,7 @@ public static class OrderTextReader
             m => { found = Make(today, int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value),
                                 m.Groups[3].Success ? int.Parse(m.Groups[3].Value) : null); return ""; });
 
-        var months = "(jan|feb|mar|apr|may|jun|jul|aug|sep|sept|oct|nov|dec)[a-z]*";
+        var months = "(jan|feb|mar|apr|may|jun|jul|aug|sep|sept|oct|nov|dec)(?:uary|ruary|ch|il|e|y|ust|tember|ober|ember)?";
         if (found is null)
         {
             Take(ref text, $@"(?i)\b(\d{{1,2}})(?:st|nd|rd|th)?\s+(?:of\s+)?{months}\b|\b{months}\s+(\d{{1,2}})(?:st|nd|rd|th)?\b",

@@ -95,11 +95,13 @@ public class OrderTextReaderTests
     [InlineData("cake for 31/2", null)]             // no such day
     [InlineData("cake on 20 june", "2026-06-20")]
     [InlineData("cake for tomorrow", "2026-06-11")]
+    [InlineData("day after tomorrow at 5pm", "2026-06-12")]  // "day" with no separator is no label
     [InlineData("cake for friday", "2026-06-12")]
     [InlineData("cake on wednesday", "2026-06-10")] // today's weekday is today
     [InlineData("cake on the 25th", "2026-06-25")]
     [InlineData("cake on the 5th", "2026-07-05")]   // a day already past this month is next month's
     [InlineData("cake for my 5th birthday", null)]
+    [InlineData("1 marble cake", null)]             // "marble" is no month
     public void Read_DateSaidInWords(string message, string? date) =>
         Assert.Equal(date is null ? null : DateTime.Parse(date, CultureInfo.InvariantCulture), Read(message).Date);
 
