@@ -173,9 +173,9 @@ public partial class OrderWindow : Window
 
         // Changing what the cake is keeps the starting line (and its price) in step.
         foreach (var box in new[] { SizeBox, ShapeBox, FlavorBox, PackagingBox })
-            box.AddHandler(TextBoxBase.TextChangedEvent, (object _, TextChangedEventArgs _) => UpdateAutoItem());
+            box.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) => UpdateAutoItem()));
 
-        ZoneBox.AddHandler(TextBoxBase.TextChangedEvent, (object _, TextChangedEventArgs _) => { UpdateAddressEnabled(); FeeFromZone(); });
+        ZoneBox.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) => { UpdateAddressEnabled(); FeeFromZone(); }));
 
         // The fee for where it's being delivered fills itself in.
         _zoneFee = Prefs.Current.FeeFor(ZoneBox.Text);
@@ -618,6 +618,8 @@ public partial class OrderWindow : Window
     {
         foreach (var name in fileNames)
             _images.Add(new OrderImage { Kind = kind, FileName = name });
+        // A drop comes with no click, so it is counted as a change here.
+        _changed = true;
         RenderPictures();
     }
 
@@ -686,6 +688,9 @@ public partial class OrderWindow : Window
     {
         if (!Ui.Confirm("Remove this picture from the order?")) return;
         _images.Remove(image);
+        // The small button's click is marked handled, so it never reaches the window's change
+        // handler.
+        _changed = true;
         RenderPictures();
     }
 
