@@ -464,12 +464,13 @@ public partial class DocumentWindow : Window
             Order saved = Store.Save(_newOrder);
             _newOrder = null;
             // A negative id means the order was only kept on this PC, so the quotation can't be
-            // tied to it and the window closes unsaved.
+            // tied to it and the window closes unsaved. The close waits its turn, as Save may run
+            // from Closing, where Close can't be called.
             if (saved.Id < 0)
             {
                 _dirty = false; // the order waits to be sent; the quotation can be made again once it has
                 Ui.Info("The server can't be reached, so the quotation can't be saved yet. The order itself is saved on this PC and is sent as soon as the server is back; make its quotation then.");
-                Close();
+                Dispatcher.BeginInvoke(Close);
                 return false;
             }
             d.OrderId = _doc.OrderId = saved.Id;
