@@ -305,6 +305,8 @@ namespace BakeryManager.Windows
             if (panel == null || Main?.QuickAddOpen != true || customer == null || panel._updating != null) return false;
             var typed = panel.CustomerBox.Text.Trim();
             bool worked = panel.PriceBox.Text.Trim().Length > 0 || panel.SizeBox.Text.Trim().Length > 0
+                          || panel.FlavorBox.Text.Trim().Length > 0 || panel.CakeTextBox.Text.Trim().Length > 0
+                          || panel.AddressBox.Text.Trim().Length > 0
                           || panel.DateBox.SelectedDate.HasValue
                           || panel._slipFiles.Count + panel._referenceFiles.Count + panel._otherFiles.Count + panel._printFiles.Count > 0
                           || panel.NotesBox.Text.Trim().Length > 0
@@ -766,9 +768,12 @@ namespace BakeryManager.Windows
             var fromChat = _fromChat;
             var chatHandle = _chatHandle;
             var notes = NotesBox.Text;
+            var form = _formNumber;
             // ResetForm clears the pictures, the message and the slip state. They are copied out
-            // first and put back afterwards, so they stay with the new cake.
+            // first and put back afterwards, so they stay with the new cake; the form number too,
+            // so a slip still being read lands on this form.
             ResetForm();
+            _formNumber = form;
             _slipFiles.AddRange(slips);
             _slipTotal = slipTotal;
             _slipUsd = slipUsd;
@@ -822,7 +827,10 @@ namespace BakeryManager.Windows
             var slipUsd = _slipUsd;
             var fromChat = _fromChat;
             var chatHandle = _chatHandle;
+            var form = _formNumber;
             ResetForm();
+            // A slip still being read lands on this form, as its slips stay.
+            _formNumber = form;
             _slipFiles.AddRange(slips);
             _referenceFiles.AddRange(references);
             _otherFiles.AddRange(others);
