@@ -105,9 +105,15 @@ public partial class SpinWindow : Window {
         var recording = Convert.FromBase64String(dataUrl[(dataUrl.IndexOf(',') + 1)..]);
         Send(new { type = "saved", message = "Saving…" });
         // Only an mp4 recording is transcoded; other formats, or a failed transcode, are written
-        // as the page recorded them.
-        if (extension != "mp4" || !await StandardMp4Async(recording, dialog.FileName))
-            File.WriteAllBytes(dialog.FileName, recording);
+        // as the page recorded them. A file that can't be written is told to the page.
+        try {
+            if (extension != "mp4" || !await StandardMp4Async(recording, dialog.FileName))
+                File.WriteAllBytes(dialog.FileName, recording);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) {
+            Send(new { type = "saved", message = "Not saved: " + ex.Message });
+            return;
+        }
         Send(new { type = "saved", message = "Saved " + Path.GetFileName(dialog.FileName) + "." });
         Ui.OpenExternal(Path.GetDirectoryName(dialog.FileName)!);
     }
