@@ -19,7 +19,7 @@ public partial class CalendarView
         var (from, to) = Range;
         // The page slides when the new day is outside the loaded range or, in month view, outside
         // the current month. It slides forward or back depending on the direction.
-        if (day.Date < from || day.Date >= to || (!_weekMode && !_dayMode && day.Month != _month.Month))
+        if (day.Date < from || day.Date >= to || (!_weekMode && !_dayMode && (day.Year, day.Month) != (_month.Year, _month.Month)))
         {
             _slideFrom = day.Date > _selected ? SlideDistance : -SlideDistance;
         }
@@ -27,7 +27,7 @@ public partial class CalendarView
         // A click leaves focus on whatever was clicked; the arrow keys need it here.
         Keyboard.Focus(this);
         // Outside week view, moving to another month also moves the page to that month.
-        if (!_weekMode && _selected.Month != _month.Month)
+        if (!_weekMode && (_selected.Year, _selected.Month) != (_month.Year, _month.Month))
         {
             _month = new DateTime(_selected.Year, _selected.Month, 1);
             Refresh();
