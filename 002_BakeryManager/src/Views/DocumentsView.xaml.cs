@@ -105,16 +105,16 @@ namespace BakeryManager.Views
                 .ToList();
 
             Tiles.Children.Add(Tile("Unpaid invoices", Ui.Money(owed.Sum(static r => r.Owed)),
-                $"{owed.Count} invoice{(owed.Count == 1 ? "" : "s")}", "Needs attention"));
+                $"{owed.Count} invoice{(owed.Count == 1 ? "" : "s")}", "Needs attention", DocumentKind.Invoice));
             // The count is the headline here, and the note gives the amount still owed on those
             // overdue rows.
             Tiles.Children.Add(Tile("Overdue", overdue.Count.ToString(),
                 overdue.Count == 0 ? "nothing overdue" : Ui.Money(overdue.Sum(static r => r.Owed)), "Overdue"));
             Tiles.Children.Add(Tile("Quotes awaiting a reply", waiting.Count.ToString(),
-                "sent or still drafts", "Sent"));
+                "sent or still drafts", "Needs attention", DocumentKind.Quotation));
         }
 
-        private FrameworkElement Tile(string label, string value, string note, string filter)
+        private FrameworkElement Tile(string label, string value, string note, string filter, DocumentKind? kind = null)
         {
             var panel = new StackPanel();
             panel.Children.Add(new TextBlock { Text = label, Foreground = (Brush)FindResource("Muted") });
@@ -138,8 +138,13 @@ namespace BakeryManager.Views
                 ToolTip = "Show these",
             };
             // The filter string must match an entry in States exactly. Otherwise the combo box
-            // gets no selection and the status filter is dropped.
-            tile.MouseLeftButtonUp += (_, _) => StateFilter.SelectedItem = filter;
+            // gets no selection and the status filter is dropped. The kind tab is set too, so the
+            // list shows the rows the tile counts.
+            tile.MouseLeftButtonUp += (_, _) =>
+            {
+                ((RadioButton)KindTabs.Children[Array.FindIndex(Kinds, k => k.Kind == kind)]).IsChecked = true;
+                StateFilter.SelectedItem = filter;
+            };
             return tile;
         }
 
