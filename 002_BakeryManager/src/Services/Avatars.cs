@@ -359,8 +359,12 @@ public static partial class Avatars
         _browser.CoreWebView2.NavigationCompleted += (_, e) => loaded.TrySetResult(e.IsSuccess);
 
         _browser.CoreWebView2.Navigate("https://www.instagram.com/robots.txt");
-        // A failed first page gives null, and the lookups pause.
-        return await loaded.Task ? _browser.CoreWebView2 : null;
+        if (await loaded.Task) return _browser.CoreWebView2;
+        // A failed first page gives null, and the lookups pause; the next lookup starts with a
+        // fresh browser.
+        _browser.Close();
+        _browser = null;
+        return null;
     }
 
     /// The index itself never refuses to start. It is a file this program writes; if it cannot be read the
