@@ -209,12 +209,10 @@ public static class Theme
     /// <summary>
     /// The card colour itself, named, for the one place that needs the number rather than a
     /// brush: Dark mode's accent variants blend a colour towards it, and <see cref="Mixed"/>
-    /// writes that in by hand. Has to agree with what the palette puts behind those cards in
-    /// each mode, or the blend lands on the wrong base.
+    /// writes that in by hand. Read from the Surface the palette and the look put behind those
+    /// cards, so the blend lands on the right base.
     /// </summary>
-    public static Color Paper => Dark
-        ? Color.FromRgb(0x25, 0x22, 0x1F)
-        : Colors.White;
+    public static Color Paper => ((SolidColorBrush)Application.Current.Resources["Surface"]).Color;
 
     /// <summary>
     /// A colour mixed part way from the card colour towards the given one, as a frozen brush.

@@ -192,7 +192,7 @@ body.compact {{ font-size: 11.5px; }} @media screen {{ body.compact {{ padding: 
             // in the left column.
             if (order.IsDelivery && !string.IsNullOrWhiteSpace(order.DeliveryAddress)
                 && order.DeliveryAddress != doc.CustomerAddress)
-                h.Append($"<br>{E(order.DeliveryAddress)}");
+                h.Append($"<br>{Lines(order.DeliveryAddress)}");
             h.Append("</div>");
         }
         h.Append("</div>");

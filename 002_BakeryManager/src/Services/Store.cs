@@ -630,6 +630,8 @@ public static class Store
                 ById.Remove(tempId);
                 Put(saved);
                 _outbox.Remove(waiting);
+                // A later order saved offline may take this id again, and is not refused yet.
+                RefusedOnce.Remove(tempId);
 
                 // Sent without a person the server knew: others still waiting for the same
                 // person get the id it was given, so they aren't added as someone new.

@@ -157,9 +157,10 @@ public static class Charts
             double sweep = part.Value / total * 360;
 
             // A sweep this close to a full turn would make an arc whose start and end points
-            // coincide, which draws nothing, so a single part is drawn as a whole ring instead.
+            // coincide, which draws nothing, so a single part is drawn as a whole ring instead. An
+            // ellipse draws its stroke inside its bounds, so it is the ring's outer size.
             Shape mark = sweep >= 359.9
-                ? new Ellipse { Width = outer * 2 - thickness, Height = outer * 2 - thickness, Stroke = brush, StrokeThickness = thickness }
+                ? new Ellipse { Width = outer * 2, Height = outer * 2, Stroke = brush, StrokeThickness = thickness }
                 : new System.Windows.Shapes.Path { Data = Arc(outer, middle, angle + 1, Math.Max(0.5, sweep - 2)), Stroke = brush, StrokeThickness = thickness };
             Tip(mark, part.Tip);
             // The stroke widens on hover. It grows by 3 on each side, which can reach just past

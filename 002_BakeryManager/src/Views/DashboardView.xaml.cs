@@ -1266,9 +1266,9 @@ public partial class DashboardView : UserControl, IRefreshable
         mix.Add(Card("New or returning customers",
             _period == Period.AllTime ? "Customers who ordered more than once" : "Customers who ordered in this period",
             _period == Period.AllTime
-                ? Charts.Donut(Parts(("Ordered once", _orders.GroupBy(o => o.CustomerId)
+                ? Charts.Donut(Parts(("Ordered once", Booked.GroupBy(o => o.CustomerId)
                         .Count(g => g.Count() == 1)),
-                        ("Came back", _orders.GroupBy(o => o.CustomerId)
+                        ("Came back", Booked.GroupBy(o => o.CustomerId)
                         .Count(g => g.Count() > 1))),
                   people.Count.ToString("N0"), "customers", b => Share(b, people.Count))
                 : Charts.Donut(Parts(("New", new_), ("Returning", people.Count - new_)),

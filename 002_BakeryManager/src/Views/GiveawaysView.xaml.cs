@@ -215,7 +215,7 @@ public partial class GiveawaysView : UserControl, IRefreshable
     {
         if (Selected is not { } g) return;
         var lines = _rows.Where(r => r.Entries > 0)
-            .GroupBy(r => r.Customer).Select(c => (Customer: c.Key, Entries: c.Sum(r => r.Entries)))
+            .GroupBy(r => r.Order.CustomerId).Select(c => (Customer: c.First().Customer, Entries: c.Sum(r => r.Entries)))
             .OrderByDescending(c => c.Entries).ThenBy(c => c.Customer)
             .Select(c => $"{c.Customer}: {c.Entries} {(c.Entries == 1 ? "entry" : "entries")}");
         Clipboard.SetText(g.Name + ", entries\n\n" + string.Join("\n", lines));

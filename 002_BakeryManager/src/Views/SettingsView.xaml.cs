@@ -681,7 +681,8 @@ public partial class SettingsView : UserControl, IRefreshable
 			}
 			await ShowVersionsAsync();
 		}
-		catch (ApiException) { }
+		// The owner's server facts or logs failed: said here, and the versions still shown.
+		catch (ApiException ex) { Fact("Problem", ex.Message); await ShowVersionsAsync(); }
 		finally { _checking = false; }
 	}
 
