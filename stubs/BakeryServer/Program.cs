@@ -1,5 +1,5 @@
 // A small working replacement for the bakery server, which is not in this repository, written from the client's calls
-// (002_BakeryManager/src/Services/Api.cs and Store.cs).
+// (BakeryManager/src/Services/Api.cs and Store.cs).
 // It answers every call the program makes, keeps its data in bakery.db in the folder named by DataFolder (./data by
 // default) and listens where ASPNETCORE_URLS or --urls says, http://localhost:5080 otherwise.
 using System.Globalization;
