@@ -74,8 +74,8 @@ public class Order
 	/// shows as "Pick up" even when IsDelivery is set.
 	/// </summary>
 	[NotMapped, JsonIgnore] public string Location =>
-		!string.IsNullOrWhiteSpace(Zone) ? (CakeOptions.IsPickUp(Zone) ? "Pick up" : Zone.Trim())
-		: IsDelivery ? "Delivery (no zone)" : "Location not set";
+		!string.IsNullOrWhiteSpace(Zone) ? (CakeOptions.IsPickUp(Zone) ? CakeOptions.PickUp : Zone.Trim())
+		: IsDelivery ? CakeOptions.NoZoneDelivery : CakeOptions.LocationNotSet;
 
 	/// <summary>
 	/// Follows Location, so changing its wording changes the rank CakeOptions gives it.

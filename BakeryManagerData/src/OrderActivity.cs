@@ -19,6 +19,6 @@ public class OrderActivity
     /// <summary>
     /// Empty when nobody is known, never null.
     /// </summary>
-    public string By { get; set; } = "";          // who did it — the email, or a local label
-    public string Text { get; set; } = "";        // "Status: In Arbeit → Abgeholt"
+    public string By { get; set; } = "";          // who did it — the user's display name
+    public string Text { get; set; } = "";        // "Status: Baking → Ready"
 }

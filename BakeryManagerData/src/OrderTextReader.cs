@@ -54,8 +54,8 @@ public static class OrderTextReader
         }
         // Time is taken before date, so "5:30" has been removed before the d/m date pattern could
         // see it.
-        var nameTime = TimeIn(ref text);
-        var nameDate = DateIn(ref text, today.Date);
+        var looseTime = TimeIn(ref text);
+        var looseDate = DateIn(ref text, today.Date);
 
         // Sizes, shapes and flavours are read from what is left after every earlier step has
         // removed its matches.
@@ -68,7 +68,7 @@ public static class OrderTextReader
         if (!delivery)
         {
             zone = pickUp
-                ? choices.Zones.FirstOrDefault(CakeOptions.IsPickUp) ?? "Pick up"
+                ? choices.Zones.FirstOrDefault(CakeOptions.IsPickUp) ?? CakeOptions.PickUp
                 : Pick(plain, choices.Zones, ("pickup", "Pick up"), ("pick up", "Pick up"),
                                               ("collect", "Pick up"), ("self pick", "Pick up"));
         }
@@ -92,8 +92,8 @@ public static class OrderTextReader
                                           ("redvelvet", "Red Velvet"), ("gluten free choc", "Gluten-free chocolate")),
             Pick(plain, choices.Packagings, ("bento box", "Bento"), ("cake and cupcakes", "Cake + cupcakes")),
             zone,
-            asked.Date ?? nameDate,
-            asked.Time ?? nameTime,
+            asked.Date ?? looseDate,
+            asked.Time ?? looseTime,
             cakeText,
             asked.Phone ?? phone,
             asked.Name,
@@ -125,23 +125,23 @@ public static class OrderTextReader
         // Each line is keyed by LineKey, which lower-cases and strips accents and punctuation, so
         // spacing and case changes in a pasted reply still match.
         var ownLines = (own ?? "").Split('\n')
-            .Select(OrderTextReader.LineKey).Where(k => k.Length > 0).ToHashSet();
+            .Select(LineKey).Where(k => k.Length > 0).ToHashSet();
         // Only agent lines containing digits get a shape key, and the key needs at least three
         // characters, so a line of numbers alone never becomes a shape.
         var ownShapes = (own ?? "").Split('\n')
             .Where(l => Regex.IsMatch(l, @"\d"))
-            .Select(OrderTextReader.ShapeKey).Where(s => s.Length >= 3).ToHashSet();
+            .Select(ShapeKey).Where(s => s.Length >= 3).ToHashSet();
         // Phone numbers in the agent's own text are not the customer's.
-        var ownNumbers = Regex.Matches(own ?? "", OrderTextReader.PhonePattern)
+        var ownNumbers = Regex.Matches(own ?? "", PhonePattern)
             .Select(m => m.Groups[1].Value + m.Groups[2].Value).ToHashSet();
         var lines = text.Split('\n');
-        bool OwnLine(string line) => ownLines.Contains(OrderTextReader.LineKey(line)) ||
+        bool OwnLine(string line) => ownLines.Contains(LineKey(line)) ||
             // A line with numbers is also the agent's when it matches one of
             // the agent's lines once the numbers are taken out.
-            Regex.IsMatch(line, @"\d") && ownShapes.Contains(OrderTextReader.ShapeKey(line));
+            Regex.IsMatch(line, @"\d") && ownShapes.Contains(ShapeKey(line));
         // The keys of the agent's lines that were seen are returned for later checks, such as
         // whether the reply mentioned pick up or delivery.
-        var ownLinesSeen = lines.Where(OwnLine).Select(OrderTextReader.LineKey).ToList();
+        var ownLinesSeen = lines.Where(OwnLine).Select(LineKey).ToList();
         text = string.Join("\n", lines.Where(l => !OwnLine(l) &&
             // A line holding ten or more digits in a row is dropped as well, unless they are a
             // phone written after 960.
@@ -362,7 +362,7 @@ public static class OrderTextReader
             {
                 case "ti" when time is null:
                     var bare = Regex.Match(value, @"^(\d{1,2})(?::(\d{2}))?$");
-                    time = bare?.Success == true
+                    time = bare.Success
                         ? Afternoon(int.Parse(bare.Groups[1].Value), bare.Groups[2].Success ? int.Parse(bare.Groups[2].Value) : 0)
                         : TimeIn(ref value);
                     break;
@@ -627,12 +627,12 @@ public static class OrderTextReader
                 : saved.CakeText is { } text && string.Equals(value.Trim('"', '“', '”', '\''), text, StringComparison.OrdinalIgnoreCase) ? "Text"
                 : saved.Delivery && value.Length >= 3 && (saved.Address?.Contains("(landmark: " + value + ")", StringComparison.OrdinalIgnoreCase) ?? false) ? "Landmark"
                 : saved.Delivery && value.Length >= 3 && (saved.Address?.Contains(value, StringComparison.OrdinalIgnoreCase) ?? false) ? "Location"
-                : saved.Time is { } reply && ReadTime(value) is { } time && time == reply ? "Time"
-                : saved.Date is { } answer && ReadDate(value, answer.AddDays(-1)) is { } by && by == answer ? "Date"
+                : saved.Time is { } savedTime && ReadTime(value) is { } time && time == savedTime ? "Time"
+                : saved.Date is { } savedDate && ReadDate(value, savedDate.AddDays(-1)) is { } readDate && readDate == savedDate ? "Date"
                 : null;
             if (means is not null)
             {
-                lessons.Add(new ReaderLesson { Kind = "label", Said = key, Means = means });
+                lessons.Add(new ReaderLesson { Kind = ReaderLesson.Label, Said = key, Means = means });
             }
         }
 
@@ -642,7 +642,7 @@ public static class OrderTextReader
             && !string.Equals(read.Zone, zone, StringComparison.OrdinalIgnoreCase)
             && saved.Address is { } address && PlaceKey(address) is { } place)
         {
-            lessons.Add(new ReaderLesson { Kind = "place", Said = place, Means = zone });
+            lessons.Add(new ReaderLesson { Kind = ReaderLesson.Place, Said = place, Means = zone });
         }
 
         return lessons;
@@ -678,7 +678,7 @@ public static class OrderTextReader
     /// <summary>Rewrites each line under a learned label to the field that label was learned to mean.</summary>
     private static string WithLearnedLabels(string text, IReadOnlyCollection<ReaderLesson>? lessons)
     {
-        var labels = (lessons ?? Array.Empty<ReaderLesson>()).Where(l => l.Kind == "label")
+        var labels = (lessons ?? Array.Empty<ReaderLesson>()).Where(l => l.Kind == ReaderLesson.Label)
             .GroupBy(l => l.Said).ToDictionary(g => g.Key, g => g.MaxBy(l => l.Times)!.Means);
         if (labels.Count == 0)
         {
@@ -695,7 +695,7 @@ public static class OrderTextReader
     /// most often wins.
     /// </summary>
     private static string? LearnedZone(string location, IReadOnlyCollection<ReaderLesson>? lessons) =>
-        (lessons ?? Array.Empty<ReaderLesson>()).Where(l => l.Kind == "place" && Has(Normal(location), l.Said))
+        (lessons ?? Array.Empty<ReaderLesson>()).Where(l => l.Kind == ReaderLesson.Place && Has(Normal(location), l.Said))
             .GroupBy(l => l.Means).OrderByDescending(g => g.Sum(l => l.Times)).FirstOrDefault()?.Key;
     public record Choices(IEnumerable<string> Sizes, IEnumerable<string> Shapes,
                           IEnumerable<string> Flavors, IEnumerable<string> Packagings,

@@ -67,7 +67,7 @@ public static class SheetLayout
         var phone = customer?.Phone?.Trim();
         // Only a non-empty, all-digit phone becomes a double, so "7771234" goes in as 7771234. A
         // leading zero or a '+' sign keeps it as text.
-        Set(Phone, phone is [not '0', ..] and { Length: <= Reference } && phone.All(char.IsAsciiDigit)
+        Set(Phone, phone is [not '0', ..] and { Length: <= 15 } && phone.All(char.IsAsciiDigit)
             ? double.Parse(phone, CultureInfo.InvariantCulture) : phone);
 
         // An order not yet saved has no positive id and leaves the cell empty.

@@ -43,12 +43,12 @@ public static class SlipText
                 continue;
             foreach (Match m in Money.Matches(line))
             {
-                var prefix = (m.Groups["before"].Value + m.Groups["after"].Value).ToUpperInvariant();
+                var currency = (m.Groups["before"].Value + m.Groups["after"].Value).ToUpperInvariant();
                 // A number with no currency beside it is skipped, so dates and account numbers are
                 // not taken as amounts. Zero or a negative value is skipped as well.
-                if (prefix.Length == 0 || !decimal.TryParse(m.Groups["number"].Value.Replace(",", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out var value) || value <= 0)
+                if (currency.Length == 0 || !decimal.TryParse(m.Groups["number"].Value.Replace(",", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out var value) || value <= 0)
                     continue;
-                var figure = new Amount(value, prefix.Contains("USD") || prefix.Contains('$'));
+                var figure = new Amount(value, currency.Contains("USD") || currency.Contains('$'));
                 // The word may sit on this line or the one above, because reading holds both.
                 if (Regex.IsMatch(reading, @"(?i)amount|total|paid|transferred|sent"))
                     return figure;
