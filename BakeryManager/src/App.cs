@@ -2,11 +2,8 @@ using BakeryManager.Data;
 using BakeryManager.Services;
 using BakeryManager.Windows;
 using System.Windows;
-using EventCallback = System.Windows.EventManager;
 using ComboBox = System.Windows.Controls.ComboBox;
 using MouseButtonEventHandler = System.Windows.Input.MouseButtonEventHandler;
-using MessageBoxButton = System.Windows.MessageBoxButton;
-using MessageBoxImage = System.Windows.MessageBoxImage;
 using Process = System.Diagnostics.Process;
 
 namespace BakeryManager;
@@ -40,23 +37,23 @@ public partial class App : Application {
     };
 
     // Combo boxes open on the first click, not the second.
-    EventCallback.RegisterClassHandler(typeof(ComboBox), UIElement.PreviewMouseLeftButtonUpEvent,
+    EventManager.RegisterClassHandler(typeof(ComboBox), UIElement.PreviewMouseLeftButtonUpEvent,
         (MouseButtonEventHandler)((sender, _) => {
           if (sender is ComboBox box && box.IsEditable && !box.IsDropDownOpen && box.IsEnabled && box.HasItems)
             box.Dispatcher.BeginInvoke(() => box.IsDropDownOpen = true, System.Windows.Threading.DispatcherPriority.Input);
         }));
 
     // Title bar follows the theme.
-    EventCallback.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent,
-        (System.Windows.RoutedEventHandler)((sender, _) => { if (sender is Window window) Theme.TitleBar(window); }));
+    EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent,
+        (RoutedEventHandler)((sender, _) => { if (sender is Window window) Theme.TitleBar(window); }));
 
     // A reused dialog must go back to where you were: re-focus its parent when it closes (but only
     // when it was the active window, so a timer that closes it in the background doesn't steal focus).
-    EventCallback.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent,
-        (System.Windows.RoutedEventHandler)((sender, _) => {
+    EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent,
+        (RoutedEventHandler)((sender, _) => {
           if (sender is not Window window || window.Owner is not Window owner) return;
           var wasActive = false;
-          window.Closing += (_, dialog) => wasActive = !dialog.Cancel && window.IsActive;
+          window.Closing += (_, args) => wasActive = !args.Cancel && window.IsActive;
           window.Closed += (_, _) => { if (wasActive) owner.Dispatcher.BeginInvoke(() => owner.Activate()); };
         }));
 

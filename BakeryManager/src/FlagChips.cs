@@ -73,7 +73,7 @@ public static class FlagChips
 
     // The warning on the card: one badge, however many needs, and nothing at
     // all for an ordinary cake
-    public static System.Windows.Controls.Border Badge(string flags, double fontSize = 13)
+    public static Border Badge(string flags, double fontSize = 13)
     {
         // The badge shows the words as stored, not limited to the panel's choices, so typed needs
         // still warn.
@@ -81,11 +81,11 @@ public static class FlagChips
         // Null, empty or comma-only text gives no badge at all, so callers must handle a null
         // result.
         if (have.Length == 0) return null;
-        var amber = new SolidColorBrush(Color.FromRgb(0xFF, 0xEB, 0xEE));
+        var pink = new SolidColorBrush(Color.FromRgb(0xFF, 0xEB, 0xEE));
         var edge = new SolidColorBrush(Color.FromRgb(0xE5, 0x39, 0x35));
-        return new System.Windows.Controls.Border
+        return new Border
         {
-            Background = amber, BorderBrush = edge, BorderThickness = new Thickness(1),
+            Background = pink, BorderBrush = edge, BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 3, 8, 3),
             Margin = new Thickness(0, 6, 0, 0), HorizontalAlignment = HorizontalAlignment.Left,
             Child = new TextBlock
@@ -98,14 +98,14 @@ public static class FlagChips
     }
 
     // The ★ mark for a big cake, or nothing when the order is not one
-    public static System.Windows.Controls.Border BigBadge(BakeryManager.Data.Order o, double fontSize = 13)
+    public static Border BigBadge(Order o, double fontSize = 13)
     {
         var text = o.BigCake;
         // Only null hides the mark; an empty string would still show a bare star.
         if (text == null) return null;
         var gold = new SolidColorBrush(Color.FromRgb(0xFF, 0xF4, 0xD6));
         var edge = new SolidColorBrush(Color.FromRgb(0xE0, 0xA1, 0x00));
-        return new System.Windows.Controls.Border
+        return new Border
         {
             Background = gold, BorderBrush = edge, BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 3, 8, 3),

@@ -127,10 +127,8 @@ public partial class MainWindow : Window
         // false then, so it is shown without a glide.
         OpenStartScreen();
 
-        /// <summary>
-        /// The unread count changed (read off the Messages page's title, even while another screen is
-        /// showing) - show it on the tab; 99+ past that.
-        /// </summary>
+        // The unread count changed (read off the Messages page's title, even while another screen is
+        // showing) - show it on the tab; 99+ past that.
         MessagesView.UnreadChanged += count =>
             NavBadge.SetText(NavMessages, count > 0 ? (count > 99 ? "99+" : count.ToString()) : null);
 
@@ -155,11 +153,9 @@ public partial class MainWindow : Window
         Backups.StartAutomatic();
         Store.StartSync();
 
-        /// <summary>
-        /// When somebody else changes something, wait for them to stop arranging it (a whole band of cafes can
-        /// go across at once), then fetch it again. And again when this window gets back to the front, in case
-        /// something happened while it was behind another.
-        /// </summary>
+        // When somebody else changes something, wait for them to stop arranging it (a whole band of cafes can
+        // go across at once), then fetch it again. And again when this window gets back to the front, in case
+        // something happened while it was behind another.
         _syncRefresh.Tick += (_, _) => { _syncRefresh.Stop(); ApplySyncRefresh(); };
         Store.Changed += () =>
         {
@@ -172,25 +168,19 @@ public partial class MainWindow : Window
         };
         Activated += (_, _) => { if (_refreshPending) ApplySyncRefresh(); };
 
-        /// <summary>
-        /// Badges on the tabs: on Orders what is due today, on Dashboard how many orders need chasing up.
-        /// Read straight out of the Store, so it shows the moment somebody else's order comes in.
-        /// </summary>
+        // Badges on the tabs: on Orders what is due today, on Dashboard how many orders need chasing up.
+        // Read straight out of the Store, so it shows the moment somebody else's order comes in.
         _badges.Tick += (_, _) => ShowBadges();
         _badges.Start();
         ShowBadges();
 
-        /// <summary>
-        /// A banner at the top when the computer cannot reach the server, saying which copy of the orders is
-        /// shown, so a stale list or a forgotten order is not taken for granted.
-        /// </summary>
+        // A banner at the top when the computer cannot reach the server, saying which copy of the orders is
+        // shown, so a stale list or a forgotten order is not taken for granted.
         Store.OnlineChanged += ShowOnlineState;
         ShowOnlineState();
 
-        /// <summary>
-        /// Somebody else's changes, as they arrive: a message at the bottom right (with Open), and the taskbar
-        /// button flashing if the window is behind another one.
-        /// </summary>
+        // Somebody else's changes, as they arrive: a message at the bottom right (with Open), and the taskbar
+        // button flashing if the window is behind another one.
         Store.ActivityArrived += ShowActivity;
 
         _updateCheck.Tick += async (_, _) => await CheckForUpdateAsync();
@@ -230,10 +220,10 @@ public partial class MainWindow : Window
         var today = live.Count(o => o.DueAt.Date == DateTime.Today && !o.NotBooked && o.Status != OrderStatus.Completed);
         // One order can need chasing for more than one reason, so orders are counted once each by
         // Id.
-        var needDueDate = FollowUps.For(live).Select(f => f.Order.Id).Distinct().Count();
+        var needChasing = FollowUps.For(live).Select(f => f.Order.Id).Distinct().Count();
 
         NavBadge.SetText(NavOrders, today > 0 ? today.ToString() : null);
-        NavBadge.SetText(NavDashboard, needDueDate > 0 ? needDueDate.ToString() : null);
+        NavBadge.SetText(NavDashboard, needChasing > 0 ? needChasing.ToString() : null);
     }
 
     public void ShowOrders(string? filter)
@@ -339,10 +329,8 @@ public partial class MainWindow : Window
     {
         if (!_refreshPending) { return; }
 
-        /// <summary>
-        /// A window open on top holds the refresh back until it is closed. Only Search and the kitchen list,
-        /// which really are of the moment, do not.
-        /// </summary>
+        // A window open on top holds the refresh back until it is closed. Only Search and the kitchen list,
+        // which really are of the moment, do not.
         if (OwnedWindows.OfType<Window>().Any(w =>
             w.IsVisible && w is not (SearchWindow or KitchenWindow))) { return; }
         // Cleared only after the check for open windows. While a window holds the refresh back, it
@@ -388,9 +376,7 @@ public partial class MainWindow : Window
 
         if (logo is not null && Pictures.CachedPath(logo) is null)
         {
-            /// <summary>
-            /// Not downloaded yet: put it on then, when it is.
-            /// </summary>
+            // Not downloaded yet: put it on then, when it is.
             Pictures.FetchAsync([logo]).ContinueWith(_ => Dispatcher.BeginInvoke(() =>
             {
                 // Only tried again once the file is really on disk, so a failed download does not
@@ -539,9 +525,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        /// <summary>
-        /// From where the button starts down to where it ends, less a pixel at each end.
-        /// </summary>
+        // From where the button starts down to where it ends, less a pixel at each end.
         var top = item.TranslatePoint(new Point(0, 0), Nav).Y + 1;
         Motion.GlideY(NavHighlight, top, item.ActualHeight - 2, animate);
         NavHighlight.Opacity = 1;
@@ -575,18 +559,14 @@ public partial class MainWindow : Window
         if (open == _quickOpen) { return; }
         _quickOpen = open;
 
-        /// <summary>
-        /// The panel needs a transform of its own to slide; a shared, frozen one cannot be animated.
-        /// </summary>
+        // The panel needs a transform of its own to slide; a shared, frozen one cannot be animated.
         if (QuickAdd.RenderTransform is not TranslateTransform tx || tx.IsFrozen)
         {
             QuickAdd.RenderTransform = tx = new TranslateTransform();
         }
 
-        /// <summary>
-        /// Open: make the space first, with the panel pushed out past the window's right edge, then slide it
-        /// in. Close: slide it away, then let the space go once it has got there.
-        /// </summary>
+        // Open: make the space first, with the panel pushed out past the window's right edge, then slide it
+        // in. Close: slide it away, then let the space go once it has got there.
         if (open && QuickColumn.Width.Value == 0)
         {
             // A value held by an earlier animation would win over setting X directly, so that
@@ -704,10 +684,8 @@ public partial class MainWindow : Window
     {
         NavMessages.Visibility = Prefs.Current.ShowMessages ? Visibility.Visible : Visibility.Collapsed;
 
-        /// <summary>
-        /// Half-minute asks for new ones are pointless with the tab out of sight, so drop it and let the next
-        /// one in show the place as it is.
-        /// </summary>
+        // Half-minute asks for new ones are pointless with the tab out of sight, so drop it and let the next
+        // one in show the place as it is.
         if (!Prefs.Current.ShowMessages && NavMessages.IsChecked != true && _screens.Remove("NavMessages", out var gone))
         {
             Host.Children.Remove(gone);
@@ -725,10 +703,8 @@ public partial class MainWindow : Window
 
         if (_navPlaced)
         {
-            /// <summary>
-            /// The line was put in the menu where the button stood when it last fitted; a button that has just
-            /// appeared or gone only gets its own place once it has been laid out, so fit again after that.
-            /// </summary>
+            // The line was put in the menu where the button stood when it last fitted; a button that has just
+            // appeared or gone only gets its own place once it has been laid out, so fit again after that.
             var current = Nav.Children.OfType<RadioButton>().FirstOrDefault(r => r.IsChecked == true);
             if (current is not null)
             {
@@ -827,9 +803,7 @@ public partial class MainWindow : Window
         var collapse = _shownCollapsed != true;
         if (_narrow)
         {
-            /// <summary>
-            /// Only for now: nothing is kept, so the next time the window is small the menu is small too.
-            /// </summary>
+            // Only for now: nothing is kept, so the next time the window is small the menu is small too.
             _expandedWhileNarrow = !collapse;
         }
         else if (OnMessages)
@@ -856,18 +830,14 @@ public partial class MainWindow : Window
 
         SidebarToggle.ToolTip = collapse ? "Expand the menu" : "Collapse the menu";
         System.Windows.Automation.AutomationProperties.SetName(SidebarToggle, (string)SidebarToggle.ToolTip);
-        /// <summary>
-        /// Centred over the icons when the menu is folded, and at the right when it is open.
-        /// The same button both times, so it is always where it was left.
-        /// </summary>
+        // Centred over the icons when the menu is folded, and at the right when it is open.
+        // The same button both times, so it is always where it was left.
         SidebarToggle.HorizontalAlignment = collapse ? HorizontalAlignment.Center : HorizontalAlignment.Right;
         SidebarToggle.Margin = collapse ? new Thickness(0, 4, 0, 0) : new Thickness(0, 4, 8, 0);
 
-        /// <summary>
-        /// Out before anything animates: the width itself is held in code, not through DataBinding, so
-        /// leaving the text shown would cut it off the moment the column starts shrinking.
-        /// Coming back has to wait (see below), or the wider menu opens with the labels still hidden.
-        /// </summary>
+        // Out before anything animates: the width itself is held in code, not through DataBinding, so
+        // leaving the text shown would cut it off the moment the column starts shrinking.
+        // Coming back has to wait (see below), or the wider menu opens with the labels still hidden.
         if (collapse) { ShowLabels(false); }
 
         // This is the width the column ends at, the icon width when folding and the full width
@@ -909,9 +879,7 @@ public partial class MainWindow : Window
     private void ShowLabels(bool show)
     {
         BrandText.Visibility = FooterText.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
-        /// <summary>
-        /// The content, not the visibility of its own element.
-        /// </summary>
+        // The content, not the visibility of its own element.
         QuickAddButton.Content = show ? "Quick add order" : null;
         SearchButton.Content = show ? "Search   Ctrl+K" : null;
         foreach (var section in Nav.Children.OfType<Border>().Where(b => b.Child is not null))
@@ -925,14 +893,10 @@ public partial class MainWindow : Window
 
         foreach (var button in Nav.Children.OfType<RadioButton>())
         {
-            /// <summary>
-            /// Move the words between the content and the tooltip, never losing them: this can be called twice
-            /// in a row, and a second pass with nothing left to set back would leave the button without them.
-            /// </summary>
+            // Move the words between the content and the tooltip, never losing them: this can be called twice
+            // in a row, and a second pass with nothing left to set back would leave the button without them.
             var text = (button.Content as string) ?? button.ToolTip as string ?? "";
-            /// <summary>
-            /// The words stay the button's name for screen readers either way.
-            /// </summary>
+            // The words stay the button's name for screen readers either way.
             System.Windows.Automation.AutomationProperties.SetName(button, text);
             button.Content = show ? text : null;
             button.ToolTip = show ? null : text;
@@ -1009,12 +973,10 @@ public partial class MainWindow : Window
             return;
         }
 
-        /// <summary>
-        /// Unlike rising it on (where Motion.Rise resets the Opacity so the slide can be seen), leave the
-        /// animation holding the fade at the very end once it completes, so there is no single frame where this
-        /// border has finished fading but the animation has nothing left to override and the border pops back
-        /// solid a moment later.
-        /// </summary>
+        // Unlike rising it on (where Motion.Rise resets the Opacity so the slide can be seen), leave the
+        // animation holding the fade at the very end once it completes, so there is no single frame where this
+        // border has finished fading but the animation has nothing left to override and the border pops back
+        // solid a moment later.
         var fade = new DoubleAnimation(0, TimeSpan.FromMilliseconds(220)) { EasingFunction = Motion.Ease };
         // A restarted timer means a new toast was shown while this one was fading, so it is left
         // visible.
@@ -1032,9 +994,9 @@ public partial class MainWindow : Window
         action?.Invoke();
     }
 
-    private void Toast_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e) => _toastTimer.Stop();
+    private void Toast_MouseEnter(object sender, MouseEventArgs e) => _toastTimer.Stop();
     /// <summary>
     /// Leaving the toast starts a fresh six seconds rather than resuming the old count.
     /// </summary>
-    private void Toast_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e) => _toastTimer.Start();
+    private void Toast_MouseLeave(object sender, MouseEventArgs e) => _toastTimer.Start();
 }

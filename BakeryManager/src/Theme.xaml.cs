@@ -237,17 +237,17 @@ public static class Theme
     /// </summary>
     public static void TitleBar(Window window)
     {
-        nint window_ = new System.Windows.Interop.WindowInteropHelper(window).Handle;
+        nint handle = new System.Windows.Interop.WindowInteropHelper(window).Handle;
         // A window that has not been shown yet has no handle. It is skipped here, and its frame
         // only follows the mode when this is called again once it has one.
-        if (window_ == nint.Zero) return;
+        if (handle == nint.Zero) return;
 
         int dark = Dark ? 1 : 0;
         // 20 is DWMWA_USE_IMMERSIVE_DARK_MODE
-        DwmSetWindowAttribute(window_, 20, ref dark, sizeof(int));
+        DwmSetWindowAttribute(handle, 20, ref dark, sizeof(int));
         // Only the main window gets a backdrop. Other windows get just the dark or light frame.
         if (window is MainWindow)
-            Backdrop(window, window_);
+            Backdrop(window, handle);
     }
 
     /// <summary>

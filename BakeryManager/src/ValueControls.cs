@@ -326,7 +326,7 @@ public class PictureThumb : Border
         // The background is reset before the decode lands. Show sets the image only when one is
         // present, so a cell whose file fails to decode keeps the themed fill.
         Visibility = name is null ? Visibility.Collapsed : Visibility.Visible;
-        // Themed, not the literal this was: "shown, just no file" must flip with the dark palette.
+        // Themed, so "shown, just no file" flips with the dark palette.
         SetResourceReference(BackgroundProperty, "Blush");
         ToolTip = Kind == ImageKind.Print ? "Print picture: click to see it" : "Reference: click to see it";
         if (name is null) return;
@@ -533,7 +533,7 @@ public static class Ui
     // The measured point of this app: the three stations read a status by hue before a word,
     // and the Workshop must come up the same RGB as the cake card. Themed brushes cannot keep
     // that promise, so this palette stays fixed in either theme, as a customer's fondant is.
-    private static readonly System.Collections.Generic.Dictionary<OrderStatus, SolidColorBrush> StatusBrushes = new()
+    private static readonly Dictionary<OrderStatus, SolidColorBrush> StatusBrushes = new()
     {
         [OrderStatus.Enquiry] = Frozen("#6D6D6D"),
         [OrderStatus.Quoted] = Frozen("#7E57C2"),
@@ -583,5 +583,5 @@ public static class WebViewEnv
     /// </summary>
     public static Task<Microsoft.Web.WebView2.Core.CoreWebView2Environment> Get() =>
         _env ??= Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null,
-            System.IO.Path.Combine(BakeryManager.Data.LocalFiles.DataFolder, "Browser"));
+            System.IO.Path.Combine(LocalFiles.DataFolder, "Browser"));
 }
