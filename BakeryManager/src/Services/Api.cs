@@ -25,7 +25,7 @@ public class ApiException(string message, HttpStatusCode? status = null) : Excep
 }
 
 /// <summary>Somebody got there first.</summary>
-public partial class ConflictException : ApiException
+public class ConflictException : ApiException
 {
     /// <summary>What's on the server now.</summary>
     public Order Current { get; }
@@ -42,11 +42,11 @@ public record SavedConnection(string ServerUrl, string Username, string? Protect
 /// next start gets straight back in -- until you sign out.</summary>
 public static class Api
 {
-    public const string LocalServer = "http://localhost:5080";
+    public const string LocalServerUrl = "http://localhost:5080";
 
     /// <summary>The server a build is wired to: the assembly's DefaultServer metadata, else the local one.</summary>
-    public static string DefaultServer { get; } = typeof(Api).Assembly.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
-        .FirstOrDefault(a => a.Key == "DefaultServer")?.Value ?? LocalServer;
+    public static string DefaultServer { get; } = typeof(Api).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+        .FirstOrDefault(a => a.Key == "DefaultServer")?.Value ?? LocalServerUrl;
     public static string? ServerUrl { get; private set; }
     public static User? Me { get; private set; }
 

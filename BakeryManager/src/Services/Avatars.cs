@@ -150,7 +150,7 @@ public static partial class Avatars
                 var bitmap = new BitmapImage();
                 bitmap.BeginInit();
                 bitmap.UriSource = new Uri(file);
-                /// Decoded at the size it is drawn, or scrolling decodes full-size images ninety times a screen.
+                // Decoded at the size it is drawn, or scrolling decodes full-size images ninety times a screen.
                 bitmap.DecodePixelWidth = 96;
                 // OnLoad reads the whole file now and closes it, so the file can later be
                 // overwritten by a new download.
@@ -190,7 +190,7 @@ public static partial class Avatars
     public static async void Keep(string? handle, string? url)
     {
         handle = handle?.Trim().TrimStart('@').ToLowerInvariant();
-        /// Only https addresses on Instagram's picture servers.
+        // Only https addresses on Instagram's picture servers.
         if (!Prefs.Current.InstagramPictures || string.IsNullOrEmpty(handle) || !HandlePattern().IsMatch(handle)
             || !Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps
             || !uri.Host.EndsWith(".fbcdn.net", StringComparison.OrdinalIgnoreCase)
@@ -199,7 +199,7 @@ public static partial class Avatars
         LoadIndex();
         // A picture found within thirty days is already on disk, so there is nothing to fetch.
         if (_index!.TryGetValue(handle, out var known) && known.Found && DateTime.Now - known.CheckedAt < KeepFound) return;
-        /// A picture that would not save is not retried on every screen drawn.
+        // A picture that would not save is not retried on every screen drawn.
         if (KeepFailed.TryGetValue(handle, out var failedAt) && DateTime.Now - failedAt < TimeSpan.FromMinutes(10)) return;
         // Add returns false when a download for this username is already running.
         if (!Keeping.Add(handle)) return;
@@ -250,7 +250,7 @@ public static partial class Avatars
                 Queued.Remove(handle);
                 if (found == null)
                 {
-                    /// No usable answer. Pause for an hour, and try this username first again.
+                    // No usable answer. Pause for an hour, and try this username first again.
                     _pausedUntil = DateTime.Now.AddHours(1);
                     // Put back at the front, so it is the first name tried when lookups resume.
                     Queue.AddFirst(handle);
@@ -276,12 +276,12 @@ public static partial class Avatars
             var browser = await BrowserAsync();
             if (browser == null) return null;
 
-            /// Asked from inside Instagram's own page, and read back as status|body text.
+            // Asked from inside Instagram's own page, and read back as status|body text.
         var script = "(() => { const x = new XMLHttpRequest();"
             + " x.open('GET', '/api/v1/users/web_profile_info/?username=" + Uri.EscapeDataString(handle) + "', false);"
             + " x.setRequestHeader('X-IG-App-ID', '" + AppId + "');"
             + " x.send(); return x.status + '|' + x.responseText; })()";
-        /// ExecuteScriptAsync always answers with json encoding of the script's result.
+        // ExecuteScriptAsync always answers with json encoding of the script's result.
         var answer = JsonSerializer.Deserialize<string>(await browser.ExecuteScriptAsync(script)) ?? "";
         // The status is the text before the first bar; with no bar, or nothing before it, the
         // status is 0.
@@ -289,7 +289,7 @@ public static partial class Avatars
         // A status of 0 is not 200 or 404, so the lookups pause.
         var status = split > 0 && int.TryParse(answer[..split], out var code) ? code : 0;
 
-        /// Instagram says plainly that the account does not exist.
+        // Instagram says plainly that the account does not exist.
         if (status == 404) return false;
         // At most 200 characters of the body go into the problem file.
         if (status != 200)
@@ -304,7 +304,7 @@ public static partial class Avatars
         // absent.
         var picture = user.TryGetProperty("profile_pic_url_hd", out var hd) ? hd.GetString()
             : user.TryGetProperty("profile_pic_url", out var standard) ? standard.GetString() : null;
-        /// No picture address: the account has no picture to keep.
+        // No picture address: the account has no picture to keep.
         if (string.IsNullOrEmpty(picture)) return false;
 
         var bytes = await Http.GetByteArrayAsync(picture);
@@ -314,7 +314,7 @@ public static partial class Avatars
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            /// The next lookup starts with a fresh browser.
+            // The next lookup starts with a fresh browser.
             _browser?.Close();
             // Cleared so that BrowserAsync makes a new browser for the next lookup.
             _browser = null;
@@ -343,7 +343,7 @@ public static partial class Avatars
         if (_browser != null) return _browser.CoreWebView2;
 
         IntPtr handle;
-        /// The window can be activated before the shell has put a handle on it.
+        // The window can be activated before the shell has put a handle on it.
         while ((handle = Application.Current.MainWindow is MainWindow window
             ? new System.Windows.Interop.WindowInteropHelper(window).Handle : IntPtr.Zero) == IntPtr.Zero)
             await Task.Delay(1000);
@@ -354,7 +354,7 @@ public static partial class Avatars
         // Hidden; it only runs the requests.
         _browser.IsVisible = false;
 
-        /// Ready once the first page has loaded.
+        // Ready once the first page has loaded.
         var loaded = new TaskCompletionSource<bool>();
         _browser.CoreWebView2.NavigationCompleted += (_, e) => loaded.TrySetResult(e.IsSuccess);
 
@@ -391,7 +391,7 @@ public static partial class Avatars
         var forgotten = Directory.GetFiles(Folder, "*.jpg")
             .GroupBy(file => { try { return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(file))); }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { return file; } })
-            /// One picture among many is a real photograph; only the identical ones are the placeholder.
+            // One picture among many is a real photograph; only the identical ones are the placeholder.
             .Where(group => group.Count() > 1).SelectMany(group => group).ToList();
         if (forgotten.Count == 0) return;
         foreach (var file in forgotten)

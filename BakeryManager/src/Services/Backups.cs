@@ -38,7 +38,7 @@ public static class Backups
         Timer.Tick += async (_, _) => await AutoBackupIfDueAsync();
         Timer.Start();
 
-        /// And once ten seconds after this PC opens.
+        // And once ten seconds after this PC opens.
         _ = System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
         {
             await Task.Delay(TimeSpan.FromSeconds(10));

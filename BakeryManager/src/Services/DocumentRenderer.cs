@@ -230,7 +230,7 @@ body.compact {{ font-size: 11.5px; }} @media screen {{ body.compact {{ padding: 
     }
 
     private static void AppendQuoteOrInvoice(StringBuilder h, Document doc, Order? order, AppSettings settings,
-        decimal paid, System.Func<string?, string?> Picture)
+        decimal paid, Func<string?, string?> Picture)
     {
         DocumentOptions o = settings.Documents;
         bool isInvoice = doc.Kind == DocumentKind.Invoice;
@@ -359,7 +359,7 @@ body.compact {{ font-size: 11.5px; }} @media screen {{ body.compact {{ padding: 
         h.Append("</table>");
     }
 
-    // WebUtility.HtmlEncode rather than the (globally-imported) HttpUtility — the
+    // WebUtility.HtmlEncode rather than HttpUtility — the
     // WPF project never references System.Web, so the bare name doesn't resolve.
     static string E(string? text) => System.Net.WebUtility.HtmlEncode(text ?? "");
     /// <summary>

@@ -49,7 +49,7 @@ td { padding: 6px; border-bottom: 1px solid #EADBCF; vertical-align: top; }
 .muted { color: #795548; } .flag { color: #C62828; font-weight: 700; } .big { color: #8D5B00; background: #FFF4D6; font-weight: 700; padding: 0 4px; border-radius: 3px; }
 </style></head><body>");
 
-        var pickups = orders.Count(o => o.Location == "Pick up");
+        var pickups = orders.Count(o => o.Location == CakeOptions.PickUp);
         var deliveries = orders.Count(o => o.IsDelivery);
         // Orders that are neither "Pick up" nor delivery are treated as having no location set.
         // They are mentioned only when there is at least one.
@@ -105,11 +105,9 @@ td { padding: 6px; border-bottom: 1px solid #EADBCF; vertical-align: top; }
         }
         html.Append("</body></html>");
 
-        var t = Theme.Current;
         // Swaps the literal accent #C2185B in the CSS for the theme colour, so accents must be
         // written in exactly this form, or they keep the default pink.
-        string html2 = html.ToString().Replace("#C2185B", t.Main);
-        new DocumentPreviewWindow(html2, $"{(deliveriesOnly ? "Deliveries" : "Day sheet")} {day:yyyy-MM-dd}") { Owner = owner }.ShowDialog();
+        new DocumentPreviewWindow(html.ToString().Replace("#C2185B", Theme.Current.Main), $"{(deliveriesOnly ? "Deliveries" : "Day sheet")} {day:yyyy-MM-dd}") { Owner = owner }.ShowDialog();
     }
 
     /// <summary>The delivery list as plain text, for the clipboard.</summary>
@@ -131,7 +129,7 @@ td { padding: 6px; border-bottom: 1px solid #EADBCF; vertical-align: top; }
         }
         // The clipboard can be held by another process, which throws COMException. That failure is
         // swallowed so the sheet still opens, and the toast appears only when the copy worked.
-        try { System.Windows.Clipboard.SetText(run.ToString()); Ui.Toast("The delivery list is copied too: paste it to whoever does the run."); }
+        try { Clipboard.SetText(run.ToString()); Ui.Toast("The delivery list is copied too: paste it to whoever does the run."); }
         catch (System.Runtime.InteropServices.COMException) { }
     }
 
@@ -173,7 +171,7 @@ th { font-size: 11px; color: #795548; border-bottom-color: #CDB4A3; }
 
         html.Append("<h2>Cakes to bake</h2><table><tr><th class=\"tick\"></th><th>How many</th><th>Size &amp; shape</th><th>Flavour</th></tr>");
         // Missing size and flavour become visible placeholders so such cakes are still counted. A
-        // missing shape is empty, and the Trim at 157 drops the leftover space. The most common
+        // missing shape is empty, and the Trim below drops the leftover space. The most common
         // cakes come first, then by size.
         foreach (var g in orders.GroupBy(o => (Size: o.Size ?? "Size not set", Shape: o.Shape ?? "", Flavour: o.Flavor ?? "Flavour not set")).OrderByDescending(g => g.Count()).ThenBy(g => g.Key.Size))
         {
@@ -211,9 +209,7 @@ th { font-size: 11px; color: #795548; border-bottom-color: #CDB4A3; }
         }
         html.Append("</table></body></html>");
 
-        var t = Theme.Current;
-        string html2 = html.ToString().Replace("#C2185B", t.Main);
-        new DocumentPreviewWindow(html2, $"Prep list {day:yyyy-MM-dd}") { Owner = owner }.ShowDialog();
+        new DocumentPreviewWindow(html.ToString().Replace("#C2185B", Theme.Current.Main), $"Prep list {day:yyyy-MM-dd}") { Owner = owner }.ShowDialog();
     }
 
     /// <summary>Tally a kind of batter or packaging from the day's orders, busiest first.</summary>

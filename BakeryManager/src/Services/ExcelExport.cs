@@ -46,13 +46,13 @@ public static class ExcelExport
         var sheet = book.AddWorksheet("Lists");
         (int Column, IEnumerable<string> Values)[] columns =
         [
-            (8, Enum.GetNames<PaymentMethod>()),
-            (9, CakeOptions.Shapes.Concat(orders.Select(o => o.Shape))),
-            (10, CakeOptions.Sizes.Concat(orders.Select(o => o.Size))),
-            (11, CakeOptions.Packagings.Concat(orders.Select(o => o.Packaging))),
-            (12, CakeOptions.Flavors.Concat(orders.Select(o => o.Flavor))),
-            (17, CakeOptions.Zones.Concat(orders.Select(o => string.IsNullOrWhiteSpace(o.Zone) ? null : o.Location))),
-            (20, CakeOptions.Colors.Concat(orders.Select(o => o.Color))),
+            (SheetLayout.Method, Enum.GetNames<PaymentMethod>()),
+            (SheetLayout.Shape, CakeOptions.Shapes.Concat(orders.Select(o => o.Shape))),
+            (SheetLayout.Size, CakeOptions.Sizes.Concat(orders.Select(o => o.Size))),
+            (SheetLayout.Packaging, CakeOptions.Packagings.Concat(orders.Select(o => o.Packaging))),
+            (SheetLayout.Flavor, CakeOptions.Flavors.Concat(orders.Select(o => o.Flavor))),
+            (SheetLayout.Zone, CakeOptions.Zones.Concat(orders.Select(o => string.IsNullOrWhiteSpace(o.Zone) ? null : o.Location))),
+            (SheetLayout.Color, CakeOptions.Colors.Concat(orders.Select(o => o.Color))),
         ];
 
         var ranges = new Dictionary<int, IXLRange>();
@@ -113,22 +113,22 @@ public static class ExcelExport
             }
             // Column 1 is the running number within this month, counted from 1 even if SheetLayout
             // put something else there.
-            r.Cell(1).Value = row - 1;
+            r.Cell(SheetLayout.Number).Value = row - 1;
             // Column 2 shows the weekday of the date in column C of the same row, e.g. "Monday"
             // for row 2 when C2 is a Monday.
-            r.Cell(2).FormulaA1 = $"TEXT(C{row},\"dddd\")";            // the bakery's formula
+            r.Cell(SheetLayout.Day).FormulaA1 = $"TEXT(C{row},\"dddd\")";            // the bakery's formula
             var tint = SheetLayout.PayeeColor(order);
-            if (tint is not null) r.Cell(4).Style.Fill.BackgroundColor = XLColor.FromHtml(tint);
+            if (tint is not null) r.Cell(SheetLayout.Payee).Style.Fill.BackgroundColor = XLColor.FromHtml(tint);
             row++;
         }
-        sheet.Column(3).Style.NumberFormat.Format = "d-mmm-yyyy";
-        sheet.Column(18).Style.NumberFormat.Format = "h:mm AM/PM";
-        sheet.Column(6).Style.NumberFormat.Format = "#,##0.##";
-        sheet.Column(7).Style.NumberFormat.Format = "#,##0.##";
-        sheet.Column(5).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+        sheet.Column(SheetLayout.Date).Style.NumberFormat.Format = "d-mmm-yyyy";
+        sheet.Column(SheetLayout.Time).Style.NumberFormat.Format = "h:mm AM/PM";
+        sheet.Column(SheetLayout.Mvr).Style.NumberFormat.Format = "#,##0.##";
+        sheet.Column(SheetLayout.Usd).Style.NumberFormat.Format = "#,##0.##";
+        sheet.Column(SheetLayout.Paid).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
         // Wrapping the whole of column 13 would also wrap its header, so row 1 is set back to no
         // wrap.
-        sheet.Column(13).Style.Alignment.WrapText = true; sheet.Row(1).Style.Alignment.WrapText = false;
+        sheet.Column(SheetLayout.Description).Style.Alignment.WrapText = true; sheet.Row(1).Style.Alignment.WrapText = false;
 
         // Dropdowns where somebody fills the cell in, down past the end of the month.
         var limit = Math.Max(row + 200, 500);

@@ -31,7 +31,7 @@ public static class LocalServer
         var data = Environment.GetEnvironmentVariable("BAKERY_DATA_DIR");
         // The server keeps its data in a "server" subfolder of the app's data folder when one is
         // set.
-        if (!string.IsNullOrEmpty(data)) start.Environment["DataFolder"] = Path.Combine(data!, "server");
+        if (!string.IsNullOrEmpty(data)) start.Environment["DataFolder"] = Path.Combine(data, "server");
         System.Diagnostics.Process.Start(start);
         // 40 tries with 250 ms pauses give about ten seconds, plus up to two seconds for each
         // request that hangs.

@@ -155,7 +155,7 @@ public static class Pictures
         // Checked before Combine: a name that fails the pattern never becomes a path, and the
         // caller gets null as if it were simply not cached.
         if (!IsValidName(name)) return null;
-        var path = System.IO.Path.Combine(LocalFiles.PictureCache, name!);
+        var path = System.IO.Path.Combine(LocalFiles.PictureCache, name);
         return File.Exists(path) ? path : null;
     }
 
@@ -321,13 +321,11 @@ public static class Pictures
         {
             // Each picture is uploaded in turn; an exception from one upload ends the whole call,
             // and pictures already uploaded are not returned.
-            var imported = paths.Where(IsPicture)
-                .Select(ImportFile)
-                .ToList();
-
             // A file drop returns here even when no file was a picture, so clipboard formats on
             // the same data object are never tried then.
-            return imported;
+            return paths.Where(IsPicture)
+                .Select(ImportFile)
+                .ToList();
         }
 
         // The clipboard usually carries several versions of the same copied
@@ -382,7 +380,7 @@ public static class Pictures
             img.Freeze();
             return img;
         }
-        catch (Exception e) when (e is System.IO.IOException or NotSupportedException or System.IO.FileFormatException or UriFormatException)
+        catch (Exception e) when (e is IOException or NotSupportedException or FileFormatException or UriFormatException)
         {
             return null;
         }

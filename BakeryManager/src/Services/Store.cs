@@ -236,14 +236,10 @@ public static class Store
         var lessons = Api.SendAsync<List<ReaderLesson>>(HttpMethod.Get, "api/lessons");
         await Task.WhenAll(shared, prices, items, giveaways, lessons);
 
-        var settings = shared.Result;
-        var all = prices.Result;
-        var catalog = items.Result;
-        var free = giveaways.Result;
-        Shared = settings;
-        Prices = all;
-        Items = catalog;
-        Giveaways = free;
+        Shared = shared.Result;
+        Prices = prices.Result;
+        Items = items.Result;
+        Giveaways = giveaways.Result;
         Lessons = lessons.Result;
         // Version is raised without raising Changed. Pages watching Version see new shared data
         // even when no order changed.
@@ -369,7 +365,6 @@ public static class Store
     /// </summary>
     private static bool Apply(SyncResult result)
     {
-        bool changed;
         // A full result clears all three maps and counts as a change even when it brings nothing
         // new, so the screen is always redrawn after a full reload.
         if (result.Full)
@@ -383,7 +378,7 @@ public static class Store
             foreach (var o in _outbox) ById[o.Id] = o;
         }
 
-        changed = result.Full;
+        bool changed = result.Full;
 
         // A changed person must show up in what you're looking at, and a brand-new one in the
         // booking picker.
