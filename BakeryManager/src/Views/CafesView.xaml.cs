@@ -24,7 +24,7 @@ public partial class CafesView : UserControl, IRefreshable
     /// Generation counter for loads. Each load takes the next number and drops its own result if
     /// another load has started since, so a slow earlier response never overwrites a newer one.
     /// </summary>
-    private int _loading;
+    private int _loadVersion;
 
     private Cafe? Current => CafeBox.SelectedItem as Cafe;
 
@@ -47,9 +47,9 @@ public partial class CafesView : UserControl, IRefreshable
 
         var selected = Current?.Id;
         // Any load begun after this point, here or in LoadCafe, makes this result stale.
-        var load = ++_loading;
+        var load = ++_loadVersion;
         var cafes = await Api.SendAsync<List<Cafe>>(HttpMethod.Get, "api/cafes");
-        if (load != _loading) return;
+        if (load != _loadVersion) return;
         _cafes = cafes;
         CafeBox.ItemsSource = _cafes;
         // The reloaded list holds new objects, so the earlier choice is found again by Id. If it
@@ -74,12 +74,12 @@ public partial class CafesView : UserControl, IRefreshable
     {
         var cafe = Current;
         if (cafe is null) return;
-        var load = ++_loading;
+        var load = ++_loadVersion;
         var days = Api.SendAsync<List<CafeDay>>(HttpMethod.Get, $"api/cafes/{cafe.Id}/days");
         var payments = Api.SendAsync<List<CafePayment>>(HttpMethod.Get, "api/cafe-payments");
         await Task.WhenAll(days, payments);
         // Also dropped when the user has picked another café while the requests were in flight.
-        if (load != _loading || Current?.Id != cafe.Id) return;
+        if (load != _loadVersion || Current?.Id != cafe.Id) return;
         _days = days.Result;
         // The payments request returns every café's payments, so only this café's are kept.
         _payments = payments.Result.Where(p => p.CafeId == cafe.Id).ToList();

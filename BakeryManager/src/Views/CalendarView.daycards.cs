@@ -94,10 +94,10 @@ public partial class CalendarView
                 {
                     Inlines =
                     {
-                        new Run(place) { FontFamily = (FontFamily)FindResource("Display"), FontSize = 19, FontWeight = System.Windows.FontWeights.SemiBold },
+                        new Run(place) { FontFamily = (FontFamily)FindResource("Display"), FontSize = 19, FontWeight = FontWeights.SemiBold },
                         new Run($"   {items.Count}   {(first == last ? Prefs.Time(first) : Prefs.Time(first) + " – " + Prefs.Time(last))}") { Foreground = Brush("Muted") }
                     },
-                    Foreground = place is "Location not set" or "Delivery (no zone)" ? Brush("Accent") : Brush("Chocolate"),
+                    Foreground = place is CakeOptions.LocationNotSet or CakeOptions.NoZoneDelivery ? Brush("Accent") : Brush("Chocolate"),
                     Margin = new Thickness(6, DayViewOrders.Children.Count == 0 ? 6 : 18, 0, 8)
                 });
             }
@@ -119,21 +119,21 @@ public partial class CalendarView
         var header = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
         var statusBadge = new Border
         {
-            Background = OrderColors.SoftFor(((SolidColorBrush)Ui.StatusBrush(order.Status)).Color.ToString(), 0.14),
+            Background = OrderColors.SoftFor(Ui.StatusBrush(order.Status).Color.ToString(), 0.14),
             CornerRadius = new CornerRadius(9), Padding = new Thickness(9, 2, 9, 3), VerticalAlignment = VerticalAlignment.Center,
-            Child = new TextBlock { Text = order.Status.ToString(), Foreground = Ui.StatusBrush(order.Status), FontSize = 12, FontWeight = System.Windows.FontWeights.SemiBold }
+            Child = new TextBlock { Text = order.Status.ToString(), Foreground = Ui.StatusBrush(order.Status), FontSize = 12, FontWeight = FontWeights.SemiBold }
         };
         DockPanel.SetDock(statusBadge, Dock.Right);
         header.Children.Add(statusBadge);
         header.Children.Add(new TextBlock
         {
             Text = Prefs.Time(order.DueAt),
-            FontFamily = (FontFamily)FindResource("Display"), FontSize = 24, FontWeight = System.Windows.FontWeights.SemiBold, Foreground = Brush("Chocolate")
+            FontFamily = (FontFamily)FindResource("Display"), FontSize = 24, FontWeight = FontWeights.SemiBold, Foreground = Brush("Chocolate")
         });
         column.Children.Add(header);
 
         var orderPart = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        orderPart.Children.Add(new TextBlock { Text = order.Customer.Name, FontSize = 15, FontWeight = System.Windows.FontWeights.SemiBold, Foreground = Brush("Chocolate"), TextTrimming = TextTrimming.CharacterEllipsis });
+        orderPart.Children.Add(new TextBlock { Text = order.Customer.Name, FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = Brush("Chocolate"), TextTrimming = TextTrimming.CharacterEllipsis });
         // The contact name is left out when it is the same as the customer's name.
         var contact = string.Join("   ", new[] { order.Customer.Phone, order.Customer.Contact != order.Customer.Name ? order.Customer.Contact : null }
             .Where(c => !string.IsNullOrWhiteSpace(c)));
@@ -150,7 +150,7 @@ public partial class CalendarView
             photo.Margin = new Thickness(0, 0, 0, 8);
             about.Children.Add(photo);
         }
-        about.Children.Add(new TextBlock { Text = order.Title, FontWeight = System.Windows.FontWeights.SemiBold, Foreground = Brush("Chocolate"), TextWrapping = TextWrapping.Wrap });
+        about.Children.Add(new TextBlock { Text = order.Title, FontWeight = FontWeights.SemiBold, Foreground = Brush("Chocolate"), TextWrapping = TextWrapping.Wrap });
         var big = FlagChips.BigBadge(order, 13);
         if (big != null) about.Children.Add(big);
         var flag = FlagChips.Badge(order.Flags, 13);
@@ -198,7 +198,7 @@ public partial class CalendarView
         var balanceLine = new TextBlock
         {
             Text = Ui.PaymentLine(order),
-            FontWeight = System.Windows.FontWeights.SemiBold,
+            FontWeight = FontWeights.SemiBold,
             Foreground = order.Balance > 0 ? Brush("Accent") : Ui.StatusBrush(OrderStatus.Ready),
             VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(10, 0, 0, 0)
         };

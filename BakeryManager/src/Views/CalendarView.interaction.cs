@@ -143,7 +143,7 @@ public partial class CalendarView
         var body = new StackPanel { MinWidth = 200 };
 
         var photo = CakeThumb(order, 96);
-        body.Children.Add(new TextBlock { Text = order.Customer.Name, FontWeight = System.Windows.FontWeights.SemiBold, FontSize = 14 });
+        body.Children.Add(new TextBlock { Text = order.Customer.Name, FontWeight = FontWeights.SemiBold, FontSize = 14 });
         body.Children.Add(new TextBlock { Text = $"{order.DueAt:dddd d MMM}, {Prefs.Time(order.DueAt)}  ·  {ZoneText(order)}", Foreground = Brush("Muted") });
         if (order.ColorLabel != null)
         {
@@ -158,7 +158,7 @@ public partial class CalendarView
         {
             body.Children.Add(new TextBlock { Text = order.DeliveryAddress, Foreground = Brush("Muted") });
         }
-        body.Children.Add(new TextBlock { Text = Ui.Money(order.Total) + "  ·  " + (order.Balance > 0 ? Ui.Money(order.Balance) + " still to pay" : "paid in full"), Foreground = order.Balance > 0 ? Brush("Accent") : Ui.StatusBrush(OrderStatus.Ready), FontWeight = System.Windows.FontWeights.SemiBold, Margin = new Thickness(0, 6, 0, 0) });
+        body.Children.Add(new TextBlock { Text = Ui.Money(order.Total) + "  ·  " + (order.Balance > 0 ? Ui.Money(order.Balance) + " still to pay" : "paid in full"), Foreground = order.Balance > 0 ? Brush("Accent") : Ui.StatusBrush(OrderStatus.Ready), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 6, 0, 0) });
         body.Children.Add(new TextBlock { Text = $"{order.Status}  ·  click to open, right-click for actions, drag to move", FontSize = 11.5, Foreground = Brush("Muted"), Margin = new Thickness(0, 4, 0, 0) });
 
         // Wrapping is set only on the TextBlocks; the photo inserted after this is not a

@@ -32,7 +32,7 @@ public partial class CalendarView
             _month = new DateTime(_selected.Year, _selected.Month, 1);
             Refresh();
         }
-        else if ((_dayMode && (_selected < from || _selected >= to)) || _selected < from || _selected >= to)
+        else if (_selected < from || _selected >= to)
         {
             Refresh();
         }
@@ -223,7 +223,7 @@ public partial class CalendarView
             if (DayCardColumns != _builtDayColumns)
             {
                 // Deferring the rebuild keeps it out of the current layout pass.
-                Dispatcher.BeginInvoke(Build, System.Windows.Threading.DispatcherPriority.Background);
+                Dispatcher.BeginInvoke(Build, DispatcherPriority.Background);
             }
             return;
         }

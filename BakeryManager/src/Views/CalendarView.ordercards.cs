@@ -19,9 +19,9 @@ public partial class CalendarView
         var top = new DockPanel();
         var status = new Border
         {
-            Background = OrderColors.SoftFor(((SolidColorBrush)Ui.StatusBrush(order.Status)).Color.ToString(), 0.14),
+            Background = OrderColors.SoftFor(Ui.StatusBrush(order.Status).Color.ToString(), 0.14),
             CornerRadius = new CornerRadius(8), Padding = new Thickness(7, 0, 7, 1), VerticalAlignment = VerticalAlignment.Center,
-            Child = new TextBlock { Text = order.Status.ToString(), Foreground = Ui.StatusBrush(order.Status), FontSize = 10.5, FontWeight = System.Windows.FontWeights.SemiBold }
+            Child = new TextBlock { Text = order.Status.ToString(), Foreground = Ui.StatusBrush(order.Status), FontSize = 10.5, FontWeight = FontWeights.SemiBold }
         };
         DockPanel.SetDock(status, Dock.Right);
         top.Children.Add(status);
@@ -33,7 +33,7 @@ public partial class CalendarView
 
         var text = new StackPanel();
         text.Children.Add(top);
-        text.Children.Add(new TextBlock { Text = order.Customer.Name, FontWeight = System.Windows.FontWeights.SemiBold, Foreground = Brush("Chocolate"), TextTrimming = TextTrimming.CharacterEllipsis });
+        text.Children.Add(new TextBlock { Text = order.Customer.Name, FontWeight = FontWeights.SemiBold, Foreground = Brush("Chocolate"), TextTrimming = TextTrimming.CharacterEllipsis });
         text.Children.Add(new TextBlock { Text = order.Title, TextWrapping = TextWrapping.Wrap, Foreground = Brush("Chocolate"), FontSize = compact ? 12.5 : 14 });
         var big = FlagChips.BigBadge(order, compact ? 11 : 12.5);
         if (big != null) text.Children.Add(big);
@@ -51,7 +51,7 @@ public partial class CalendarView
         {
             Text = Ui.PaymentLine(order),
             Foreground = order.Balance > 0 ? Brush("Accent") : Ui.StatusBrush(OrderStatus.Ready),
-            FontSize = 12, FontWeight = System.Windows.FontWeights.SemiBold, Margin = new Thickness(0, 3, 0, 0)
+            FontSize = 12, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 3, 0, 0)
         });
 
         FrameworkElement content = WithPicture(order.Customer, compact ? 24 : 34, text, compact ? 7 : 10);

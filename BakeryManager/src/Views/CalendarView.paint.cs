@@ -75,5 +75,5 @@ public partial class CalendarView
     /// <summary>
     /// When the order has no zone, the text falls back to delivery or pick-up.
     /// </summary>
-    private static string ZoneText(Order order) => order.Zone ?? (order.IsDelivery ? "Delivery" : "Pick up");
+    private static string ZoneText(Order order) => order.Zone ?? (order.IsDelivery ? "Delivery" : CakeOptions.PickUp);
 }

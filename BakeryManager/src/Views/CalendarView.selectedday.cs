@@ -72,8 +72,8 @@ public partial class CalendarView
         header.Children.Add(new TextBlock
         {
             Text = $"{location}  {orders.Count}",
-            FontSize = 11.5, FontWeight = System.Windows.FontWeights.Bold,
-            Foreground = location is "Location not set" or "Delivery (no zone)" ? Brush("Accent") : Brush("Chocolate")
+            FontSize = 11.5, FontWeight = FontWeights.Bold,
+            Foreground = location is CakeOptions.LocationNotSet or CakeOptions.NoZoneDelivery ? Brush("Accent") : Brush("Chocolate")
         });
         return header;
     }

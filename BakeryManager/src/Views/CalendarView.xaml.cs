@@ -137,7 +137,7 @@ public partial class CalendarView : UserControl, IRefreshable
             DayHeaders.Children.Add(new TextBlock
             {
                 Text = System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.GetAbbreviatedDayName(DayAt(column)),
-                Foreground = Brush("Muted"), FontWeight = System.Windows.FontWeights.SemiBold,
+                Foreground = Brush("Muted"), FontWeight = FontWeights.SemiBold,
                 Margin = new Thickness(6, 0, 0, 0)
             });
         }
@@ -276,12 +276,12 @@ public partial class CalendarView : UserControl, IRefreshable
         WeekDays.Visibility = _weekMode ? Visibility.Visible : Visibility.Collapsed;
         DayView.Visibility = _dayMode ? Visibility.Visible : Visibility.Collapsed;
         SizeSidePanel(monthMode);
-        List<Order> body;
+        List<Order> periodOrders;
 
         if (_dayMode)
         {
             MonthTitle.Text = _selected.ToString("dddd d MMMM yyyy");
-            body = Shown.ToList();
+            periodOrders = Shown.ToList();
             BuildDay();
         }
         else if (_weekMode)
@@ -290,7 +290,7 @@ public partial class CalendarView : UserControl, IRefreshable
             MonthTitle.Text = weekStart.Month == weekStart.AddDays(6).Month
                 ? $"{weekStart.Day} – {weekStart.AddDays(6):d MMMM yyyy}"
                 : $"{weekStart:d MMM} – {weekStart.AddDays(6):d MMM yyyy}";
-            body = Shown.ToList();
+            periodOrders = Shown.ToList();
             BuildWeek(weekStart);
         }
         else
@@ -298,11 +298,11 @@ public partial class CalendarView : UserControl, IRefreshable
             MonthTitle.Text = _month.ToString("MMMM yyyy");
             // The grid's spill-over days from other months are drawn, but they are left out of the
             // month's totals.
-            body = Shown.Where(o => o.DueAt.Month == _month.Month && o.DueAt.Year == _month.Year).ToList();
+            periodOrders = Shown.Where(o => o.DueAt.Month == _month.Month && o.DueAt.Year == _month.Year).ToList();
             BuildMonth();
         }
 
-        RangeSummary.Text = _dayMode ? DaySummaryText(body) : Summary(body, _weekMode ? "this week" : "this month");
+        RangeSummary.Text = _dayMode ? DaySummaryText(periodOrders) : Summary(periodOrders, _weekMode ? "this week" : "this month");
 
         if (monthMode)
         {
@@ -352,7 +352,7 @@ public partial class CalendarView : UserControl, IRefreshable
                     CornerRadius = new CornerRadius(9), Padding = new Thickness(6, 0, 6, 1),
                     Background = Brush("Blush"),
                     VerticalAlignment = VerticalAlignment.Center,
-                    Child = new TextBlock { Text = orders.Count.ToString(), FontSize = 11, FontWeight = System.Windows.FontWeights.SemiBold, Foreground = Brush("Muted") }
+                    Child = new TextBlock { Text = orders.Count.ToString(), FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = Brush("Muted") }
                 };
                 DockPanel.SetDock(badge, Dock.Right);
                 header.Children.Add(badge);
@@ -363,7 +363,7 @@ public partial class CalendarView : UserControl, IRefreshable
                 Background = today ? Brush("Accent") : Brushes.Transparent,
                 Child = new TextBlock
                 {
-                    Text = day.Day.ToString(), FontWeight = today ? System.Windows.FontWeights.Bold : System.Windows.FontWeights.Normal,
+                    Text = day.Day.ToString(), FontWeight = today ? FontWeights.Bold : FontWeights.Normal,
                     Foreground = today ? Brushes.White : inMonth ? Brush("Chocolate") : Brush("Muted"),
                     HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
                 }
@@ -434,7 +434,7 @@ public partial class CalendarView : UserControl, IRefreshable
         chip.Child = WithPicture(order.Customer, 15, new TextBlock
         {
             Inlines = { new Run(Prefs.ShortTime(order.DueAt) + " ") { Foreground = Brush("Muted") },
-                        new Run(order.BigCake == null ? "" : "★ ") { Foreground = new SolidColorBrush(Color.FromRgb(0xC7, 0x8A, 0x00)), FontWeight = System.Windows.FontWeights.Bold },
+                        new Run(order.BigCake == null ? "" : "★ ") { Foreground = new SolidColorBrush(Color.FromRgb(0xC7, 0x8A, 0x00)), FontWeight = FontWeights.Bold },
                         new Run(order.Customer.Name)
             },
             Foreground = Brush("Chocolate"), FontSize = 11, TextTrimming = TextTrimming.CharacterEllipsis,
@@ -455,8 +455,8 @@ public partial class CalendarView : UserControl, IRefreshable
 
             // Each day is a seventh of the width; a busy day's cards scroll in their own panel.
             var head = new StackPanel { Margin = new Thickness(8, 8, 8, 6), Cursor = Cursors.Hand };
-            head.Children.Add(new TextBlock { Text = day.ToString("ddd"), FontSize = 11.5, FontWeight = System.Windows.FontWeights.SemiBold, Foreground = today ? Brush("Accent") : Brush("Muted") });
-            head.Children.Add(new TextBlock { Text = day.Day.ToString(), FontSize = 22, FontWeight = System.Windows.FontWeights.SemiBold, Foreground = today ? Brush("Accent") : Brush("Chocolate") });
+            head.Children.Add(new TextBlock { Text = day.ToString("ddd"), FontSize = 11.5, FontWeight = FontWeights.SemiBold, Foreground = today ? Brush("Accent") : Brush("Muted") });
+            head.Children.Add(new TextBlock { Text = day.Day.ToString(), FontSize = 22, FontWeight = FontWeights.SemiBold, Foreground = today ? Brush("Accent") : Brush("Chocolate") });
             head.Children.Add(new TextBlock { Text = orders.Count == 0 ? "Free" : $"{orders.Count} · {Ui.Money(orders.Sum(o => o.Total))}", FontSize = 11.5, Foreground = Brush("Muted") });
 
             var body = new StackPanel { Margin = new Thickness(6, 0, 6, 6) };
@@ -465,15 +465,14 @@ public partial class CalendarView : UserControl, IRefreshable
                 body.Children.Add(OrderCard(order, compact: true));
             }
 
-            // The name column2 avoids a clash with the loop variable column.
-            var column2 = new DockPanel { Background = today ? Brush("RowHover") : Brush("Surface") };
+            var dayColumn = new DockPanel { Background = today ? Brush("RowHover") : Brush("Surface") };
             DockPanel.SetDock(head, Dock.Top);
-            column2.Children.Add(head);
-            column2.Children.Add(new ScrollViewer { Content = body, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto });
+            dayColumn.Children.Add(head);
+            dayColumn.Children.Add(new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
 
             var cell = new Border
             {
-                Child = column2,
+                Child = dayColumn,
                 BorderBrush = Brush("Line"), BorderThickness = new Thickness(0.5),
                 AllowDrop = true, Background = Brush("Surface"),
                 ToolTip = "Double-click to add an order on this day"

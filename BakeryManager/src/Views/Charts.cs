@@ -6,7 +6,7 @@ using System.Windows.Shapes;
 
 namespace BakeryManager.Views;
 
-// Small vector charts for the Reports page, drawn entirely in WPF shapes so
+// Small vector charts for the Dashboard and Prices pages, drawn entirely in WPF shapes so
 // they follow the light/dark theme and need no chart library. Brushes come
 // from the window's theme resources; rebuilding the chart after a theme swap
 // is enough to recolour the donut slices when the user flips modes.
@@ -161,7 +161,7 @@ public static class Charts
             // ellipse draws its stroke inside its bounds, so it is the ring's outer size.
             Shape mark = sweep >= 359.9
                 ? new Ellipse { Width = outer * 2, Height = outer * 2, Stroke = brush, StrokeThickness = thickness }
-                : new System.Windows.Shapes.Path { Data = Arc(outer, middle, angle + 1, Math.Max(0.5, sweep - 2)), Stroke = brush, StrokeThickness = thickness };
+                : new Path { Data = Arc(outer, middle, angle + 1, Math.Max(0.5, sweep - 2)), Stroke = brush, StrokeThickness = thickness };
             Tip(mark, part.Tip);
             // The stroke widens on hover. It grows by 3 on each side, which can reach just past
             // the host's bounds.

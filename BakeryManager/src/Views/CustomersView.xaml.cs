@@ -67,7 +67,7 @@ public partial class CustomersView : UserControl, IRefreshable
     /// Restarting the timer on each keystroke means Show runs 200 ms after the last one.
     /// </summary>
     private void Search_Changed(object sender, TextChangedEventArgs e) { _searchDelay.Stop(); _searchDelay.Start(); }
-    private void Filter_Changed(object sender, RoutedEventArgs e) => Show();
+    private void Sort_Changed(object sender, RoutedEventArgs e) => Show();
 
     private void Show()
     {

@@ -210,7 +210,7 @@ public partial class DashboardView : UserControl, IRefreshable
         var allRefunds = _orders.SelectMany(o => o.Payments.Where(p => p.IsRefund)).ToList();
         decimal Refunded(DateTime start, DateTime end) => allRefunds
             .Where(p => p.PaidOn >= start && p.PaidOn < end).Sum(p => p.Amount);
-        var today = Refunded(from, to);
+        var refunded = Refunded(from, to);
         // When there is an earlier period, the earlier end is always set along with the start, so
         // the ! cannot fail.
         var prevRefunded = prevFrom is null ? 0 : Refunded(prevFrom.Value, prevTo!.Value);
@@ -219,10 +219,10 @@ public partial class DashboardView : UserControl, IRefreshable
         // shows.
         if (refundCount > 0 || prevRefunded > 0)
         {
-            Kpis.Children.Add(Kpi("Refunds", Ui.Money(today),
-                prevFrom is null ? null : Change((double)today, (double)prevRefunded),
+            Kpis.Children.Add(Kpi("Refunds", Ui.Money(refunded),
+                prevFrom is null ? null : Change((double)refunded, (double)prevRefunded),
                 $"{(compare.Length > 0 ? compare + ", " : "")}{refundCount} refund{(refundCount == 1 ? "" : "s")}, already taken off sales",
-                countTo: today, format: Ui.Money));
+                countTo: refunded, format: Ui.Money));
         }
 
         // Café payments get a card of their own, shown only once there has
@@ -568,8 +568,8 @@ public partial class DashboardView : UserControl, IRefreshable
     /// <summary>A delivery counts as gone once its time has passed; a pick-up when the day has.</summary>
     private static bool TimeDone(Order o) =>
         o.IsDelivery ? o.DueAt < DateTime.Now
-        : o.DueAt.Date < DateTime.Today ? true
-        : o.DueAt.Date == DateTime.Today && DateTime.Now.Hour >= 18;
+        : o.DueAt.Date < DateTime.Today
+          || o.DueAt.Date == DateTime.Today && DateTime.Now.Hour >= 18;
 
     private void BuildBoard()
     {
@@ -919,7 +919,7 @@ public partial class DashboardView : UserControl, IRefreshable
         statusBox.Children.Add(Tiny("STATUS", size: 10.5));
         // The status colour is read back as a hex string so Soft can make both the tint and the
         // text from it.
-        var statusHex = ((SolidColorBrush)Ui.StatusBrush(order.Status)).Color.ToString();
+        var statusHex = Ui.StatusBrush(order.Status).Color.ToString();
         var statusLine = Soft(order.Status.ToString(), statusHex);
         statusLine.Margin = new Thickness(0, 3, 0, 0);
         statusBox.Children.Add(statusLine);
@@ -992,7 +992,7 @@ public partial class DashboardView : UserControl, IRefreshable
                 Content = label, Tag = "\uE8FD",
                 Padding = new Thickness(9, 5, 11, 5), MinHeight = 30, Margin = new Thickness(0, 0, 8, 8),
             };
-            prep.Click += (_, _) => Services.Documents.ShowPrepList(day, Window.GetWindow(this));
+            prep.Click += (_, _) => Documents.ShowPrepList(day, Window.GetWindow(this));
             panel.Children.Add(prep);
         }
         var kitchen = new Button
@@ -1245,7 +1245,7 @@ public partial class DashboardView : UserControl, IRefreshable
 
         var flavoured = inPeriod.Count(o => !string.IsNullOrWhiteSpace(o.Flavor));
         mix.Add(Card("Top flavours", "Share of orders with a flavour",
-            Charts.Donut(Charts.TopParts(Count(inPeriod, o => o.Flavor).Select(g => (g.Cake, (double)g.Count)),
+            Charts.Donut(Charts.TopParts(Count(inPeriod, o => o.Flavor).Select(g => (g.Name, (double)g.Count)),
                                   (n, v) => $"{n}: {OrderCount(v)} ({v / Math.Max(1, flavoured):P0})", 5),
                          flavoured.ToString("N0"), "with a flavour", b => Share(b, flavoured))));
         mix.Add(Card("Top sizes", "By number of orders",
@@ -1389,11 +1389,11 @@ public partial class DashboardView : UserControl, IRefreshable
         return parts.Select(p => new Charts.Bar(p.Label, p.Amount, $"{p.Label}: {p.Amount / total:P0}")).ToList();
     }
 
-    private static List<(string Cake, int Count)> Count(List<Order> orders, Func<Order, string?> key) =>
+    private static List<(string Name, int Count)> Count(List<Order> orders, Func<Order, string?> key) =>
         orders.Select(key).Where(v => !string.IsNullOrWhiteSpace(v)).GroupBy(v => v!.Trim(), StringComparer.OrdinalIgnoreCase)
             .Select(g => (g.Key, g.Count())).OrderByDescending(g => g.Item2).ToList();
 
-    private static FrameworkElement Ranking(List<(string Cake, int Count)> groups, int total, int top = 6)
+    private static FrameworkElement Ranking(List<(string Name, int Count)> groups, int total, int top = 6)
     {
         if (groups.Count == 0)
             return new TextBlock { Text = "No data for this period yet." };
@@ -1402,8 +1402,8 @@ public partial class DashboardView : UserControl, IRefreshable
         // Anything past the top few is gathered into one Other bar, so the shares still add up to
         // the whole.
         if (rest > 0) rows.Add(("Other", rest));
-        return Charts.Bars(rows.Select(g => new Charts.Bar(g.Cake, g.Count,
-            $"{g.Cake}: {g.Count} orders ({(double)g.Count / Math.Max(1, total):P0})")).ToList(),
+        return Charts.Bars(rows.Select(g => new Charts.Bar(g.Name, g.Count,
+            $"{g.Name}: {g.Count} orders ({(double)g.Count / Math.Max(1, total):P0})")).ToList(),
             b => $"{b.Value:0}  ·  {b.Value / Math.Max(1, total):P0}");
     }
 
@@ -1459,14 +1459,14 @@ public partial class DashboardView : UserControl, IRefreshable
 
     private FrameworkElement Card(string title, string subtitle, FrameworkElement content)
     {
-        var content2 = new StackPanel();
-        content2.Children.Add(Title(title, subtitle));
-        content2.Children.Add(Spaced(content));
+        var panel = new StackPanel();
+        panel.Children.Add(Title(title, subtitle));
+        panel.Children.Add(Spaced(content));
         return new Border
         {
             Style = (Style)FindResource("Card"),
             Margin = new Thickness(0, 0, 14, 14),
-            Child = content2,
+            Child = panel,
         };
     }
 

@@ -261,7 +261,7 @@ namespace BakeryManager.Views
 
         /// <summary>Rows the grid binds to.</summary>
         public record Row(Document Doc, string Number, string Kind, string Date, string Customer,
-            string Subject, string State, System.Windows.Media.Brush StateFill, System.Windows.Media.Brush StateInk,
+            string Subject, string State, Brush StateFill, Brush StateInk,
             string Due, string Amount, string Balance, decimal Owed);
     }
 }

@@ -71,12 +71,12 @@ public partial class GalleryView : UserControl, IRefreshable
         // Every word has to match somewhere on the order. Words rather than
         // the whole string, so "18 choc" finds an 18cm chocolate cake even
         // though nothing contains just those characters.
-        var words = Search.Text.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
+        var words = Search.Text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         // Only orders with at least one cake photo count. This also guarantees that Card always
         // finds a photo to show.
         var cakes = Store.Orders.Where(o => o.Images.Any(i => i.Kind == ImageKind.Finished)).ToList();
         // An empty search has no words, and All over no words is true, so every cake matches.
-        var orders = cakes.Where(o => words.All(w => SearchText(o).Contains(w, System.StringComparison.OrdinalIgnoreCase)))
+        var orders = cakes.Where(o => words.All(w => SearchText(o).Contains(w, StringComparison.OrdinalIgnoreCase)))
                           .OrderByDescending(o => o.DueAt)
                           .ToList();
 
@@ -111,10 +111,10 @@ public partial class GalleryView : UserControl, IRefreshable
         // The most recently added photo of the finished cake.
         var photo = order.Images.Where(i => i.Kind == ImageKind.Finished).OrderBy(i => i.AddedAt).Last();
 
-        var picture = new Border { Width = Size, Height = Size, CornerRadius = new System.Windows.CornerRadius(12), Background = (Brush)FindResource("Blush") };
+        var picture = new Border { Width = Size, Height = Size, CornerRadius = new CornerRadius(12), Background = (Brush)FindResource("Blush") };
         var card = new StackPanel
         {
-            Width = Size, Margin = new System.Windows.Thickness(0, 0, 18, 20), Cursor = Cursors.Hand,
+            Width = Size, Margin = new Thickness(0, 0, 18, 20), Cursor = Cursors.Hand,
             ToolTip = "Click to see it full size",
         };
         card.Children.Add(picture);
@@ -122,21 +122,21 @@ public partial class GalleryView : UserControl, IRefreshable
         {
             Text = order.CakeSummary.Length > 0 ? order.CakeSummary : order.Title,
             FontWeight = FontWeights.SemiBold, Foreground = (Brush)FindResource("Chocolate"),
-            TextTrimming = TextTrimming.CharacterEllipsis, Margin = new System.Windows.Thickness(2, 8, 0, 0),
+            TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(2, 8, 0, 0),
         });
         if (!string.IsNullOrWhiteSpace(order.CakeText))
         {
             card.Children.Add(new TextBlock
             {
                 Text = Ui.Quoted(order.CakeText), FontStyle = FontStyles.Italic,
-                TextTrimming = TextTrimming.CharacterEllipsis, Margin = new System.Windows.Thickness(2, 2, 0, 0),
+                TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(2, 2, 0, 0),
             });
         }
         card.Children.Add(new TextBlock
         {
             Text = $"{order.DueAt:d MMM yyyy} · {order.Customer.Name}", FontSize = 12,
             Foreground = (Brush)FindResource("Muted"), TextTrimming = TextTrimming.CharacterEllipsis,
-            Margin = new System.Windows.Thickness(2, 2, 0, 0),
+            Margin = new Thickness(2, 2, 0, 0),
         });
 
         card.MouseLeftButtonUp += (_, _) =>
@@ -154,7 +154,7 @@ public partial class GalleryView : UserControl, IRefreshable
             // Decoding at device pixels keeps the thumbnail sharp on scaled displays: at 150%
             // scaling DpiScaleX is 1.5, so 220 × 1.5 = 330 pixels. Ceiling rounds a fractional
             // size up, never down.
-            var pixels = (int)System.Math.Ceiling(Size * VisualTreeHelper.GetDpi(this).DpiScaleX);
+            var pixels = (int)Math.Ceiling(Size * VisualTreeHelper.GetDpi(this).DpiScaleX);
             Task.Run(() => Pictures.Thumbnail(Pictures.Path(photo.FileName), pixels))
                 .ContinueWith(t =>
                 {
