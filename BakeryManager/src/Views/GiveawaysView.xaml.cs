@@ -184,7 +184,7 @@ public partial class GiveawaysView : UserControl, IRefreshable
         // by their total entries.
         var entrants = _rows.Where(r => r.Entries > 0 && r.Order.CustomerId != passedOver)
             .GroupBy(r => r.Order.CustomerId)
-            .Select(c => new Windows.SpinWindow.Entrant(c.Key, c.First().Customer, c.Sum(r => r.Entries)))
+            .Select(c => new SpinWindow.Entrant(c.Key, c.First().Customer, c.Sum(r => r.Entries)))
             .ToList();
         // If every counting entry belongs to the passed-over customer, or nothing is paid, there
         // is nobody to spin for.
@@ -192,7 +192,7 @@ public partial class GiveawaysView : UserControl, IRefreshable
 
         // A cancelled spin returns null and leaves everything unchanged. Keep stores the returned
         // giveaway and refreshes _rows before the toast can copy the announcement.
-        if (Windows.SpinWindow.Spin(g, entrants, Window.GetWindow(this)) is not { } saved) return;
+        if (SpinWindow.Spin(g, entrants, Window.GetWindow(this)) is not { } saved) return;
         Keep(saved);
         Ui.Toast($"🎉 The winner is {saved.WinnerName}!", "Copy announcement", () => Announce_Click(this, new RoutedEventArgs()));
     }
@@ -202,12 +202,12 @@ public partial class GiveawaysView : UserControl, IRefreshable
         if (Selected is not { WinnerName: { } winner } g) return;
         // Counts come from _rows, so the announcement shows the numbers last built by
         // ShowSelected.
-        var customers = _rows.Where(r => r.Entries > 0).ToList();
+        var counting = _rows.Where(r => r.Entries > 0).ToList();
         Clipboard.SetText(
             $"🎉 We have a winner! 🎉\n\n" +
             $"Congratulations {winner}, you've won {g.Prize ?? "our giveaway"}!\n\n" +
-            $"Thank you to everyone who took part in our {g.Name}: {customers.Select(r => r.Order.CustomerId).Distinct().Count()} customers " +
-            $"and {customers.Sum(r => r.Entries)} entries. We'll message the winner directly. 💕");
+            $"Thank you to everyone who took part in our {g.Name}: {counting.Select(r => r.Order.CustomerId).Distinct().Count()} customers " +
+            $"and {counting.Sum(r => r.Entries)} entries. We'll message the winner directly. 💕");
         Ui.Toast("Announcement copied. Paste it into Instagram.");
     }
 

@@ -129,8 +129,8 @@ public partial class MessagesView : UserControl
 
     private static int Unread(string title)
     {
-        var count = Regex.Match(title, @"^\((\d{1,6})\)");
-        return count.Success ? int.Parse(count.Groups[1].Value) : 0;
+        var match = Regex.Match(title, @"^\((\d{1,6})\)");
+        return match.Success ? int.Parse(match.Groups[1].Value) : 0;
     }
 
     /// <summary>

@@ -65,7 +65,7 @@ public partial class OrdersView : UserControl, IRefreshable
                 ShowPeek(open: true);
         };
         // Double-clicking a column divider fits that column to the orders in it, leaving the
-        // twenty others at whatever they amounted to: the collapsed ones were 0 wide and still
+        // others at whatever they amounted to: the collapsed ones were 0 wide and still
         // did, so reopening them started from nothing. Whenever the grid comes back into view
         // they are given their proportion again; a width a person dragged to is put back at
         // their size instead, which is how resizing still works.
@@ -601,7 +601,7 @@ public partial class OrdersView : UserControl, IRefreshable
         // The receipt for the payment just recorded is offered while the amount is still on the screen.
         if (updated.Payments.FirstOrDefault(p => !before.Contains(p.Id)) is { } received)
             Ui.Toast($"Recorded {Ui.Money(received.Amount)} from {updated.Customer.Name}.", "Receipt",
-                () => BakeryManager.Windows.DocumentWindow.Open(Store.ReceiptFor(updated.Id, received.Id), Owner));
+                () => DocumentWindow.Open(Store.ReceiptFor(updated.Id, received.Id), Owner));
     }
 
     private void Quote_Click(object sender, RoutedEventArgs e)

@@ -225,7 +225,7 @@ public partial class PricesView : UserControl, IRefreshable
         // less.
         double total = Math.Max(1, categories.Sum(c => c.Total));
         CategoryChart.Content = categories.Count == 0
-            ? (UIElement)new TextBlock { Text = "Nothing spent this month yet.", Foreground = (System.Windows.Media.Brush)FindResource("Muted") }
+            ? new TextBlock { Text = "Nothing spent this month yet.", Foreground = (System.Windows.Media.Brush)FindResource("Muted") }
             : Charts.Bars(categories.Select(c => new Charts.Bar(c.Category, c.Total,
                   c.Category + ": " + Ui.Money((decimal)c.Total))).ToList(),
               b => $"{Charts.ShortMoney(b.Value)} · {b.Value / total:P0}");

@@ -178,12 +178,10 @@ public partial class SettingsView : UserControl, IRefreshable
 		StartBox.SelectedItem = StartScreens.Contains(_settings.StartScreen) ? _settings.StartScreen : "Dashboard";
 		// Math.Max turns "not found" (-1) into index 0, "Same as Windows".
 		WeekStartBox.SelectedIndex = Math.Max(0, Array.FindIndex(WeekStarts, w => w.Day == _settings.WeekStart));
-		// A missing choice (null) counts as 24-hour; only an explicit false gives the 12-hour
-		// format.
-		TimeFormatBox.SelectedIndex = _settings.Use24Hour != false ? 1 : 0;
+		TimeFormatBox.SelectedIndex = _settings.Use24Hour ? 1 : 0;
 		QuickTimeBox.Text = _settings.QuickAddTime ?? "";
 		// With no saved zone the box shows "Pick up".
-		QuickZoneBox.Text = _settings.QuickAddZone ?? "Pick up";
+		QuickZoneBox.Text = _settings.QuickAddZone ?? CakeOptions.PickUp;
 		QuickPaidCheck.IsChecked = _settings.QuickAddPaid;
 		var reminder = Array.FindIndex(ReminderTimes, r => r.Minutes == _settings.ReminderMinutes);
 		// A saved value not in the list, such as 45, shows as index 3, "1 hour before".
@@ -282,7 +280,7 @@ public partial class SettingsView : UserControl, IRefreshable
 		}
 	}
 
-	void ColourCode_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+	void ColourCode_KeyDown(object sender, KeyEventArgs e)
 	{
 		if (e.Key == Key.Enter) UseColourCode();
 	}
@@ -323,7 +321,7 @@ public partial class SettingsView : UserControl, IRefreshable
 			s.ShowMessages = ShowMessagesCheck.IsChecked == true;
 		});
 		// The main window shows or hides its Messages tab.
-		((MainWindow)System.Windows.Application.Current.MainWindow).ApplyMessagesTab();
+		((MainWindow)Application.Current.MainWindow).ApplyMessagesTab();
 	}
 
 	/// <summary>Shows a test reminder now, so the look of it can be checked
@@ -421,7 +419,7 @@ public partial class SettingsView : UserControl, IRefreshable
 		}
 	}
 
-	void InvoiceDue_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+	void InvoiceDue_Changed(object sender, SelectionChangedEventArgs e)
 	{
 		if (InvoiceDueBox.SelectedIndex >= 0) _settings.Documents.InvoiceDueDays = InvoiceDueChoices[InvoiceDueBox.SelectedIndex].Days;
 	}
@@ -445,7 +443,7 @@ public partial class SettingsView : UserControl, IRefreshable
 	/// <summary>Chooses a picture file, or returns null when cancelled.</summary>
 	string? ChoosePicture()
 	{
-		var dialog = new OpenFileDialog { Filter = "Pictures|*.jpg;*.jpeg;*.png;*.gif;*.bmp;*.webp" };
+		var dialog = new OpenFileDialog { Filter = Pictures.FileFilter };
 		return dialog.ShowDialog(Window.GetWindow(this)) == true ? dialog.FileName : null;
 	}
 
@@ -493,10 +491,10 @@ public partial class SettingsView : UserControl, IRefreshable
 	{
 		// Take the focus off the boxes so what was typed last reaches the
 		// settings before the preview is made.
-		System.Windows.Input.FocusManager.SetFocusedElement(System.Windows.Input.FocusManager.GetFocusScope(this), null);
+		FocusManager.SetFocusedElement(FocusManager.GetFocusScope(this), null);
 		// Clearing the focus makes any box still being typed in write its value into the settings
 		// before the preview is made.
-		System.Windows.Input.Keyboard.ClearFocus();
+		Keyboard.ClearFocus();
 		// The most recent order with something on it, so something shows.
 		var order = Store.Orders.Where(o => o.Items.Count > 0).OrderByDescending(o => o.CreatedAt).FirstOrDefault();
 		if (order == null)
@@ -530,7 +528,7 @@ public partial class SettingsView : UserControl, IRefreshable
 		// One copy on the server, so every computer sees the same name and logo.
 		Store.SetShared(Api.Put<AppSettings>("api/settings", _settings));
 		Prefs.Load();
-		((MainWindow)System.Windows.Application.Current.MainWindow).RefreshBusinessName();
+		((MainWindow)Application.Current.MainWindow).RefreshBusinessName();
 		Ui.Toast("Settings saved.");
 	}
 
@@ -610,7 +608,7 @@ public partial class SettingsView : UserControl, IRefreshable
 	/// the orders and settings now come from the restored file.</summary>
 	void AfterBigChange()
 	{
-		((MainWindow)System.Windows.Application.Current.MainWindow).RefreshBusinessName();
+		((MainWindow)Application.Current.MainWindow).RefreshBusinessName();
 		Refresh();
 	}
 
@@ -626,7 +624,7 @@ public partial class SettingsView : UserControl, IRefreshable
 		}
 		// The script file holds a "__KEY__" marker that is swapped for this key.
 		var code = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "sheet-script.gs")).Replace("__KEY__", _settings.SheetKey);
-		System.Windows.Clipboard.SetText(code);
+		Clipboard.SetText(code);
 		Ui.Toast("Script copied. Paste it in the sheet's Apps Script (step 2).");
 	}
 
@@ -690,8 +688,8 @@ public partial class SettingsView : UserControl, IRefreshable
 	{
 		var logs = await Api.SendAsync<List<PcLog>>(HttpMethod.Get, "api/logs");
 		// Remember which PC's log was shown, so reloading the list keeps it selected.
-		var shown = (LogPcBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag is PcLog current ? current.Pc : null;
-		LogPcBox.ItemsSource = logs.Select(l => new System.Windows.Controls.ComboBoxItem
+		var shown = (LogPcBox.SelectedItem as ComboBoxItem)?.Tag is PcLog current ? current.Pc : null;
+		LogPcBox.ItemsSource = logs.Select(l => new ComboBoxItem
 		{
 			Content = string.Join(" · ", new[] { l.Pc, l.User, l.Version == null ? null : "version " + l.Version, "sent " + Ago(l.SentAt) }.OfType<string>()),
 			Tag = l
@@ -700,9 +698,9 @@ public partial class SettingsView : UserControl, IRefreshable
 		LogPcBox.SelectedIndex = Math.Max(0, logs.FindIndex(l => l.Pc == shown));
 	}
 
-	void LogPc_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+	void LogPc_Changed(object sender, SelectionChangedEventArgs e)
 	{
-		LogText.Text = (LogPcBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag is PcLog log ? log.Text : "";
+		LogText.Text = (LogPcBox.SelectedItem as ComboBoxItem)?.Tag is PcLog log ? log.Text : "";
 		// The newest lines are at the end of the log.
 		LogText.ScrollToEnd();
 	}
@@ -794,7 +792,7 @@ public partial class SettingsView : UserControl, IRefreshable
 			return;
 		Api.SignOut();
 		// The app closes after signing out, so no page keeps showing the old account.
-		System.Windows.Application.Current.Shutdown();
+		Application.Current.Shutdown();
 	}
 
 	async void ShowPeople()
