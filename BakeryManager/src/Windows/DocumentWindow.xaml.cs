@@ -320,7 +320,7 @@ public partial class DocumentWindow : Window
         _loading = loading;
     }
 
-    void LineDetails_Changed(object sender, System.Windows.Controls.TextChangedEventArgs e)
+    void LineDetails_Changed(object sender, TextChangedEventArgs e)
     {
         if (_loading || LinesGrid.SelectedItem is not OrderItem line) return;
         line.Details = LineDetailsBox.Text;
@@ -382,12 +382,12 @@ public partial class DocumentWindow : Window
         StatePill.Background = pill;
         StateText.Foreground = ink;
 
-        bool open = _doc.Kind == DocumentKind.Quotation;
+        bool isQuote = _doc.Kind == DocumentKind.Quotation;
         bool live = _doc.Status != DocumentStatus.Void;
         MarkSentButton.Visibility = Show(live && _doc.Status == DocumentStatus.Draft && !IsReceipt);
-        AcceptButton.Visibility = Show(live && open && _doc.Status is not (DocumentStatus.Accepted or DocumentStatus.Declined));
-        DeclineButton.Visibility = Show(live && open && _doc.Status is not (DocumentStatus.Accepted or DocumentStatus.Declined));
-        ConvertButton.Visibility = Show(live && open && _doc.Id > 0);
+        AcceptButton.Visibility = Show(live && isQuote && _doc.Status is not (DocumentStatus.Accepted or DocumentStatus.Declined));
+        DeclineButton.Visibility = Show(live && isQuote && _doc.Status is not (DocumentStatus.Accepted or DocumentStatus.Declined));
+        ConvertButton.Visibility = Show(live && isQuote && _doc.Id > 0);
         PaymentButton.Visibility = Show(live && _doc.Kind == DocumentKind.Invoice && _doc.Id > 0);
         VoidButton.Visibility = Show(live && _doc.Id > 0);
         SaveButton.IsEnabled = live;
@@ -490,7 +490,7 @@ public partial class DocumentWindow : Window
     }
 
     /// <summary>Saves first if needed, so a new document isn't lost when it is sent.</summary>
-    bool EnsureSaved() => _doc.Id > 0 && !_dirty ? true : Save();
+    bool EnsureSaved() => (_doc.Id > 0 && !_dirty) || Save();
 
     bool SetStatus(DocumentStatus status)
     {

@@ -201,12 +201,12 @@ public partial class KitchenWindow : Window
         bool done = o.Status == OrderStatus.Completed;
         var card = new StackPanel();
 
-        // Time, colour family, and room. Picture counts, if there are any, are chips that
+        // Time, colour family, and location. Picture counts, if there are any, are chips that
         // open the actual photo — staff working a cake need to see what it was meant to be,
         // and the reference photo when there is one (the idea it was built from, where the
         // customer inspiration picture is attached).
         var topRow = new DockPanel();
-        var roomPill = new Border
+        var locationPill = new Border
         {
             Background = OrderColors.SoftFor(OrderColors.Hex(o, ColorBy.Location), 0.16),
             CornerRadius = new CornerRadius(10), Padding = new Thickness(10, 2, 10, 3),
@@ -217,8 +217,8 @@ public partial class KitchenWindow : Window
                 Foreground = (Brush)FindResource("Chocolate"),
             },
         };
-        DockPanel.SetDock(roomPill, Dock.Right);
-        topRow.Children.Add(roomPill);
+        DockPanel.SetDock(locationPill, Dock.Right);
+        topRow.Children.Add(locationPill);
         topRow.Children.Add(new TextBlock
         {
             Text = Prefs.Time(o.DueAt), FontFamily = (FontFamily)FindResource("Display"),
@@ -358,7 +358,7 @@ public partial class KitchenWindow : Window
 
         card.Children.Add(move);
 
-        var border = new Border
+        return new Border
         {
             Style = (Style)FindResource("Card"), Margin = new Thickness(0, 0, 0, 12),
             Opacity = done ? 0.6 : 1,
@@ -368,7 +368,6 @@ public partial class KitchenWindow : Window
             BorderThickness = new Thickness(5, 0, 0, 0),
             Child = card,
         };
-        return border;
     }
 
     private void Move(Order o, OrderStatus status)

@@ -30,7 +30,7 @@ public partial class NewQuoteWindow : Window
         TimeBox.ItemsSource = CakeOptions.TimeSlots;
         TimeBox.Text = "12:00";
         ZoneBox.ItemsSource = CakeOptions.Zones;
-        ZoneBox.Text = "Pick up";
+        ZoneBox.Text = CakeOptions.PickUp;
         // With a given customer, focus starts on the title instead.
         Loaded += (_, _) => (customer == null ? (UIElement)CustomerBox : SubjectBox).Focus();
     }

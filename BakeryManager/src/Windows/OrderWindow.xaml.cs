@@ -130,7 +130,7 @@ public partial class OrderWindow : Window
         StatusBox.SelectedItem = _order.Status;
         // A stored zone wins; otherwise new orders and pick-up orders show "Pick up", and an old
         // delivery without a zone is left blank.
-        ZoneBox.Text = _order.Zone ?? (orderId is null || !_order.IsDelivery ? "Pick up" : "");
+        ZoneBox.Text = _order.Zone ?? (orderId is null || !_order.IsDelivery ? CakeOptions.PickUp : "");
         AddressBox.Text = _order.DeliveryAddress;
         UpdateAddressEnabled();
         DetailsBox.Text = _order.Details;
@@ -655,7 +655,7 @@ public partial class OrderWindow : Window
     {
         var dialog = new Microsoft.Win32.OpenFileDialog
         {
-            Filter = "Pictures|*.jpg;*.jpeg;*.png;*.gif;*.bmp;*.webp",
+            Filter = Pictures.FileFilter,
             Multiselect = true
         };
 
@@ -711,7 +711,7 @@ public partial class OrderWindow : Window
                 });
 
             foreach (var image in inKind)
-                panel.Children.Add(kind is ImageKind.Reference or ImageKind.Other ? WithNote(image) : (FrameworkElement)Thumbnail(image));
+                panel.Children.Add(kind is ImageKind.Reference or ImageKind.Other ? WithNote(image) : Thumbnail(image));
         }
     }
 
@@ -758,8 +758,8 @@ public partial class OrderWindow : Window
 
         var actions = new StackPanel
         {
-            Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
-            VerticalAlignment = System.Windows.VerticalAlignment.Top, Margin = new Thickness(4)
+            Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
+            VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(4)
         };
         actions.Children.Add(SmallButton("\uE74D", "Remove picture", () => RemovePicture(image)));
         frame.Children.Add(actions);
@@ -776,11 +776,11 @@ public partial class OrderWindow : Window
             if (thumbnail is null)
             {
                 // Still there, but this PC can't show this format (.webp, say).
-                picture.Child = new TextBlock { Text = "\uEB9F", Style = (Style)FindResource("Icon"), FontSize = 30, Foreground = (Brush)FindResource("Muted"), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+                picture.Child = new TextBlock { Text = "\uEB9F", Style = (Style)FindResource("Icon"), FontSize = 30, Foreground = (Brush)FindResource("Muted"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
                 return;
             }
 
-            picture.Background = new System.Windows.Media.ImageBrush(thumbnail) { Stretch = System.Windows.Media.Stretch.UniformToFill };
+            picture.Background = new ImageBrush(thumbnail) { Stretch = Stretch.UniformToFill };
             // The click to open full size is only wired once a thumbnail was made, so a picture
             // that can't be shown doesn't open.
             frame.MouseLeftButtonUp += (_, _) => Ui.OpenExternal(path);

@@ -9,7 +9,7 @@ namespace BakeryManager.Windows;
 public partial class PaymentWindow : Window
 {
     private readonly bool _refund;
-    private readonly decimal _refundable;
+    private readonly decimal _balance;
     private IList<OrderItem>? _items;
     private bool _wasUsd;
 
@@ -22,7 +22,7 @@ public partial class PaymentWindow : Window
     {
         InitializeComponent();
         _refund = refund;
-        _refundable = balance;
+        _balance = balance;
         // The item picker only appears for refunds of orders with more than one item; otherwise
         // _items stays null and Item_Changed does nothing.
         if (refund && items is { Count: > 1 })
@@ -60,8 +60,8 @@ public partial class PaymentWindow : Window
         // Index 0 is "The whole order", so item i sits at SelectedIndex i. A single item is capped
         // at what has been paid so far: a 500 item on an order with 300 paid offers 300.
         decimal max = ItemBox.SelectedIndex <= 0
-            ? _refundable
-            : Math.Min(_items[ItemBox.SelectedIndex - 1].Amount, _refundable);
+            ? _balance
+            : Math.Min(_items[ItemBox.SelectedIndex - 1].Amount, _balance);
         // The suggested amount is in rufiyaa, so the currency is reset to MVR before it is written
         // in.
         CurrencyBox.SelectedIndex = 0;
@@ -120,9 +120,9 @@ public partial class PaymentWindow : Window
 
         // Paying the rest in full should clear the customer entirely, and not leave a cent
         // behind because the converted figure rounds differently to the balance.
-        if (InUsd && !_refund && _refundable > 0 && Rate is { } back
-                && Math.Round(_refundable / back, 2) == amount)
-            rufiyaa = _refundable;
+        if (InUsd && !_refund && _balance > 0 && Rate is { } rate
+                && Math.Round(_balance / rate, 2) == amount)
+            rufiyaa = _balance;
 
         // Amount is always in rufiyaa. Usd and UsdRate are filled only for dollar payments.
         Result = new Payment

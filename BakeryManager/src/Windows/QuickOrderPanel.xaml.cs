@@ -137,14 +137,14 @@ namespace BakeryManager.Windows
             var saved = CustomerBox.SelectedItem as Customer;
             // When no username has been typed, the picked customer's saved username is compared
             // instead.
-            var typedHandle2 = typedHandle.Length > 0
+            var formHandle = typedHandle.Length > 0
                 ? typedHandle
                 : SavedUsername(saved)?.TrimStart('@') ?? "";
             // When both sides have a username, only the usernames are compared. Otherwise the
             // names, the handle, or the customer the chat matches are compared.
             bool same =
-                typedHandle2.Length > 0 && handle.Length > 0
-                    ? Sameish(typedHandle2, handle)
+                formHandle.Length > 0 && handle.Length > 0
+                    ? Sameish(formHandle, handle)
                     : Sameish(typedName, name) || Sameish(typedName, handle)
                       || (saved != null && Match(handle, name)?.Id == saved.Id);
             if (same)
@@ -379,7 +379,7 @@ namespace BakeryManager.Windows
             Fill(FlavorBox, found.Flavor, "flavour");
             Fill(ShapeBox, found.Shape, "shape", "Round");
             Fill(PackagingBox, found.Packaging, "packaging");
-            Fill(ZoneBox, found.Zone, "pick-up or zone", Prefs.Current.QuickAddZone ?? "Pick up");
+            Fill(ZoneBox, found.Zone, "pick-up or zone", Prefs.Current.QuickAddZone ?? CakeOptions.PickUp);
             // The message asks for delivery but names no zone, so the pick-up default is cleared
             // and a zone has to be chosen.
             if (found.Delivery && found.Zone == null && CakeOptions.IsPickUp(ZoneBox.Text))
@@ -444,10 +444,9 @@ namespace BakeryManager.Windows
             CurrencyBox.ItemsSource = new[] { "MVR", "USD" };
             PaidBox.SelectionChanged += (_, _) =>
             {
-                // The indexes 1 and 2 are the PartPaid and NotPaid positions in PaidChoices.
-                PartPaidRow.Visibility = PaidBox.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
+                PartPaidRow.Visibility = PaidBox.SelectedIndex == PartPaid ? Visibility.Visible : Visibility.Collapsed;
                 // Not paid yet has no method or currency, so both boxes are turned off.
-                MethodBox.IsEnabled = CurrencyBox.IsEnabled = PaidBox.SelectedIndex != 2;
+                MethodBox.IsEnabled = CurrencyBox.IsEnabled = PaidBox.SelectedIndex != NotPaid;
                 UpdateBalance();
             };
             CurrencyBox.SelectionChanged += (_, _) =>
@@ -601,10 +600,10 @@ namespace BakeryManager.Windows
             string paid;
             switch (PaidBox.SelectedIndex)
             {
-                case 0:
+                case PaidInFull:
                     paid = "paid in full";
                     break;
-                case 1:
+                case PartPaid:
                     paid = Ui.TryParseMoney(PaidAmountBox.Text, out var now) && now > 0
                         ? (CurrencyBox.SelectedIndex == 1 ? $"USD {now:#,0.##}" : Ui.Money(now)) + " paid now"
                         : "deposit";
@@ -653,8 +652,8 @@ namespace BakeryManager.Windows
             DateBox.SelectedDate = null;
             TimeBox.Text = Prefs.Current.QuickAddTime ?? "";
             ShapeBox.Text = "Round";
-            ZoneBox.Text = Prefs.Current.QuickAddZone ?? "Pick up";
-            PaidBox.SelectedIndex = Prefs.Current.QuickAddPaid ? 0 : 2;
+            ZoneBox.Text = Prefs.Current.QuickAddZone ?? CakeOptions.PickUp;
+            PaidBox.SelectedIndex = Prefs.Current.QuickAddPaid ? PaidInFull : NotPaid;
             CurrencyBox.SelectedIndex = 0;
             PaidAmountBox.Text = "";
             MethodBox.SelectedItem = PaymentMethod.Transfer;
@@ -808,7 +807,7 @@ namespace BakeryManager.Windows
             AddressBox.Text = order.DeliveryAddress ?? "";
             // The other cake's payment isn't carried over. Only a slip read on this form can fill
             // in the payment.
-            PaidBox.SelectedIndex = 2;
+            PaidBox.SelectedIndex = NotPaid;
             if (_slipTotal > 0) ApplySlip();
             AddedText.Text = $"Another cake with order #{order.Id}: {order.DueAt:ddd d MMM}, {Prefs.Time(order.DueAt)}, {order.Location}. Add the cake; change the address if it goes somewhere else.";
             AddedBanner.Visibility = Visibility.Visible;
@@ -874,7 +873,7 @@ namespace BakeryManager.Windows
             _settingPrice = false;
             // The payment box holds only what is paid now. The earlier payments are already on the
             // order.
-            PaidBox.SelectedIndex = 2;
+            PaidBox.SelectedIndex = NotPaid;
             UpdatingText.Text = $"Updating order #{order.Id} for {order.Customer.Name}, {order.DueAt:ddd d MMM}. "
                                 + (order.Paid <= 0 ? "Nothing paid yet."
                                    : order.Balance > 0 ? Ui.Money(order.Paid) + " paid so far, " + Ui.Money(order.Balance) + " to collect."
@@ -1060,7 +1059,7 @@ namespace BakeryManager.Windows
                 {
                     if (_priceFromSlip != null && PriceBox.Text.Trim() == _priceFromSlip) SetPrice("", "");
                     _priceFromSlip = null;
-                    PaidBox.SelectedIndex = 2;
+                    PaidBox.SelectedIndex = NotPaid;
                     SlipHint.Visibility = Visibility.Collapsed;
                 }
                 else ApplySlip();
@@ -1095,7 +1094,7 @@ namespace BakeryManager.Windows
         void UpdateBalance()
         {
             bool show =
-                PaidBox.SelectedIndex == 1 &&
+                PaidBox.SelectedIndex == PartPaid &&
                 Ui.TryParseMoney(FullAmountBox.Text, out var full) && full > 0 &&
                 Ui.TryParseMoney(PaidAmountBox.Text, out var paid) && paid > 0;
             if (show)
@@ -1125,7 +1124,7 @@ namespace BakeryManager.Windows
             {
                 // Nothing new on the slips for this order: don't carry the other cake's
                 // payment over, or Save would charge it to this one.
-                PaidBox.SelectedIndex = 2;
+                PaidBox.SelectedIndex = NotPaid;
                 SlipHint.Text = $"The slip ({symbol} {_slipTotal:#,0.00}) was used up by the other cake. Choose how this one is paid.";
                 SlipHint.Visibility = Visibility.Visible;
                 return;
@@ -1163,7 +1162,7 @@ namespace BakeryManager.Windows
             // than one still marks the order paid; for example, a price of 500 and a slip of
             // 499.50 is in full.
             bool inFull = priced && paid >= price - 1m;
-            PaidBox.SelectedIndex = inFull ? 0 : 1;
+            PaidBox.SelectedIndex = inFull ? PaidInFull : PartPaid;
             // A deposit records what is left on the slips in the slip's own currency, not the MVR
             // amount, because the Paid now box takes the currency that CurrencyBox shows.
             if (!inFull) PaidAmountBox.Text = left.ToString("0.##");
@@ -1215,7 +1214,7 @@ namespace BakeryManager.Windows
                 Content = "\uE711", FontFamily = (FontFamily)FindResource("Icons"), FontSize = 9,
                 Width = 22, Height = 22, MinHeight = 0, Padding = new Thickness(0),
                 Margin = new Thickness(0, -6, -6, 0),
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
+                HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
                 ToolTip = "Take this " + label.ToLowerInvariant() + " off",
             };
             AutomationProperties.SetName(x, "Remove " + label.ToLowerInvariant());
@@ -1230,7 +1229,7 @@ namespace BakeryManager.Windows
                     new TextBlock
                     {
                         Text = label, FontSize = 11, Foreground = (Brush)FindResource("Muted"),
-                        HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 2, 0, 0),
+                        HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 2, 0, 0),
                     },
                 },
             };
@@ -1244,10 +1243,10 @@ namespace BakeryManager.Windows
             var rate = Prefs.Current.UsdRate > 0 ? Prefs.Current.UsdRate : 15.42m;
             switch (PaidBox.SelectedIndex)
             {
-                case 0:
+                case PaidInFull:
                     if (price <= 0) return (null, true);   // nothing to pay against: no payment entered
                     return (new Payment { Amount = price, Usd = usd ? Math.Round(price / rate, 2) : null, UsdRate = usd ? rate : null, PaidOn = DateTime.Today, Method = (PaymentMethod)MethodBox.SelectedItem }, true);
-                case 1:
+                case PartPaid:
                     if (!Ui.TryParseMoney(PaidAmountBox.Text, out var part) || part <= 0)
                     {
                         Missing("Enter how much was paid now" + (usd ? " in US dollars" : "") + ".", PaidAmountBox);
@@ -1282,21 +1281,21 @@ namespace BakeryManager.Windows
 
             // The picked customer is used only while the box still shows their name exactly. Text
             // that has been edited is matched again by username and name.
-            var byUsername = CustomerBox.SelectedItem is Customer picked && string.Equals(picked.Name, name, StringComparison.OrdinalIgnoreCase)
+            var matched = CustomerBox.SelectedItem is Customer picked && string.Equals(picked.Name, name, StringComparison.OrdinalIgnoreCase)
                 ? picked : Match(username, name);
             Customer customer;
-            if (byUsername != null)
+            if (matched != null)
             {
                 var newHandle = username.Length > 0 ? username
-                    : SavedUsername(byUsername)?.TrimStart('@');
+                    : SavedUsername(matched)?.TrimStart('@');
                 // A customer matched but not picked keeps their saved name, unless that name
                 // is just their username.
-                var savedName = (CustomerBox.SelectedItem is not Customer k || k.Id != byUsername.Id)
-                                && !NameIsUsername(byUsername, newHandle ?? "")
-                    ? byUsername.Name : name;
+                var savedName = (CustomerBox.SelectedItem is not Customer k || k.Id != matched.Id)
+                                && !NameIsUsername(matched, newHandle ?? "")
+                    ? matched.Name : name;
                 customer = new Customer
                 {
-                    Id = byUsername.Id, Phone = byUsername.Phone,
+                    Id = matched.Id, Phone = matched.Phone,
                     Name = SplitName(savedName, newHandle), Contact = newHandle,
                 };
                 var asked = Store.Orders.Where(o => o.CustomerId == customer.Id &&
@@ -1423,7 +1422,7 @@ namespace BakeryManager.Windows
                 {
                     // With no slip, only Paid in full is carried over. Anything else becomes Not
                     // paid yet, because a deposit amount belongs to the earlier cake alone.
-                    PaidBox.SelectedIndex = booking.PaidIndex == 0 ? 0 : 2;
+                    PaidBox.SelectedIndex = booking.PaidIndex == PaidInFull ? PaidInFull : NotPaid;
                     CurrencyBox.SelectedIndex = booking.CurrencyIndex;
                     MethodBox.SelectedItem = booking.Method;
                 }
@@ -1478,7 +1477,7 @@ namespace BakeryManager.Windows
         {
             // Elements in a popup have no visual parent, so the search falls back to the logical
             // tree.
-            for (var parent = child; parent != null; parent = System.Windows.Media.VisualTreeHelper.GetParent(parent) ?? System.Windows.LogicalTreeHelper.GetParent(parent))
+            for (var parent = child; parent != null; parent = VisualTreeHelper.GetParent(parent) ?? LogicalTreeHelper.GetParent(parent))
                 if (parent is T match) return match;
             return null;
         }

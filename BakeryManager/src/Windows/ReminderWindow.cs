@@ -92,7 +92,7 @@ public partial class ReminderWindow : Window
     {
         var refs = order.Images.Where(i => i.Kind == ImageKind.Reference).OrderBy(i => i.AddedAt).Take(3).ToList();
         if (refs.Count == 0) return null;
-        var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 2) };
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 2) };
         foreach (var image in refs)
         {
             var box = new Border { Width = 96, Height = 96, CornerRadius = new CornerRadius(8), Margin = new Thickness(0, 0, 6, 0), Background = Brush("Blush"), Cursor = Cursors.Hand, ToolTip = "Reference: click to see it full size" };
@@ -153,7 +153,7 @@ public partial class ReminderWindow : Window
         panel.Children.Add(new TextBlock { Text = Ui.PaymentLine(order), FontWeight = FontWeights.SemiBold, FontSize = 12.5, Foreground = order.Balance > 0 ? Brush("Danger") : Ui.StatusBrush(OrderStatus.Completed) });
 
         //Open jumps into the full editor for this order; Mark ready sets the status and takes the order off this reminder.
-        var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
         var open = new Button { Content = "Open", Tag = "\uE8A7", Padding = new Thickness(10, 5, 12, 5), MinHeight = 30 };
         open.Click += (_, _) =>
         {
@@ -181,8 +181,7 @@ public partial class ReminderWindow : Window
         panel.Children.Add(actions);
 
         //Left spine in the active order-color scheme.
-        var card = new Border { Child = panel, Padding = new Thickness(12, 10, 12, 12), Margin = new Thickness(0, 0, 0, 10), CornerRadius = new CornerRadius(10), Background = Brush("Cream"), BorderBrush = OrderColors.Brush(order, Prefs.ColorBy), BorderThickness = new Thickness(4, 0, 0, 0) };
-        return card;
+        return new Border { Child = panel, Padding = new Thickness(12, 10, 12, 12), Margin = new Thickness(0, 0, 0, 10), CornerRadius = new CornerRadius(10), Background = Brush("Cream"), BorderBrush = OrderColors.Brush(order, Prefs.ColorBy), BorderThickness = new Thickness(4, 0, 0, 0) };
     }
 
     void Remove(int orderId)
