@@ -1051,7 +1051,7 @@ public partial class DashboardView : UserControl, IRefreshable
         {
             string status; string hex;
             if (o.DeliveredAt is { } at) { status = "Delivered " + Prefs.Time(at); hex = "#2E7D32"; }
-            else if (o.OnTheWayAt is { } out_) { status = "On the way since " + Prefs.Time(out_); hex = "#B45309"; }
+            else if (o.OnTheWayAt is { } leftAt) { status = "On the way since " + Prefs.Time(leftAt); hex = "#B45309"; }
             else { status = "Waiting"; hex = "#8A8A8A"; }
 
             var line = new DockPanel
@@ -1262,7 +1262,7 @@ public partial class DashboardView : UserControl, IRefreshable
         // Every customer in the period also appears in the all-orders list, so the lookup always
         // finds a first order; a customer counts as new when that first order falls on or after
         // the period start.
-        var new_ = people.Count(id => firstOrder[id] >= periodFrom);
+        var newCustomers = people.Count(id => firstOrder[id] >= periodFrom);
         mix.Add(Card("New or returning customers",
             _period == Period.AllTime ? "Customers who ordered more than once" : "Customers who ordered in this period",
             _period == Period.AllTime
@@ -1271,7 +1271,7 @@ public partial class DashboardView : UserControl, IRefreshable
                         ("Came back", Booked.GroupBy(o => o.CustomerId)
                         .Count(g => g.Count() > 1))),
                   people.Count.ToString("N0"), "customers", b => Share(b, people.Count))
-                : Charts.Donut(Parts(("New", new_), ("Returning", people.Count - new_)),
+                : Charts.Donut(Parts(("New", newCustomers), ("Returning", people.Count - newCustomers)),
                     people.Count.ToString("N0"), "customers", b => Share(b, people.Count))));
 
         // People who are not managers see no money charts at all; ShowCharts then skips the empty

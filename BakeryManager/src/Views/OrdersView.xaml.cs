@@ -417,9 +417,9 @@ public partial class OrdersView : UserControl, IRefreshable
         void Stat(string label, string value, string color = "Chocolate")
         {
             var row = new DockPanel { Margin = new Thickness(0, 3, 0, 3) };
-            var value_ = Line(value, color, 14, bold: true);
-            DockPanel.SetDock(value_, Dock.Right);
-            row.Children.Add(value_);
+            var valueText = Line(value, color, 14, bold: true);
+            DockPanel.SetDock(valueText, Dock.Right);
+            row.Children.Add(valueText);
             row.Children.Add(Line(label, "Muted", 14));
             panel.Children.Add(row);
         }
