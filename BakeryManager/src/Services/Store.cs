@@ -315,7 +315,9 @@ public static class Store
             // tried again on the next tick.
             if (result.SharedChangedAt > _sharedSeen)
             {
-                await LoadSharedAsync();
+                // The orders applied above are still shown when the reload fails.
+                try { await LoadSharedAsync(); }
+                catch when (changed) { Notify(); throw; }
                 _sharedSeen = result.SharedChangedAt;
                 Prefs.Load();
                 changed = true;

@@ -614,16 +614,18 @@ public partial class SettingsView : UserControl, IRefreshable
 
 	void CopySheetScript_Click(object sender, RoutedEventArgs e)
 	{
-		if (string.IsNullOrWhiteSpace(_settings.SheetKey))
+		if (string.IsNullOrWhiteSpace(Store.Shared.SheetKey))
 		{
 			// 32 hexadecimal characters in lower case; made once and then kept, so a script copied
 			// earlier keeps working.
 			_settings.SheetKey = System.Security.Cryptography.RandomNumberGenerator.GetHexString(32, true);
-			// Saved before copying, so the key in the script is the one stored on the server.
+			// Saved before copying, so the key in the script is the one stored on the server; a
+			// save that stopped on a message copies nothing.
 			Save_Click(sender, e);
+			if (string.IsNullOrWhiteSpace(Store.Shared.SheetKey)) return;
 		}
 		// The script file holds a "__KEY__" marker that is swapped for this key.
-		var code = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "sheet-script.gs")).Replace("__KEY__", _settings.SheetKey);
+		var code = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "sheet-script.gs")).Replace("__KEY__", Store.Shared.SheetKey);
 		Clipboard.SetText(code);
 		Ui.Toast("Script copied. Paste it in the sheet's Apps Script (step 2).");
 	}

@@ -603,10 +603,10 @@ public partial class OrderWindow : Window
 
         foreach (var (name, hex) in OrderColors.Labels)
             LabelPicker.Children.Add(OrderActions.Swatch(OrderColors.BrushFor(hex), name, _label == name,
-                () => { _label = name; BuildLabelPicker(); }));
+                () => { _label = name; _changed = true; BuildLabelPicker(); }));
 
         LabelPicker.Children.Add(OrderActions.Swatch(null, "No label", _label is null,
-            () => { _label = null; BuildLabelPicker(); }));
+            () => { _label = null; _changed = true; BuildLabelPicker(); }));
     }
 
     /// <summary>Which kind of picture a button or drop zone is for: a button says it in its
