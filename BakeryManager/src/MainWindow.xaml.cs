@@ -18,14 +18,13 @@ public interface IRefreshable { void Refresh(); }
 /// The frame around the screens: a menu down the side, and one screen shown at a time in the box on the right.
 ///
 /// On a narrow window (under <see cref="CompactBelowWidth"/>) the menu collapses down to just its icons on its
-/// own; its arrow switches that off for now. It will come back the next time the window is made narrow. Pick a
-/// width, note whether the menu is open or closed, and use the own arrow to switch.
+/// own; its arrow switches that off for now. It will come back the next time the window is made narrow.
 /// </summary>
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Where the menu gives up its labels on its own. Clear of the Surface Go 1's 1,280 (which keeps them, as
-    /// today) and still well clear of the smallest window this is meant to be used at (1,366 across).
+    /// Where the menu gives up its labels on its own. Clear of the Surface Go 1's 1,280 (which keeps them)
+    /// and still well clear of the smallest window this is meant to be used at (1,366 across).
     /// </summary>
     private const double CompactBelowWidth = 1180;
 
@@ -36,7 +35,7 @@ public partial class MainWindow : Window
     private Action? _toastAction;
 
     /// <summary>
-    /// What the panel was last shown as (so it does not start or reverse part way through).
+    /// What the menu was last shown as (so it does not start or reverse part way through).
     /// </summary>
 
     private bool? _shownCollapsed;
@@ -78,8 +77,8 @@ public partial class MainWindow : Window
     private bool _refreshPending;
 
     /// <summary>
-    /// Which address the logo was fetched at. The answer is not put back until it is known, so have a note of
-    /// the address being asked about, or the old logo comes back and is asked for again once it has.
+    /// Which logo is on show. It is set only once the logo's file is on this PC, so the same logo is not
+    /// put up twice.
     /// </summary>
 
     private string? _logoShown;
@@ -113,7 +112,7 @@ public partial class MainWindow : Window
     /// timer is the wait after the last change from somebody else.
     /// </summary>
     private readonly DispatcherTimer _toastTimer = new() { Interval = TimeSpan.FromSeconds(6) };
-    private readonly DispatcherTimer _badges = new() { Interval = TimeSpan.FromSeconds(2) };
+    private readonly DispatcherTimer _badgeTimer = new() { Interval = TimeSpan.FromSeconds(2) };
     private readonly DispatcherTimer _updateCheck = new() { Interval = TimeSpan.FromMinutes(15) };
     private readonly DispatcherTimer _syncRefresh = new() { Interval = TimeSpan.FromMilliseconds(800) };
 
@@ -142,7 +141,7 @@ public partial class MainWindow : Window
         CommandBindings.Add(new CommandBinding(search, (_, _) => SearchWindow.Show(this)));
         InputBindings.Add(new KeyBinding(search, Key.K, ModifierKeys.Control));
 
-        // A bakery's login never sees sales, cafes or prices.
+        // A staff or driver login never sees sales, cafes or prices.
         if (!Api.IsManager) { NavSales.Visibility = NavCafes.Visibility = NavPrices.Visibility = Visibility.Collapsed; }
 
         ApplyMessagesTab();
@@ -170,8 +169,8 @@ public partial class MainWindow : Window
 
         // Badges on the tabs: on Orders what is due today, on Dashboard how many orders need chasing up.
         // Read straight out of the Store, so it shows the moment somebody else's order comes in.
-        _badges.Tick += (_, _) => ShowBadges();
-        _badges.Start();
+        _badgeTimer.Tick += (_, _) => ShowBadges();
+        _badgeTimer.Start();
         ShowBadges();
 
         // A banner at the top when the computer cannot reach the server, saying which copy of the orders is
@@ -217,12 +216,12 @@ public partial class MainWindow : Window
         var live = Store.Orders.Where(o => o.Status != OrderStatus.Cancelled).ToList();
         // Cancelled orders are left out above; here orders already done and ones marked as not
         // booked are left out too.
-        var today = live.Count(o => o.DueAt.Date == DateTime.Today && !o.NotBooked && o.Status != OrderStatus.Completed);
+        var dueToday = live.Count(o => o.DueAt.Date == DateTime.Today && !o.NotBooked && o.Status != OrderStatus.Completed);
         // One order can need chasing for more than one reason, so orders are counted once each by
         // Id.
         var needChasing = FollowUps.For(live).Select(f => f.Order.Id).Distinct().Count();
 
-        NavBadge.SetText(NavOrders, today > 0 ? today.ToString() : null);
+        NavBadge.SetText(NavOrders, dueToday > 0 ? dueToday.ToString() : null);
         NavBadge.SetText(NavDashboard, needChasing > 0 ? needChasing.ToString() : null);
     }
 

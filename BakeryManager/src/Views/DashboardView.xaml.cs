@@ -187,7 +187,7 @@ public partial class DashboardView : UserControl, IRefreshable
             Kpis.Children.Add(Kpi("Orders", now.Count.ToString("N0"),
                 before is null ? null : Change(now.Count, before.Count),
                 compare, countTo: now.Count, format: v => v.ToString("N0"),
-                onClick: () => Main?.ShowOrders("All"),
+                onClick: () => Main?.ShowOrders(OrdersView.All),
                 goesTo: "Open the orders list"));
             AddStillToCollect();
             return;
@@ -243,7 +243,7 @@ public partial class DashboardView : UserControl, IRefreshable
             before is null ? null : Change(now.Count, before.Count),
             $"{(compare.Length > 0 ? compare + ", " : "")}average {Ui.Money(average)}",
             countTo: now.Count, format: v => v.ToString("N0"),
-            onClick: () => Main?.ShowOrders("All"),
+            onClick: () => Main?.ShowOrders(OrdersView.All),
             goesTo: "Open the orders list"));
 
         var profit = ProfitFor(now, from, to);
@@ -284,7 +284,7 @@ public partial class DashboardView : UserControl, IRefreshable
         Kpis.Children.Add(Kpi("Still to collect", Ui.Money(owing.Sum(o => o.Balance)), null,
             owing.Count == 0 ? "everything is paid" : $"{owing.Count} order{(owing.Count == 1 ? "" : "s")}, any date",
             highlight: owing.Count > 0, countTo: owing.Sum(o => o.Balance), format: Ui.Money,
-            onClick: owing.Count == 0 ? null : () => Main?.ShowOrders("Owing money"),
+            onClick: owing.Count == 0 ? null : () => Main?.ShowOrders(OrdersView.Owing),
             goesTo: "Show the orders that still owe money"));
 
         FitKpis();
@@ -740,8 +740,6 @@ public partial class DashboardView : UserControl, IRefreshable
 
     private FrameworkElement OrderCard(Order order, List<FollowUp> issues)
     {
-        Border card = null!;
-
         TextBlock Tiny(string text, string brush = "Muted", double size = 11.5, bool bold = true) => new()
         {
             Text = text, FontSize = size,
@@ -785,7 +783,7 @@ public partial class DashboardView : UserControl, IRefreshable
         // The actions sit in the footer row on the right, with the price.
         var foot = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
         var actions = new StackPanel { Orientation = Orientation.Horizontal };
-        Button Action(string label, Action onClick, bool primary = false)
+        Button AddAction(string label, Action onClick, bool primary = false)
         {
             var button = new Button
             {
@@ -812,17 +810,17 @@ public partial class DashboardView : UserControl, IRefreshable
         var why = issues.OrderBy(f => f.Kind).FirstOrDefault();
         if (_tab == BoardTab.NeedsAttention && why is not null)
         {
-            Action("Later", () => FollowUps.Later(order.Id, Refresh));
+            AddAction("Later", () => FollowUps.Later(order.Id, Refresh));
             switch (why.Kind)
             {
                 case FollowUpKind.BalanceOwed:
-                    Action("Mark paid", () => OrderActions.MarkPaid(order.Id, Refresh), primary: true); break;
+                    AddAction("Mark paid", () => OrderActions.MarkPaid(order.Id, Refresh), primary: true); break;
                 case FollowUpKind.NotConfirmed:
-                    Action("Confirm", () => OrderActions.SetStatus(order.Id, OrderStatus.Confirmed, Refresh), primary: true); break;
+                    AddAction("Confirm", () => OrderActions.SetStatus(order.Id, OrderStatus.Confirmed, Refresh), primary: true); break;
                 case FollowUpKind.DatePassed:
-                    Action("Cancel it", () => OrderActions.SetStatus(order.Id, OrderStatus.Cancelled, Refresh), primary: true); break;
+                    AddAction("Cancel it", () => OrderActions.SetStatus(order.Id, OrderStatus.Cancelled, Refresh), primary: true); break;
                 default:
-                    Action("Add details", () =>
+                    AddAction("Add details", () =>
                     {
                         if (OrderWindow.Edit(order.Id, null, Window.GetWindow(this))) Refresh();
                     }, primary: true); break;
@@ -833,14 +831,14 @@ public partial class DashboardView : UserControl, IRefreshable
             // A quote or enquiry's one job is to find out whether the cake is
             // wanted: saving its details changes nothing about that.
             if (order.NotBooked)
-                Action("Confirm", () => OrderActions.SetStatus(order.Id, OrderStatus.Confirmed, Refresh), primary: true);
+                AddAction("Confirm", () => OrderActions.SetStatus(order.Id, OrderStatus.Confirmed, Refresh), primary: true);
             else
             {
                 if (order.Owes)
-                    Action("Mark paid", () => OrderActions.MarkPaid(order.Id, Refresh),
+                    AddAction("Mark paid", () => OrderActions.MarkPaid(order.Id, Refresh),
                         primary: OrderActions.NextStep(order.Status) is null);
                 if (OrderActions.NextStep(order.Status) is { } step)
-                    Action(step.Label, () => OrderActions.SetStatus(order.Id, step.Status, Refresh), primary: true);
+                    AddAction(step.Label, () => OrderActions.SetStatus(order.Id, step.Status, Refresh), primary: true);
             }
         }
         // Clicks on the buttons stop here, so they do not also open the order through the card's
@@ -939,7 +937,7 @@ public partial class DashboardView : UserControl, IRefreshable
 
         content.Children.Add(body);
 
-        card = new Border
+        var card = new Border
         {
             Style = (Style)FindResource("Card"), Padding = new Thickness(16, 14, 16, 10),
             Child = content, Margin = new Thickness(6),
@@ -1178,12 +1176,12 @@ public partial class DashboardView : UserControl, IRefreshable
         var monthStarts = Enumerable.Range(0, 12).Select(i => thisMonth.AddMonths(i - 11)).ToList();
         var monthly = monthStarts.Select(m =>
         {
-            var month = Booked.Where(o => o.DueAt >= m && o.DueAt < m.AddMonths(1)).ToList();
-            var value = (double)month.Sum(o => o.Total);
-            return new Charts.Bar(m.ToString("MMM"), value, $"{m:MMMM yyyy}\n{Ui.Money((decimal)value)} · {month.Count} orders");
+            var inMonth = Booked.Where(o => o.DueAt >= m && o.DueAt < m.AddMonths(1)).ToList();
+            var value = (double)inMonth.Sum(o => o.Total);
+            return new Charts.Bar(m.ToString("MMM"), value, $"{m:MMMM yyyy}\n{Ui.Money((decimal)value)} · {inMonth.Count} orders");
         }).ToList();
         // The best month and the current month, which is the last bar, are both highlighted.
-        var best = monthly.Count == 0 ? -1 : monthly.IndexOf(monthly.MaxBy(m => m.Value)!);
+        var best = monthly.IndexOf(monthly.MaxBy(m => m.Value)!);
         if (Api.IsManager)
             money.Add(Card("Sales by month", "Last 12 months, by the date orders were due",
                 Charts.Columns(monthly, Charts.ShortMoney,
@@ -1191,12 +1189,12 @@ public partial class DashboardView : UserControl, IRefreshable
 
         // The days start from the person's chosen first day of the week and wrap round: starting
         // Monday gives Mon through Sun.
-        var days = Enumerable.Range(0, 7).Select(i => (DayOfWeek)(((int)Prefs.FirstDayOfWeek + i) % 7)).ToList()
+        var days = Enumerable.Range(0, 7).Select(i => (DayOfWeek)(((int)Prefs.FirstDayOfWeek + i) % 7))
             .Select(d => new Charts.Bar(
             System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.GetAbbreviatedDayName(d),
             inPeriod.Count(o => o.DueAt.DayOfWeek == d),
             $"{System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.GetDayName(d)}s: {inPeriod.Count(o => o.DueAt.DayOfWeek == d)} orders")).ToList();
-        var busiestDay = days.Count == 0 ? -1 : days.IndexOf(days.MaxBy(d => d.Value)!);
+        var busiestDay = days.IndexOf(days.MaxBy(d => d.Value)!);
         work.Add(Card("Busiest days", "Orders due on each day of the week",
             Charts.Columns(days, v => v.ToString("0"), i => i == busiestDay, 150)));
 
@@ -1205,9 +1203,9 @@ public partial class DashboardView : UserControl, IRefreshable
         // entered here or offline keep theirs.
         var timed = inPeriod.Where(o => o.ImportKey is null || o.ImportKey.StartsWith("offline:")
                 || o.DueAt.TimeOfDay != TimeSpan.FromHours(12)).ToList();
-        // Shows 15 hours starting at 8, so 8:00 up to 22:00; orders outside those hours are not
+        // Shows 15 hours starting at 8, so 8:00 up to 23:00; orders outside those hours are not
         // charted.
-        var hours = Enumerable.Range(8, 15).ToList().Select(h =>
+        var hours = Enumerable.Range(8, 15).Select(h =>
         {
             var count = timed.Count(o => o.DueAt.Hour == h);
             // In the user's own clock, following the 12/24-hour preference used
@@ -1216,7 +1214,7 @@ public partial class DashboardView : UserControl, IRefreshable
             return new Charts.Bar(label, count,
                 $"{Prefs.Time(DateTime.Today.AddHours(h))} – {Prefs.Time(DateTime.Today.AddHours(h + 1))}: {count} orders");
         }).ToList();
-        var busiestHour = hours.Count == 0 ? -1 : hours.IndexOf(hours.MaxBy(h => h.Value)!);
+        var busiestHour = hours.IndexOf(hours.MaxBy(h => h.Value)!);
         var undecided = inPeriod.Count - timed.Count;
         work.Add(Card("Busiest times",
             undecided > 0
