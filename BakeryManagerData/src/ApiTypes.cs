@@ -44,10 +44,10 @@ public record ServerInfo(
 public record PcLog(string Pc, string User, string Version, DateTime SentAt, string Text);
 
 /// <summary>
-/// One entry from the server's list of what each version does and doesn't do.
+/// One entry from the server's version history: what changed in a version.
 /// </summary>
 /// <param name="Version">A version number.</param>
-/// <param name="Date">When the work is expected.</param>
+/// <param name="Date">When the version came out.</param>
 /// <param name="Notes">The notes for this version.</param>
 public record VersionNote(string Version, DateTime Date, string Notes);
 

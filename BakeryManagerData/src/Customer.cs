@@ -14,7 +14,7 @@ public class Customer
 
     public string? Phone { get; set; }
 
-    /// <summary>The person to speak to where the customer is a company.</summary>
+    /// <summary>The customer's chat username or other contact.</summary>
     public string? Contact { get; set; }
 
     public string? Company { get; set; }

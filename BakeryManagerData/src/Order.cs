@@ -59,7 +59,7 @@ public class Order
 	public DateTime? OnTheWayAt { get; set; }
 	public DateTime? DeliveredAt { get; set; }
 	public string? Driver { get; set; }
-	/// <summary>Your own word for what colour the cake should be (eg "Light Blue"), because colour names differ.</summary>
+	/// <summary>The colour label on the order's card, one of OrderColors' labels; null for none.</summary>
 	public string? ColorLabel { get; set; }
 
 	// ------------------------------------------------------------------ bookkeeping
@@ -110,9 +110,9 @@ public class Order
 	/// <summary>"Tel 7xxxxxxx" and "@username" on separate lines, from the customer. The username is left out when it is just the customer's name. Null when there is neither.</summary>
 	[NotMapped, JsonIgnore] public string? ContactLine => string.Join(Environment.NewLine, new[]
 	{
-		string.IsNullOrWhiteSpace(Customer?.Phone)   ? null : "Tel " + Customer!.Phone!.Trim(),
+		string.IsNullOrWhiteSpace(Customer?.Phone)   ? null : "Tel " + Customer.Phone.Trim(),
 		string.IsNullOrWhiteSpace(Customer?.Contact)
-			|| string.Equals(Customer!.Contact!.Trim().TrimStart('@'), Customer.Name.Trim().TrimStart('@'), StringComparison.OrdinalIgnoreCase) ? null : "@" + Customer!.Contact!.Trim().TrimStart('@')
+			|| string.Equals(Customer.Contact.Trim().TrimStart('@'), Customer.Name.Trim().TrimStart('@'), StringComparison.OrdinalIgnoreCase) ? null : "@" + Customer.Contact.Trim().TrimStart('@')
 	}.OfType<string>()) is { Length: > 0 } contacts ? contacts : null;
 
 	/// <summary>The delivery address on one line, or null for a pick up or when no address is set.</summary>
@@ -171,12 +171,12 @@ public class Order
 		var usd = c.Sum(o => o.PaidUsd);
 		// No dollars handed over across all orders gives null, so the caller shows no split line.
 		if (usd <= 0) return null;
-		var mvrParts = c.Sum(o => o.PaidUsdInMvr);
+		var usdInMvr = c.Sum(o => o.PaidUsdInMvr);
 		var cu = CultureInfo.InvariantCulture;
 		// MVR part is the total less what the USD payments were booked at. Example: total 2,000
 		// with a USD payment of 50 booked at 771 gives "MVR 1,229 + USD 50 (= MVR 771)". Refunds
 		// are not taken off here.
-		return $"MVR {(c.Sum(o => o.Total) - mvrParts).ToString("#,0", cu)} + USD {usd.ToString("#,0.##", cu)} (= MVR {mvrParts.ToString("#,0", cu)})";
+		return $"MVR {(c.Sum(o => o.Total) - usdInMvr).ToString("#,0", cu)} + USD {usd.ToString("#,0.##", cu)} (= MVR {usdInMvr.ToString("#,0", cu)})";
 	}
 
 	public string Title { get; set; } = "";
@@ -235,7 +235,7 @@ public class Payment
 	public decimal Amount { get; set; }
 	public string? Note { get; set; }
 
-	/// <summary>Back to the customer — taken off the paid total, so the balance rises again on its own.</summary>
+	/// <summary>Back to the customer — kept out of the paid total, so the balance does not change by itself.</summary>
 	public bool IsRefund { get; set; }
 
 	/// <summary>What was actually handed over in US dollars, if any of it was.</summary>
@@ -308,7 +308,7 @@ public class User
 }
 
 /// <summary>
-/// The business and everything that used to be hardcoded: name, phone numbers,
+/// The business's own settings: name, phone numbers,
 /// bank lines, delivery fees per zone, document footers and number counters.
 /// </summary>
 public class AppSettings

@@ -69,8 +69,8 @@ public static class OrderTextReader
         {
             zone = pickUp
                 ? choices.Zones.FirstOrDefault(CakeOptions.IsPickUp) ?? CakeOptions.PickUp
-                : Pick(plain, choices.Zones, ("pickup", "Pick up"), ("pick up", "Pick up"),
-                                              ("collect", "Pick up"), ("self pick", "Pick up"));
+                : Pick(plain, choices.Zones, ("pickup", CakeOptions.PickUp), ("pick up", CakeOptions.PickUp),
+                                              ("collect", CakeOptions.PickUp), ("self pick", CakeOptions.PickUp));
         }
         else
         {
@@ -172,7 +172,7 @@ public static class OrderTextReader
             var line = original;
             // The whole line has to be the phone number; a number inside a sentence is left for
             // the later search.
-            var m = Regex.Match(original, @"^(?<!\d)(?:\+?960[\s-]?)?([79]\d{2})[\s-]?(\d{4})(?!\d)$");
+            var m = Regex.Match(original, "^" + PhonePattern + "$");
             string? phoneOnThisLine = m.Success && !ownNumbers.Contains(m.Groups[1].Value + m.Groups[2].Value)
                 ? m.Groups[1].Value + m.Groups[2].Value : null;
             // A line that is only an hour from 1 to 12, with or without
