@@ -73,7 +73,7 @@ public partial class OrderWindow : Window
 
         // An existing order is edited as a copy, so the stored one is left as it was if the window
         // is cancelled.
-        _order = orderId is int id ? Store.Copy(Store.Find(id))! : new Order { DueAt = (day ?? DateTime.Today.AddDays(1)).Date.AddHours(14) };
+        _order = orderId is int id ? Store.Copy(Store.Find(id)!) : new Order { DueAt = (day ?? DateTime.Today.AddDays(1)).Date.AddHours(14) };
 
         Title = orderId is null ? "New order" : $"Order #{orderId}";
         // Who last changed this order, and when, shown where people look.
@@ -204,7 +204,7 @@ public partial class OrderWindow : Window
             {
                 When = $"{a.At:d MMM} {Prefs.Time(a.At)}",
                 By = a.By,
-                Text = " " + Sentence(a.Text)
+                Text = " " + LowerFirst(a.Text)
             });
             HistoryCard.Visibility = Visibility.Visible;
         }
@@ -212,7 +212,7 @@ public partial class OrderWindow : Window
     }
 
     /// <summary>The text with its first letter made lower case, so it reads on from a name.</summary>
-    internal static string Sentence(string text) =>
+    internal static string LowerFirst(string text) =>
         text.Length <= 0 ? text : char.ToLowerInvariant(text[0]) + text.Substring(1);
 
     /// <summary>Lets a worker pick from words the shop has already used, but never
@@ -410,7 +410,7 @@ public partial class OrderWindow : Window
         var window = new PaymentWindow(CurrentTotal - _payments.Where(p => !p.IsRefund).Sum(p => p.Amount)) { Owner = this };
         if (window.ShowDialog() != true) return;
 
-        _payments.Add(window.Result!);
+        _payments.Add(window.Result);
 
         // Money recorded against a quote is money taken, so the quote is no
         // longer one: it's the order it has become.
@@ -421,7 +421,7 @@ public partial class OrderWindow : Window
     }
 
     /// <summary>"Paid in full" in one button rather than five boxes: records
-    /// the balance as a single cash payment and moves a quote on to being a deposit.
+    /// the balance as a single cash payment and moves a quote on to Confirmed.
     /// Only the rest, since a payment already made isn't taken twice.</summary>
     private void PaidInFull_Click(object sender, RoutedEventArgs e)
     {

@@ -24,7 +24,7 @@ namespace BakeryManager.Windows
     public partial class QuickOrderPanel : UserControl
     {
         static MainWindow Main => Application.Current.MainWindow as MainWindow;
-        static QuickOrderPanel _open => Main?.QuickAdd;
+        static QuickOrderPanel Instance => Main?.QuickAdd;
 
         // Set while the form writes the chat's name into CustomerBox itself, so
         // Customer_Selected leaves the phone, the username and the existing orders alone.
@@ -174,13 +174,13 @@ namespace BakeryManager.Windows
         static (string Handle, string Name) SplitChat(string chat)
         {
             const string Sep = " · ";
-            var nm = (chat ?? "").Trim().Split(Sep, 2);
-            var handle = nm[0].Trim();
-            var name = nm.Length > 1 ? nm[1].Trim() : "";
+            var parts = (chat ?? "").Trim().Split(Sep, 2);
+            var handle = parts[0].Trim();
+            var name = parts.Length > 1 ? parts[1].Trim() : "";
             if (IsWrongUsername(handle)) return ("", name);
             if (handle.StartsWith('@')) return (handle.TrimStart('@'), name);
             // A text with no separator that doesn't start with @ is read as a display name only.
-            return nm.Length > 1 ? (handle, name) : ("", handle);
+            return parts.Length > 1 ? (handle, name) : ("", handle);
         }
 
         // The customer a chat means: by its handle first, then by its name.
@@ -195,8 +195,8 @@ namespace BakeryManager.Windows
                 (handle.Length == 0 || SameOrNoUsername(byName, handle))) return byName;
             return Store.Customers.FirstOrDefault(c =>
             {
-                var nm = c.Name.Split(" · ", 2);
-                return nm.Length == 2 && NameKey(nm[1]) == NameKey(name) &&
+                var parts = c.Name.Split(" · ", 2);
+                return parts.Length == 2 && NameKey(parts[1]) == NameKey(name) &&
                        (handle.Length == 0 || SameOrNoUsername(c, handle));
             });
         }
@@ -209,8 +209,8 @@ namespace BakeryManager.Windows
             return Store.Customers.FirstOrDefault(c => NameKey(c.Contact?.Trim().TrimStart('@')) == key)
                    ?? Store.Customers.FirstOrDefault(c =>
                    {
-                       var nm = c.Name.Split(" · ", 2);
-                       return nm.Length == 2 && NameKey(nm[0].Trim().TrimStart('@')) == key;
+                       var parts = c.Name.Split(" · ", 2);
+                       return parts.Length == 2 && NameKey(parts[0].Trim().TrimStart('@')) == key;
                    })
                    ?? Store.Customers.FirstOrDefault(c =>
                        NameKey(c.Name.Trim().TrimStart('@')) == key && SameOrNoUsername(c, handle));
@@ -263,13 +263,13 @@ namespace BakeryManager.Windows
         }
 
         // Fills an empty form with the chat's customer, and the notes with the message.
-        public static void Prefill(string customer, string notes, bool offerUpdate = true)
+        public static void Prefill(string chat, string notes, bool offerUpdate = true)
         {
-            var panel = _open;
+            var panel = Instance;
             if (panel == null) return;
-            if (customer != null && string.IsNullOrWhiteSpace(panel.CustomerBox.Text) && panel.Username.Length == 0)
+            if (chat != null && string.IsNullOrWhiteSpace(panel.CustomerBox.Text) && panel.Username.Length == 0)
             {
-                var (handle, name) = SplitChat(customer);
+                var (handle, name) = SplitChat(chat);
                 var known = Match(handle, name);
                 if (known != null) panel.CustomerBox.SelectedItem = known;
                 else panel.CustomerBox.Text = name.Length > 0 ? name : handle;
@@ -298,13 +298,13 @@ namespace BakeryManager.Windows
 
         // Another chat was opened: a form that holds only what the last chat put in it is
         // filled in for the new one. True when it was.
-        public static bool ChatChanged(string customer)
+        public static bool ChatChanged(string chat)
         {
-            var panel = _open;
+            var panel = Instance;
             // A form for an order being updated never follows a change of chat.
-            if (panel == null || Main?.QuickAddOpen != true || customer == null || panel._updating != null) return false;
+            if (panel == null || Main?.QuickAddOpen != true || chat == null || panel._updating != null) return false;
             var typed = panel.CustomerBox.Text.Trim();
-            bool worked = panel.PriceBox.Text.Trim().Length > 0 || panel.SizeBox.Text.Trim().Length > 0
+            bool edited = panel.PriceBox.Text.Trim().Length > 0 || panel.SizeBox.Text.Trim().Length > 0
                           || panel.FlavorBox.Text.Trim().Length > 0 || panel.CakeTextBox.Text.Trim().Length > 0
                           || panel.AddressBox.Text.Trim().Length > 0
                           || panel.DateBox.SelectedDate.HasValue
@@ -313,14 +313,14 @@ namespace BakeryManager.Windows
                           || (panel.Username.Length > 0 && panel.Username != (panel._chatHandle ?? ""));
             // The form is left alone once it has been typed in, or when it was filled by hand
             // rather than from the chat.
-            if ((typed.Length > 0 || panel.Username.Length > 0) && (typed != (panel._fromChat ?? "") || worked)) return false;
-            var (handle, name) = SplitChat(customer);
+            if ((typed.Length > 0 || panel.Username.Length > 0) && (typed != (panel._fromChat ?? "") || edited)) return false;
+            var (handle, name) = SplitChat(chat);
             // A chat with only a display name that already matches the form is kept as it is.
             if (handle.Length == 0 && typed.Length > 0 && string.Equals(typed, name, StringComparison.OrdinalIgnoreCase)) return false;
             panel.CustomerBox.SelectedItem = null;
             panel.CustomerBox.Text = "";
             panel.UsernameBox.Text = "";
-            Prefill(customer, null, offerUpdate: false);
+            Prefill(chat, null, offerUpdate: false);
             return true;
         }
 
@@ -699,14 +699,14 @@ namespace BakeryManager.Windows
             // the same booking. A customer with no saved Id has no orders to list.
             if (_updating != null || _sameBooking || customer.Id <= 0) return;
             var handle = (SavedUsername(customer) ?? "").Trim().TrimStart('@');
-            var phone = TrimNumber(customer.Phone);
+            var phone = DigitsOf(customer.Phone);
 
             // The same person saved under another row: their username or their phone.
             bool SamePerson(Customer c) =>
                 c != null &&
                 (c.Id == customer.Id ||
                  (handle.Length > 0 && string.Equals((c.Contact ?? "").Trim().TrimStart('@'), handle, StringComparison.OrdinalIgnoreCase)) ||
-                 (phone.Length >= 7 && TrimNumber(c.Phone) == phone));
+                 (phone.Length >= 7 && DigitsOf(c.Phone) == phone));
 
             var upcoming = Store.Orders
                 .Where(o => (o.CustomerId == customer.Id || SamePerson(o.Customer)) && o.Id > 0 && o.DueAt >= DateTime.Today
@@ -1209,7 +1209,7 @@ namespace BakeryManager.Windows
                 // Covering the square, so a tall screenshot doesn't look squashed in it.
                 thumb.Background = new ImageBrush(image) { Stretch = Stretch.UniformToFill };
             }
-            var x = new Button
+            var removeButton = new Button
             {
                 Content = "\uE711", FontFamily = (FontFamily)FindResource("Icons"), FontSize = 9,
                 Width = 22, Height = 22, MinHeight = 0, Padding = new Thickness(0),
@@ -1217,9 +1217,9 @@ namespace BakeryManager.Windows
                 HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
                 ToolTip = "Take this " + label.ToLowerInvariant() + " off",
             };
-            AutomationProperties.SetName(x, "Remove " + label.ToLowerInvariant());
-            x.Click += (_, _) => RemovePicture(list, name);
-            var corner = new Grid { Children = { thumb, x } };
+            AutomationProperties.SetName(removeButton, "Remove " + label.ToLowerInvariant());
+            removeButton.Click += (_, _) => RemovePicture(list, name);
+            var corner = new Grid { Children = { thumb, removeButton } };
             return new StackPanel
             {
                 Margin = new Thickness(0, 0, 10, 6),
@@ -1298,15 +1298,15 @@ namespace BakeryManager.Windows
                     Id = matched.Id, Phone = matched.Phone,
                     Name = SplitName(savedName, newHandle), Contact = newHandle,
                 };
-                var asked = Store.Orders.Where(o => o.CustomerId == customer.Id &&
+                var sameDay = Store.Orders.Where(o => o.CustomerId == customer.Id &&
                                                     o.DueAt >= day.Date && o.DueAt < day.Date.AddDays(1) &&
                                                     o.Status != OrderStatus.Cancelled).ToList();
                 // The question isn't asked again when the upcoming orders for this customer are
                 // already shown, when this is another cake on the same booking, or when an order
                 // is being updated.
-                if (asked.Count > 0 && _updating == null && !_sameBooking && _existingShownFor != customer.Id)
+                if (sameDay.Count > 0 && _updating == null && !_sameBooking && _existingShownFor != customer.Id)
                 {
-                    var list = string.Join("\n", asked.Select(o => $"  • #{o.Id}  {Prefs.Time(o.DueAt)}  {o.Title}"));
+                    var list = string.Join("\n", sameDay.Select(o => $"  • #{o.Id}  {Prefs.Time(o.DueAt)}  {o.Title}"));
                     if (!Ui.Confirm($"{customer.Name} already has an order on {day:dddd d MMMM}:\n{list}\n\nAdd this one as well?"))
                         return false;
                 }
@@ -1506,7 +1506,7 @@ namespace BakeryManager.Windows
         }
 
         // The digits of a phone number.
-        internal static string TrimNumber(string s) => new string((s ?? "").Where(char.IsDigit).ToArray());
+        internal static string DigitsOf(string s) => new string((s ?? "").Where(char.IsDigit).ToArray());
 
         // "handle · Display name" saved under that handle keeps only the display name.
         internal static string SplitName(string name, string username)
