@@ -101,12 +101,12 @@ public partial class CalendarView
                     Margin = new Thickness(6, DayViewOrders.Children.Count == 0 ? 6 : 18, 0, 8)
                 });
             }
-            var grid = new WrapPanel { ItemWidth = cardWidth };
+            var cards = new WrapPanel { ItemWidth = cardWidth };
             foreach (var order in items)
             {
-                grid.Children.Add(DayCard(order));
+                cards.Children.Add(DayCard(order));
             }
-            DayViewOrders.Children.Add(grid);
+            DayViewOrders.Children.Add(cards);
         }
     }
 
@@ -132,16 +132,16 @@ public partial class CalendarView
         });
         column.Children.Add(header);
 
-        var orderPart = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        orderPart.Children.Add(new TextBlock { Text = order.Customer.Name, FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = Brush("Chocolate"), TextTrimming = TextTrimming.CharacterEllipsis });
+        var customerPart = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        customerPart.Children.Add(new TextBlock { Text = order.Customer.Name, FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = Brush("Chocolate"), TextTrimming = TextTrimming.CharacterEllipsis });
         // The contact name is left out when it is the same as the customer's name.
         var contact = string.Join("   ", new[] { order.Customer.Phone, order.Customer.Contact != order.Customer.Name ? order.Customer.Contact : null }
             .Where(c => !string.IsNullOrWhiteSpace(c)));
         if (contact.Length > 0)
         {
-            orderPart.Children.Add(new TextBlock { Text = contact, FontSize = 12.5, Foreground = Brush("Muted") });
+            customerPart.Children.Add(new TextBlock { Text = contact, FontSize = 12.5, Foreground = Brush("Muted") });
         }
-        column.Children.Add(WithPicture(order.Customer, 40, orderPart, 12));
+        column.Children.Add(WithPicture(order.Customer, 40, customerPart, 12));
 
         var about = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
         var photo = CakeThumb(order, 72);
@@ -209,7 +209,7 @@ public partial class CalendarView
         column.Children.Add(payment);
 
         // The negative left margin pulls the stripe into the card's 18px left padding.
-        var stripe = new Border { Width = 4, CornerRadius = new CornerRadius(2), Background = OrderColors.Brush(order, Mode), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(-12, 2, 0, 2) };
+        var stripe = new Border { Width = 4, CornerRadius = new CornerRadius(2), Background = OrderColors.Brush(order, ColorMode), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(-12, 2, 0, 2) };
         var surface = new Grid();
         surface.Children.Add(stripe);
         surface.Children.Add(column);

@@ -76,7 +76,7 @@ public partial class CalendarView
             Margin = new Thickness(0, 0, 0, compact ? 6 : 8),
             CornerRadius = new CornerRadius(8),
             Background = Brush("Cream"),
-            BorderBrush = OrderColors.Brush(order, Mode),
+            BorderBrush = OrderColors.Brush(order, ColorMode),
             BorderThickness = new Thickness(4, 0, 0, 0),
             Cursor = Cursors.Hand
         };

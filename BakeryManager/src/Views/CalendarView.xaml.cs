@@ -56,7 +56,7 @@ public partial class CalendarView : UserControl, IRefreshable
     private int _builtDayColumns;
     private int _builtChips;
 
-    // What a day could be tinted by. Wording lives in the Legend.
+    // What the orders could be coloured by, with the wording for the Colour by box.
     private static readonly (ColorBy Mode, string Name)[] ColorModes =
     {
         (ColorBy.Status, "Status"), (ColorBy.Location, "Location"),
@@ -124,7 +124,7 @@ public partial class CalendarView : UserControl, IRefreshable
         Unloaded += (_, _) => { Avatars.Updated -= RedrawSoon; redraw.Stop(); };
     }
 
-    private ColorBy Mode => Prefs.ColorBy;
+    private ColorBy ColorMode => Prefs.ColorBy;
 
     private static DayOfWeek FirstDay => Prefs.FirstDayOfWeek;
 
@@ -147,12 +147,12 @@ public partial class CalendarView : UserControl, IRefreshable
     private void BuildLegend()
     {
         Legend.Children.Clear();
-        foreach (var (label, heading) in OrderColors.Legend(Mode))
+        foreach (var (label, hex) in OrderColors.Legend(ColorMode))
         {
             var sample = new Border
             {
                 Width = 10, Height = 10, CornerRadius = new CornerRadius(3),
-                Background = OrderColors.BrushFor(heading), VerticalAlignment = VerticalAlignment.Center,
+                Background = OrderColors.BrushFor(hex), VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 6, 0)
             };
             var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 16, 4) };
@@ -173,7 +173,7 @@ public partial class CalendarView : UserControl, IRefreshable
         var mode = ColorModes[ColorByBox.SelectedIndex].Mode;
         // Build sets SelectedIndex itself, which raises this event again; returning when nothing
         // changed stops that loop.
-        if (mode == Mode)
+        if (mode == ColorMode)
         {
             return;
         }
@@ -234,7 +234,7 @@ public partial class CalendarView : UserControl, IRefreshable
         }
         else if (_slideFrom != 0)
         {
-            Motion.SlideIn(_dayMode ? DayView : _weekMode ? WeekDays : (UIElement)Days, _slideFrom, 340);
+            Motion.SlideIn(_dayMode ? DayView : _weekMode ? WeekDays : Days, _slideFrom, 340);
             _slideFrom = 0;
         }
         // Only a visible view takes focus. It does not take focus from a child that already holds
@@ -269,7 +269,7 @@ public partial class CalendarView : UserControl, IRefreshable
         BuildDayHeaders();
         BuildLegend();
         // Setting this raises ColorBy_Changed, which returns early because the mode is unchanged.
-        ColorByBox.SelectedIndex = Array.FindIndex(ColorModes, m => m.Mode == Mode);
+        ColorByBox.SelectedIndex = Array.FindIndex(ColorModes, m => m.Mode == ColorMode);
 
         var monthMode = !_weekMode && !_dayMode;
         Days.Visibility = DayHeaders.Visibility = monthMode ? Visibility.Visible : Visibility.Collapsed;
@@ -372,14 +372,14 @@ public partial class CalendarView : UserControl, IRefreshable
             var body = new StackPanel();
             body.Children.Add(header);
             // More orders than fit become "+N more", which takes one chip's room.
-            var showChips = orders.Count > _builtChips ? ChipsFitting(true) : orders.Count;
-            foreach (var order in orders.Take(showChips))
+            var chipsShown = orders.Count > _builtChips ? ChipsFitting(true) : orders.Count;
+            foreach (var order in orders.Take(chipsShown))
             {
                 body.Children.Add(Chip(order));
             }
-            if (orders.Count > showChips)
+            if (orders.Count > chipsShown)
             {
-                body.Children.Add(new TextBlock { Text = $"+{orders.Count - showChips} more", FontSize = 11, Foreground = Brush("Accent"), Margin = new Thickness(2, 1, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis });
+                body.Children.Add(new TextBlock { Text = $"+{orders.Count - chipsShown} more", FontSize = 11, Foreground = Brush("Accent"), Margin = new Thickness(2, 1, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis });
             }
 
             var background = inMonth
@@ -426,8 +426,8 @@ public partial class CalendarView : UserControl, IRefreshable
     {
         var chip = new Border
         {
-            Background = OrderColors.SoftBrush(order, Mode),
-            BorderBrush = OrderColors.Brush(order, Mode),
+            Background = OrderColors.SoftBrush(order, ColorMode),
+            BorderBrush = OrderColors.Brush(order, ColorMode),
             BorderThickness = new Thickness(3, 0, 0, 0), CornerRadius = new CornerRadius(3),
             Padding = new Thickness(3, 1, 5, 1), Margin = new Thickness(0, 1, 0, 1), Cursor = Cursors.Hand
         };

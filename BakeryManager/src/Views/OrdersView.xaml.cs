@@ -133,7 +133,7 @@ public partial class OrdersView : UserControl, IRefreshable
         // A snapshot of the store. Filtering and searching work on this copy until the next
         // refresh.
         _all = Store.Orders.ToList();
-        // Orders from yesterday on need their customer's picture for the avatars column, soonest first.
+        // Orders from yesterday on need their customer's picture for the details panel, soonest first.
         Avatars.Request(_all.Where(o => o.DueAt >= DateTime.Today.AddDays(-1)).OrderBy(o => o.DueAt).Select(o => o.Customer));
         // Holding the panel closed while the list is rebuilt, then restoring the selection.
         _holdPeek = true;
@@ -307,10 +307,10 @@ public partial class OrdersView : UserControl, IRefreshable
         var due = new TicketStub { Due = order.DueAt, Margin = new Thickness(0, 0, 12, 0) };
         DockPanel.SetDock(due, Dock.Left);
         header.Children.Add(due);
-        var number = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        number.Children.Add(Line(Prefs.Time(order.DueAt), size: 20, bold: true));
-        number.Children.Add(Line($"{order.Location}, order #{order.Id}", "Muted", 12.5));
-        header.Children.Add(number);
+        var timeAndPlace = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        timeAndPlace.Children.Add(Line(Prefs.Time(order.DueAt), size: 20, bold: true));
+        timeAndPlace.Children.Add(Line($"{order.Location}, order #{order.Id}", "Muted", 12.5));
+        header.Children.Add(timeAndPlace);
         panel.Children.Add(header);
 
         // The photos first: they are what the person makes the cake from, above the wording.
@@ -360,7 +360,7 @@ public partial class OrdersView : UserControl, IRefreshable
         panel.Children.Add(new Border { Height = 1, Background = Res("Line"), Margin = new Thickness(0, 14, 0, 8) });
         Stat("Status", order.Status.ToString());
         Stat("Total", Ui.Money(order.Total));
-        // A recess holds nothing, so its money is not in the panel either, whatever it says.
+        // An order not booked holds nothing, so its money is not in the panel either, whatever it says.
         if (!order.NotBooked)
         {
             if (order.Paid > 0) Stat("Paid", Ui.Money(order.Paid));
@@ -373,7 +373,7 @@ public partial class OrdersView : UserControl, IRefreshable
         var actions = new WrapPanel { Margin = new Thickness(0, 12, 0, -8) };
         if (order.Owes)
             Action("Mark paid", "\uE8C7", () => OrderActions.MarkPaid(order.Id, Refresh), primary: true);
-        // Recess and waitlist orders are confirmed with one press; a cake order does that by
+        // Enquiries and quotes are confirmed with one press; a booked order does that by
         // moving through its stages instead.
         if (order.NotBooked && order.Status != OrderStatus.Completed)
             Action("Confirm", "\uE73E", () => OrderActions.SetStatus(order.Id, OrderStatus.Confirmed, Refresh), primary: true);
@@ -479,8 +479,8 @@ public partial class OrdersView : UserControl, IRefreshable
         if (!IsInitialized) return;
         string filter = StatusFilter.SelectedItem as string ?? All;
         IEnumerable<Order> rows = _all;
-        // Active leaves out collected orders and on-the-day orders except today's. An on-the-day
-        // order due yesterday is hidden, but one due today shows.
+        // Active leaves out collected orders and ready orders except today's. A ready order due
+        // yesterday is hidden, but one due today shows.
         if (filter == Active) rows = rows.Where(o => o.Status != OrderStatus.Completed && (o.Status != OrderStatus.Ready || o.DueAt.Date == DateTime.Today));
         else if (filter == Owing) rows = rows.Where(o => o.Owes);
         else if (Enum.TryParse<OrderStatus>(filter, out var status)) rows = rows.Where(o => o.Status == status);
