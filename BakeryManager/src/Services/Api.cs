@@ -197,12 +197,12 @@ public static class Api
         if (ServerAway) throw Unreachable();
         // Only the UI thread may touch Mouse; from a background thread the call just blocks
         // without a cursor change.
-        var busy = Application.Current?.Dispatcher.CheckAccess() == true;
-        if (busy) Mouse.OverrideCursor = Cursors.Wait;
+        var onUiThread = Application.Current?.Dispatcher.CheckAccess() == true;
+        if (onUiThread) Mouse.OverrideCursor = Cursors.Wait;
         // GetResult rethrows the ApiException itself, not an AggregateException, so callers can
         // catch it directly.
         try { return Task.Run(call).GetAwaiter().GetResult(); }
-        finally { if (busy) Mouse.OverrideCursor = null; }
+        finally { if (onUiThread) Mouse.OverrideCursor = null; }
     }
 
     public static async Task<T> SendAsync<T>(HttpMethod method, string path, object? body = null)
@@ -228,7 +228,7 @@ public static class Api
     private static ApiException Unreachable() => new(
         $"Can't reach the bakery server ({ServerUrl}). Check the internet connection and try again.");
 
-    /// <summary>A raw body up (picture upload) -- the JSON helpers start by serialising `body` into one.</summary>
+    /// <summary>A raw body up (picture upload, restore, import) -- the JSON helpers start by serialising `body` into one.</summary>
     public static async Task<T> UploadAsync<T>(string path, Stream content, string contentType)
     {
         // The stream is disposed with the request's content when the request is disposed.
@@ -238,7 +238,7 @@ public static class Api
         return response.StatusCode == HttpStatusCode.NoContent ? default! : await ReadAsync<T>(response);
     }
 
-    /// <summary>A raw body down (picture export), streamed to a temporary file and then moved into place.</summary>
+    /// <summary>A raw body down (picture or backup download), streamed to a temporary file and then moved into place.</summary>
     public static async Task DownloadAsync(string path, string toFile)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, path);

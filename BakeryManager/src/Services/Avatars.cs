@@ -86,7 +86,7 @@ public static partial class Avatars
         return null;
     }
 
-    /// A dish at the given size: the customer's picture when there is one, otherwise
+    /// A disc at the given size: the customer's picture when there is one, otherwise
     /// an initial on a light background in their colour.
     public static FrameworkElement View(Customer customer, double size)
     {
@@ -342,15 +342,15 @@ public static partial class Avatars
         // Once a browser exists, every lookup reuses it.
         if (_browser != null) return _browser.CoreWebView2;
 
-        IntPtr handle;
+        IntPtr windowHandle;
         // The window can be activated before the shell has put a handle on it.
-        while ((handle = Application.Current.MainWindow is MainWindow window
+        while ((windowHandle = Application.Current.MainWindow is MainWindow window
             ? new System.Windows.Interop.WindowInteropHelper(window).Handle : IntPtr.Zero) == IntPtr.Zero)
             await Task.Delay(1000);
         // Another lookup may have made the browser during the wait above.
         if (_browser != null) return _browser.CoreWebView2;
 
-        _browser = await (await WebViewEnv.Get()).CreateCoreWebView2ControllerAsync(handle);
+        _browser = await (await WebViewEnv.Get()).CreateCoreWebView2ControllerAsync(windowHandle);
         // Hidden; it only runs the requests.
         _browser.IsVisible = false;
 

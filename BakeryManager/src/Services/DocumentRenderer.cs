@@ -253,11 +253,11 @@ body.compact {{ font-size: 11.5px; }} @media screen {{ body.compact {{ padding: 
         {
             foreach (var (kind, title) in new[] { (ImageKind.Reference, "Design reference"), (ImageKind.Print, "Picture to print on the cake") })
             {
-                var files = order.Images.Where(i => i.Kind == kind).OrderBy(i => i.AddedAt)
+                var uris = order.Images.Where(i => i.Kind == kind).OrderBy(i => i.AddedAt)
                                  .Select(i => Pictures.SmallDataUri(Picture(i.FileName), 600)).OfType<string>().ToList();
-                if (files.Count == 0) continue;
+                if (uris.Count == 0) continue;
                 h.Append($@"<div class=""label"" style=""margin-top:14px"">{title}</div><div class=""pics"">");
-                foreach (string uri in files) h.Append($"<img src=\"{uri}\">");
+                foreach (string uri in uris) h.Append($"<img src=\"{uri}\">");
                 h.Append("</div>");
             }
         }

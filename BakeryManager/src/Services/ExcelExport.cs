@@ -7,8 +7,6 @@ namespace BakeryManager.Services;
 /// dropdowns fed from a hidden Lists tab and <see cref="SheetLayout"/> giving the order columns.</summary>
 public static class ExcelExport
 {
-    private static readonly (string Name, double Width)[] OrderColumns = SheetLayout.Columns;
-
     /// <summary>Write one workbook, Lists tab last and hidden – plus the Customers and Expenses
     /// tabs when they are passed in.</summary>
     public static void Save(string path, IReadOnlyCollection<Order> orders, IReadOnlyCollection<Customer>? customers = null, IReadOnlyCollection<Expense>? expenses = null)
@@ -16,7 +14,7 @@ public static class ExcelExport
         using var book = new XLWorkbook();
         book.Style.Font.FontName = "Arial"; book.Style.Font.FontSize = 10;
 
-        // Past orders never reach any sheet, and their values are not offered in the dropdowns
+        // Cancelled orders never reach any sheet, and their values are not offered in the dropdowns
         // either.
         var live = orders.Where(order => order.Status != OrderStatus.Cancelled).ToList();
         var lists = DropdownLists(book, live);
@@ -31,7 +29,7 @@ public static class ExcelExport
         // Only the Lists tab exists when nothing was live and no extra tabs were asked for, so an
         // empty Orders sheet with just the header keeps the workbook from being a single hidden
         // tab.
-        if (book.Worksheets.Count == 1) Header(book.AddWorksheet("Orders"), OrderColumns);
+        if (book.Worksheets.Count == 1) Header(book.AddWorksheet("Orders"), SheetLayout.Columns);
         // Lists was added first so the ranges exist before any sheet validates against them; it is
         // moved to the end only now, after every other tab exists.
         var listSheet = book.Worksheet("Lists"); listSheet.Position = book.Worksheets.Count; listSheet.Hide();
@@ -87,7 +85,7 @@ public static class ExcelExport
     /// colours included.
     private static void OrdersSheet(IXLWorksheet sheet, IEnumerable<Order> orders, Dictionary<int, IXLRange> lists)
     {
-        Header(sheet, OrderColumns);
+        Header(sheet, SheetLayout.Columns);
         var row = 2;
         foreach (var order in orders.OrderBy(o => o.DueAt))
         {
@@ -109,7 +107,7 @@ public static class ExcelExport
                 };
                 // Only the quote prefix setting goes here; the apostrophe itself was already
                 // stripped from the value above.
-                if (cells[c] is string text && text.StartsWith('\'')) r.Cell(c + 1).Style.IncludeQuotePrefix = true;
+                if (cells[c] is string text && text.StartsWith('\'')) cell.Style.IncludeQuotePrefix = true;
             }
             // Column 1 is the running number within this month, counted from 1 even if SheetLayout
             // put something else there.
@@ -156,14 +154,14 @@ public static class ExcelExport
         {
             // A customer with no live orders gets 0 orders and 0 spent, and the last-order cell is
             // left blank.
-            var mine = byCustomer.GetValueOrDefault(customer.Id) ?? [];
+            var customerOrders = byCustomer.GetValueOrDefault(customer.Id) ?? [];
             var r = sheet.Row(row++);
             Set(r.Cell(1), customer.Name); Set(r.Cell(2), customer.Phone); Set(r.Cell(3), customer.Contact);
             Set(r.Cell(4), customer.Company); Set(r.Cell(5), customer.Email); Set(r.Cell(6), customer.Address);
             Set(r.Cell(7), customer.TaxNumber); Set(r.Cell(8), customer.Notes);
-            r.Cell(9).Value = mine.Count;
-            r.Cell(10).Value = mine.Sum(o => o.Total);
-            if (mine.Count > 0) r.Cell(11).Value = mine.Max(o => o.DueAt).Date;
+            r.Cell(9).Value = customerOrders.Count;
+            r.Cell(10).Value = customerOrders.Sum(o => o.Total);
+            if (customerOrders.Count > 0) r.Cell(11).Value = customerOrders.Max(o => o.DueAt).Date;
         }
         sheet.Column(10).Style.NumberFormat.Format = "#,##0.00";
         sheet.Column(11).Style.NumberFormat.Format = "d-mmm-yyyy";

@@ -51,7 +51,7 @@ public static class FollowUps
         }
         foreach (var order in orders)
         {
-            // This pass also runs for Past orders, but only those due from today to 30 days out.
+            // This pass also runs for cancelled orders, but only those due from today to 30 days out.
             if (order.FollowUpAfter > now || order.DueAt.Date < today || order.DueAt.Date > today.AddDays(30)) continue;
             var missing = OrderChecks.Missing(order);
             if (missing is { Count: > 0 })

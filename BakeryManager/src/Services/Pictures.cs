@@ -205,8 +205,7 @@ public static class Pictures
 
     /// <summary>
     /// Download pictures we don't have, in the background.
-    /// Called from Store.FetchAsync with whatever orders and quotes were just
-    /// downloaded, so a picture is on disk by the time a form opens the way
+    /// Called with the pictures a window or document is about to show, so a picture is on disk by the time a form opens the way
     /// opening one for a cake already on screen is instant.
     /// </summary>
     public static Task FetchAsync(IEnumerable<string?> names)

@@ -58,8 +58,7 @@ public static class PriceBook
 
     /// <summary>
     /// What this order's recipe costs according to the book, or null if the book
-    /// has nothing for it -- in which case the Recipe Cost line item, if there
-    /// is one, still counts, so nothing already costed is turned off by this.
+    /// has nothing for it.
     /// </summary>
     public static decimal? CostOf(Order order, List<PriceEntry> entries)
         => Find(entries, order.Size, order.Flavor, order.Packaging)?.Cost;
@@ -69,7 +68,7 @@ public static class PriceBook
     /// so nobody has to sit down and type every size.
     ///
     /// Only orders due in the last six months that weren't cancelled, have a size
-    /// and carry a single item of quantity one with a price count. A combination
+    /// and carry a single item of quantity one with a price above zero. A combination
     /// seen fewer than three times is not trusted, one already in the book is left
     /// alone, and otherwise the most common price wins (the higher one on a tie).
     /// Returns how many rows were added.

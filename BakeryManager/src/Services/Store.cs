@@ -23,7 +23,7 @@ public static class Store
 {
     private static readonly TimeSpan Every = TimeSpan.FromSeconds(10);
 
-    private static readonly Dictionary<int, Order> ById = new();
+    private static readonly Dictionary<int, Order> OrdersById = new();
     private static readonly Dictionary<int, Customer> CustomersById = new();
     private static readonly Dictionary<int, Document> DocumentsById = new();
 
@@ -36,7 +36,7 @@ public static class Store
     /// <summary>When the shared settings last changed, as far as this PC knows.</summary>
     private static DateTime _sharedSeen;
 
-    public static IReadOnlyCollection<Order> Orders => ById.Values;
+    public static IReadOnlyCollection<Order> Orders => OrdersById.Values;
     public static IReadOnlyCollection<Customer> Customers => CustomersById.Values;
     public static AppSettings Shared { get; private set; } = new();
     public static List<PriceEntry> Prices { get; private set; } = [];
@@ -87,7 +87,7 @@ public static class Store
     /// </summary>
     public static event Action<string>? OutboxProblem;
 
-    /// <summary>The order you opened from the offline copy, so the screen can say so.</summary>
+    /// <summary>When the offline copy that was opened was taken, so the screen can say so; null once the server answers.</summary>
     public static DateTime? OpenedFromCopyOf { get; private set; }
 
     private static readonly HashSet<int> SeenActivity = [];
@@ -108,7 +108,7 @@ public static class Store
     /// <summary>
     /// Finds an order by id. Negative ids are orders saved on this PC and waiting to be sent.
     /// </summary>
-    public static Order? Find(int id) => ById.GetValueOrDefault(id);
+    public static Order? Find(int id) => OrdersById.GetValueOrDefault(id);
 
     public static IReadOnlyCollection<Document> Documents => DocumentsById.Values;
 
@@ -136,7 +136,7 @@ public static class Store
         // The outbox is read after Apply has cleared the maps, then its orders are put back under
         // their negative ids.
         _outbox = LocalFiles.Read<List<Order>>(LocalFiles.Outbox) ?? [];
-        foreach (var o in _outbox) ById[o.Id] = o;
+        foreach (var o in _outbox) OrdersById[o.Id] = o;
 
         SaveCopy();
     }
@@ -171,7 +171,7 @@ public static class Store
         var copy = new OfflineCopy(
             Api.ServerUrl, me, now,
             _sharedSeen,
-            [.. ById.Values.Where(o => o.Id > 0)],
+            [.. OrdersById.Values.Where(o => o.Id > 0)],
             [.. CustomersById.Values],
             [.. DocumentsById.Values],
             Shared, Prices, Items, Giveaways, Lessons);
@@ -217,7 +217,7 @@ public static class Store
         _sharedSeen = copy.SharedChangedAt;
         _loadedAt = copy.Now;
         _outbox = LocalFiles.Read<List<Order>>(LocalFiles.Outbox) ?? [];
-        foreach (var o in _outbox) ById[o.Id] = o;
+        foreach (var o in _outbox) OrdersById[o.Id] = o;
 
         OpenedFromCopyOf = copy.Now;
         SetOnline(false);
@@ -371,13 +371,13 @@ public static class Store
         // new, so the screen is always redrawn after a full reload.
         if (result.Full)
         {
-            ById.Clear();
+            OrdersById.Clear();
             CustomersById.Clear();
             DocumentsById.Clear();
 
             // Not kept by the server yet (sent after it has the order), so this is what keeps
             // what was pending in the list while it waits.
-            foreach (var o in _outbox) ById[o.Id] = o;
+            foreach (var o in _outbox) OrdersById[o.Id] = o;
         }
 
         bool changed = result.Full;
@@ -395,7 +395,7 @@ public static class Store
 
         foreach (var order in result.Orders)
         {
-            if (ById.TryGetValue(order.Id, out var current))
+            if (OrdersById.TryGetValue(order.Id, out var current))
             {
                 // An older version never overwrites a newer one. The same version is only replaced
                 // when UpdatedAt differs.
@@ -408,7 +408,7 @@ public static class Store
         }
 
         foreach (var id in result.Deleted)
-            changed |= ById.Remove(id);
+            changed |= OrdersById.Remove(id);
 
         foreach (var id in result.DeletedCustomers ?? [])
             changed |= CustomersById.Remove(id);
@@ -441,14 +441,14 @@ public static class Store
         order.Customer = customer;
         order.CustomerId = customer.Id;
 
-        return ById[order.Id] = order;
+        return OrdersById[order.Id] = order;
     }
 
     /// <summary>Takes an order out of the copy this app keeps.</summary>
     public static void Remove(int id)
     {
         Version++;
-        ById.Remove(id);
+        OrdersById.Remove(id);
     }
 
     /// <summary>Keeps a person in the copy this app keeps.</summary>
@@ -513,7 +513,7 @@ public static class Store
     // ---------------------------------------------------------------------------------
 
     /// <summary>
-    /// A hold/release/dispatch/cancel on an order.
+    /// An action on an order: its status, payments, move, label or follow-up.
     /// </summary>
     public static Order Change(int orderId, string action, object body)
     {
@@ -565,7 +565,7 @@ public static class Store
             _outbox.Add(order);
             LocalFiles.Write(LocalFiles.Outbox, _outbox);
 
-            ById[order.Id] = order;
+            OrdersById[order.Id] = order;
             SetOnline(false);
             // The order is written to the outbox file and the list before this is called. Its task
             // isn't awaited.
@@ -614,7 +614,7 @@ public static class Store
             var copy = Copy(waiting);
             var tempId = copy.Id;
             // The server takes id 0 as a new order. The negative id is kept in tempId so the
-            // placeholder can be taken out of ById and the refusal can be tracked under the id the
+            // placeholder can be taken out of OrdersById and the refusal can be tracked under the id the
             // screen knows.
             copy.Id = 0;
 
@@ -624,7 +624,7 @@ public static class Store
 
                 // The placeholder is removed before Put, because the saved order comes back under
                 // its real id and would otherwise sit in the list twice.
-                ById.Remove(tempId);
+                OrdersById.Remove(tempId);
                 Put(saved);
                 _outbox.Remove(waiting);
                 // A later order saved offline may take this id again, and is not refused yet.
@@ -684,7 +684,7 @@ public static class Store
         // leaves everything as it was, apart from the redraw.
         _outbox.RemoveAll(o => o.Id == orderId);
         LocalFiles.Write(LocalFiles.Outbox, _outbox);
-        ById.Remove(orderId);
+        OrdersById.Remove(orderId);
         RefusedOnce.Remove(orderId);
         Notify();
     }
@@ -753,7 +753,7 @@ public static class Store
 
     /// <summary>
     /// Asks the server for the price list again, so edits made elsewhere come through without
-    /// restarting. Called when the Products tab opens.
+    /// restarting. Called after the price list is changed.
     /// </summary>
     public static void ReloadPrices() => Prices = Api.Get<List<PriceEntry>>("api/prices");
 
