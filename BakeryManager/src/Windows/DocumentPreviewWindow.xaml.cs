@@ -41,9 +41,7 @@ public partial class DocumentPreviewWindow : Window
     {
         var core = Web.CoreWebView2;
         if (core == null) return;
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Bakery Documents");
-        Directory.CreateDirectory(folder);
-        var dialog = new SaveFileDialog { FileName = _fileName + ".pdf", Filter = "PDF file|*.pdf", InitialDirectory = folder };
+        var dialog = new SaveFileDialog { FileName = _fileName + ".pdf", Filter = "PDF file|*.pdf", InitialDirectory = DocumentWindow.DocumentsFolder };
         if (dialog.ShowDialog(this) != true) return;
         var settings = core.Environment.CreatePrintSettings();
         settings.ShouldPrintBackgrounds = true;

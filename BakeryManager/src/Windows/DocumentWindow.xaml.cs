@@ -135,9 +135,9 @@ public partial class DocumentWindow : Window
         _loading = false;
 
         // The pictures are fetched while the document opens; the preview is drawn again once they are there.
-        AppSettings cur = Prefs.Current;
-        DocumentOptions o = cur.Documents;
-        _pictures = Pictures.FetchAsync([cur.LogoPath, o.SignaturePicture, o.QrPicture, .. Order?.Images.Select(i => i.FileName) ?? Array.Empty<string>()]);
+        AppSettings settings = Prefs.Current;
+        DocumentOptions options = settings.Documents;
+        _pictures = Pictures.FetchAsync([settings.LogoPath, options.SignaturePicture, options.QrPicture, .. Order?.Images.Select(i => i.FileName) ?? Array.Empty<string>()]);
         // The continuation runs off the UI thread, so the redraw is sent back through the
         // Dispatcher.
         _pictures.ContinueWith(_ => Dispatcher.BeginInvoke(RenderPreview), TaskScheduler.Default);
@@ -307,7 +307,7 @@ public partial class DocumentWindow : Window
         if (added.Count > 0) LinesGrid.SelectedItem = added[^1];
     }
 
-    /// <summary>The description in full for the row picked, so a long one needn't be read across the grid.</summary>
+    /// <summary>The details of the row picked, in the box under the grid where they can be edited.</summary>
     void ShowLineDetails()
     {
         var line = LinesGrid.SelectedItem as OrderItem;
@@ -393,7 +393,7 @@ public partial class DocumentWindow : Window
         SaveButton.IsEnabled = live;
         HistoryText.Text = _doc.Id == 0 ? "" :
             $"Made by {_doc.CreatedBy ?? "someone"} on {_doc.CreatedAt:d MMM yyyy}" +
-            (_doc.UpdatedBy is { } edited && _doc.UpdatedAt is { } changed ? $" · last changed by {edited}, {changed:d MMM} {Prefs.Time(changed)}" : "") +
+            (_doc.UpdatedBy is { } editor && _doc.UpdatedAt is { } changedAt ? $" · last changed by {editor}, {changedAt:d MMM} {Prefs.Time(changedAt)}" : "") +
             (_doc.SentAt is { } sent ? $" · sent {sent:d MMM}" : "");
         UpdateTotals();
     }

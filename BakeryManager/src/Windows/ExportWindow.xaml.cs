@@ -88,10 +88,10 @@ public partial class ExportWindow : Window
     {
         List<Order> orders = Chosen;
         bool range = RangeOption.IsChecked == true;
-        string start = range ? $"Bakery orders {From:d MMM yyyy} to {To:d MMM yyyy}" : $"Bakery orders {DateTime.Today:yyyy-MM-dd}";
+        string suggestedName = range ? $"Bakery orders {From:d MMM yyyy} to {To:d MMM yyyy}" : $"Bakery orders {DateTime.Today:yyyy-MM-dd}";
         var dialog = new SaveFileDialog
         {
-            FileName = start + ".xlsx",
+            FileName = suggestedName + ".xlsx",
             Filter = "Excel workbook|*.xlsx",
             InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
         };

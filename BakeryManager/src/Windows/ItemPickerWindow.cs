@@ -35,7 +35,7 @@ public partial class ItemPickerWindow : Window
             .Select(i => new Choice(string.IsNullOrWhiteSpace(i.Category) ? "My items" : i.Category,
                 i.Name, i.Description, i.Price));
         var priced = Store.Prices
-            .OrderBy(p => { int b = Array.FindIndex(CakeOptions.Sizes, s => string.Equals(s, p.Size, StringComparison.OrdinalIgnoreCase)); return b < 0 ? 999 : b; })
+            .OrderBy(p => { int rank = Array.FindIndex(CakeOptions.Sizes, s => string.Equals(s, p.Size, StringComparison.OrdinalIgnoreCase)); return rank < 0 ? 999 : rank; })
             .Select(p => new Choice("Cake price list", Order.Summarize(p.Size, null, p.Flavor, p.Packaging), null, p.Price));
         _all = manual.Concat(priced).ToList();
         EmptyText.Text = Api.IsManager

@@ -57,7 +57,7 @@ public partial class PaymentWindow : Window
     private void Item_Changed(object sender, RoutedEventArgs e)
     {
         if (_items is null || AmountBox is null) return;
-        // Index 0 is "The whole order", so item i sits at SelectedIndex i. A single item is capped
+        // Index 0 is "The whole order", so item i sits at SelectedIndex i + 1. A single item is capped
         // at what has been paid so far: a 500 item on an order with 300 paid offers 300.
         decimal max = ItemBox.SelectedIndex <= 0
             ? _balance
@@ -68,7 +68,7 @@ public partial class PaymentWindow : Window
         AmountBox.Text = max.ToString("0.##");
     }
 
-    private decimal? Rate => Ui.TryParseMoney(RateBox.Text, out var r) && r > 0 ? r : (decimal?)null;
+    private decimal? Rate => Ui.TryParseMoney(RateBox.Text, out var r) && r > 0 ? r : null;
 
     private void Currency_Changed(object sender, RoutedEventArgs e)
     {

@@ -10,14 +10,14 @@ namespace BakeryManager.Windows;
 public partial class PersonWindow : Window
 {
     // A driver account is only offered when the person already is one: drivers don't use this app.
-    private static readonly (Role Role, string Name)[] AllRoles =
+    private static readonly (Role Role, string Label)[] AllRoles =
     {
         (Role.Staff, "Staff: orders, calendar, messages, quotes and invoices"),
         (Role.Admin, "Admin: also sales, costs, payments and settings"),
         (Role.Owner, "Owner: everything, including people and backups"),
         (Role.Driver, "Driver: only today's deliveries, on a phone (not this app)")
     };
-    private readonly (Role Role, string Name)[] Roles;
+    private readonly (Role Role, string Label)[] Roles;
     private readonly User? _person;
 
     /// <summary>Change someone's details or start a new person. True if anything was saved.</summary>
@@ -31,7 +31,7 @@ public partial class PersonWindow : Window
         // Driver stays in the list only when the person being edited is already a driver, so
         // saving them keeps that role.
         Roles = AllRoles.Where(r => r.Role != Role.Driver || person?.Role == Role.Driver).ToArray();
-        RoleBox.ItemsSource = Roles.Select(r => r.Name).ToList();
+        RoleBox.ItemsSource = Roles.Select(r => r.Label).ToList();
         // A new person, or a role that isn't in the list, falls back to the first entry, Staff.
         RoleBox.SelectedIndex = Math.Max(0, Array.FindIndex(Roles, r => r.Role == person?.Role));
         if (person is not null)

@@ -81,8 +81,8 @@ public partial class ReminderWindow : Window
     {
         int mins = (int)Math.Round((due - DateTime.Now).TotalMinutes);
         // Rounds to whole minutes, so anything from -1 to 1 reads "now" and only -2 or less reads
-        // "ago". For example, 125 minutes ahead shows "in 2 h 05 min", and 40 s late rounds to 0
-        // and shows "now".
+        // "ago". For example, 125 minutes ahead shows "in 2 h 05 min", and 40 s late rounds to -1
+        // and still shows "now".
         if (mins <= 1) return mins < -1 ? $"{-mins} min ago" : "now";
         return "in " + (mins >= 60 ? $"{mins / 60} h {mins % 60:00} min" : $"{mins} min");
     }

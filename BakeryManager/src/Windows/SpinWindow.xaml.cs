@@ -69,15 +69,15 @@ public partial class SpinWindow : Window {
             case "spin":
                 // On a failed draw, Drawn keeps its earlier value and the page is told the error,
                 // so it can offer another spin.
-                try { Drawn = Api.Post<Giveaway>($"api/giveaways/{_giveaway.Id}/draw")!; }
+                try { Drawn = Api.Post<Giveaway>($"api/giveaways/{_giveaway.Id}/draw"); }
                 catch (ApiException ex) { Send(new { type = "error", message = ex.Message }); return; }
-                var winner = Drawn.WinnerOrderId is int orderId ? Store.Find(orderId)?.CustomerId : null;
+                var winnerCustomerId = Drawn.WinnerOrderId is int orderId ? Store.Find(orderId)?.CustomerId : null;
                 // A null winner matches no entrant, so it always falls into the add-a-segment
                 // branch.
-                var index = _entrants.FindIndex(x => x.CustomerId == winner);
+                var index = _entrants.FindIndex(x => x.CustomerId == winnerCustomerId);
                 if (index < 0) {
                     // The winner has no segment on the wheel: add one and send the page the new list.
-                    _entrants.Add(new Entrant(winner ?? 0, Drawn.WinnerName ?? "", 1));
+                    _entrants.Add(new Entrant(winnerCustomerId ?? 0, Drawn.WinnerName ?? "", 1));
                     Send(new { type = "winner", index = -1, name = Drawn.WinnerName, entrants = _entrants.Select(x => new { name = x.Name, entries = x.Entries }) });
                 } else Send(new { type = "winner", index, name = _entrants[index].Name });
                 break;
