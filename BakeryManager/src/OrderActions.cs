@@ -105,13 +105,13 @@ public static class OrderActions
         var labels = Add(menu, "Colour label");
         foreach (var (name, hex) in OrderColors.Labels)
         {
-            var one = Add(labels, name, () =>
+            var labelItem = Add(labels, name, () =>
             {
                 Store.Change(order.Id, "label", new LabelRequest(name));
                 changed();
             });
-            one.Icon = new Ellipse { Width = 12, Height = 12, Fill = OrderColors.BrushFor(hex) };
-            one.IsChecked = order.ColorLabel == name;
+            labelItem.Icon = new Ellipse { Width = 12, Height = 12, Fill = OrderColors.BrushFor(hex) };
+            labelItem.IsChecked = order.ColorLabel == name;
         }
 
         var messages = Add(menu, "Copy a message");

@@ -123,7 +123,7 @@ public static class OrderColors
             ("No flavour", Neutral),
         ],
 
-        // The status colours a card is actually painted in, never abandoned.
+        // The status colours a card is actually painted in, never cancelled.
         _ => Enum.GetValues<OrderStatus>()
             .Where(s => s != OrderStatus.Cancelled)
             .Select(s => (s.ToString(), Ui.StatusBrush(s).Color.ToString())).ToList(),

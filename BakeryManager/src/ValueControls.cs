@@ -131,7 +131,7 @@ public static class Motion
         var shadow = new DropShadowEffect { BlurRadius = 18, ShadowDepth = 4, Direction = 270,
             Opacity = 0, Color = Color.FromRgb(90, 58, 16) };
         card.Effect = shadow;
-        void to(double y, double opacity, int ms)
+        void AnimateTo(double y, double opacity, int ms)
         {
             // With animation off, only the lift is reset. The shadow's opacity stays wherever it
             // was last animated to.
@@ -139,15 +139,15 @@ public static class Motion
             TranslateOf(card).BeginAnimation(TranslateTransform.YProperty, To(y, ms));
             shadow.BeginAnimation(DropShadowEffect.OpacityProperty, To(opacity, ms));
         }
-        card.MouseEnter += (_, _) => to(-3, 0.14, 180);
-        card.MouseLeave += (_, _) => to(0, 0, 260);
+        card.MouseEnter += (_, _) => AnimateTo(-3, 0.14, 180);
+        card.MouseLeave += (_, _) => AnimateTo(0, 0, 260);
     }
 
     /// <summary>The one place an element is moved between precomputed marks: each indicator picks
     /// its own geometry, every one of them settles under <see cref="Ease"/>, and toggling the
     /// system setting ends a move at once instead of leaving it in progress. The explicit width is
     /// the marker's own, so the box it lands in keeps every word readable; a naturally sized panel
-    /// left the control stronger or narrower than the user jumped to.</summary>
+    /// left the control wider or narrower than the user jumped to.</summary>
     public static void GlideX(FrameworkElement element, double x, double width, bool animate)
     {
         var glide = TranslateOf(element);
@@ -310,7 +310,7 @@ public class PictureThumb : Border
 
     /// <remarks>
     /// Decodes on a thread-pool thread and freezes (see <see cref="Pictures.Thumbnail"/>),
-    /// because a 60-row grid building fifty-year-old fancy-dress renders inline would freeze
+    /// because a 60-row grid decoding full-size pictures inline would freeze
     /// the UI. Thumbnails are 100px and cached.
     /// <para>
     /// Tasks are cached per file rather than per cell, so a board refresh keeps reusing the
@@ -479,10 +479,7 @@ public static class Ui
     public static bool Confirm(string message) =>
         MessageBox.Show(message, "Bakery Manager", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
 
-    /// <summary>The one place a link the bakery typed becomes an outbound navigation.
-    /// Stored links open where they are used too, but every one reaches here through a data
-    /// grid anchor, which handles failure itself rather than surfacing an error that would
-    /// then also fire PreviewMouseDown and start a row drag.</summary>
+    /// <summary>Opens a file or folder in the program Windows has for it.</summary>
     public static void OpenExternal(string target) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target) { UseShellExecute = true });
 
     /// <summary>

@@ -117,16 +117,16 @@ public partial class CafesView : UserControl, IRefreshable
             var price = PriceOf(cafe, _columns[c]);
             // An item missing from the menu is headed "(old)". Otherwise the price is shown with
             // at most two decimals, so 12.50 shows as "Bun (12.5)".
-            var name = price is null ? _columns[c] + " (old)" : $"{_columns[c]} ({price:0.##})";
+            var header = price is null ? _columns[c] + " (old)" : $"{_columns[c]} ({price:0.##})";
             if (cafe.PaysForSold)
             {
                 // What was delivered, with what was sold next to it.
-                AddCount(c, nameof(DayRow.Delivered), name + "\ndelivered");
-                AddCount(c, nameof(DayRow.Sold), name + "\nsold");
+                AddCount(c, nameof(DayRow.Delivered), header + "\ndelivered");
+                AddCount(c, nameof(DayRow.Sold), header + "\nsold");
             }
             else // Otherwise only what was delivered is counted.
             {
-                AddCount(c, nameof(DayRow.Delivered), name);
+                AddCount(c, nameof(DayRow.Delivered), header);
             }
         }
 
@@ -146,9 +146,9 @@ public partial class CafesView : UserControl, IRefreshable
         var rows = new List<DayRow>();
         for (var day = _month; day < end; day = day.AddDays(1))
         {
-            // When nothing is saved for the day, row is null and every count below is null.
-            saved.TryGetValue(day, out var row);
-            CafeCount? For(string item) => row?.Counts.FirstOrDefault(c => string.Equals(c.Item, item, StringComparison.OrdinalIgnoreCase));
+            // When nothing is saved for the day, savedDay is null and every count below is null.
+            saved.TryGetValue(day, out var savedDay);
+            CafeCount? For(string item) => savedDay?.Counts.FirstOrDefault(c => string.Equals(c.Item, item, StringComparison.OrdinalIgnoreCase));
             rows.Add(new DayRow
             {
                 Date = day,
@@ -175,10 +175,10 @@ public partial class CafesView : UserControl, IRefreshable
     }
 
     /// <summary>One countable column — delivered or sold — for an item in the daily grid.</summary>
-    private void AddCount(int index, string what, string header) => DayGrid.Columns.Add(new DataGridTextColumn
+    private void AddCount(int index, string property, string header) => DayGrid.Columns.Add(new DataGridTextColumn
     {
         Header = new TextBlock { Text = header, TextWrapping = TextWrapping.Wrap },
-        Binding = new Binding($"{what}[{index}]") { TargetNullValue = "", StringFormat = "0.##" },
+        Binding = new Binding($"{property}[{index}]") { TargetNullValue = "", StringFormat = "0.##" },
         Width = new DataGridLength(1, DataGridLengthUnitType.Auto),
         MinWidth = 70,
         ElementStyle = (Style)FindResource("CellMoney"),
@@ -254,14 +254,14 @@ public partial class CafesView : UserControl, IRefreshable
         var cafe = Current;
         if (cafe is null) return;
         var end = _month.AddMonths(1);
-        var month = _days.Where(d => d.Date >= _month && d.Date < end).ToList();
+        var monthDays = _days.Where(d => d.Date >= _month && d.Date < end).ToList();
         var paid = _payments.Where(p => p.PaidOn >= _month && p.PaidOn < end).Sum(p => p.Amount);
         // What is owed covers every loaded day and payment, not just this month.
         var owed = _days.Sum(d => d.Due(cafe)) - _payments.Sum(p => p.Amount);
 
         MonthTitle.Text = _month.ToString("MMMM yyyy");
-        Summary.Text = "Delivered " + Ui.Money(month.Sum(d => d.DeliveredAmount)) +
-            (cafe.PaysForSold ? ", sold " + Ui.Money(month.Sum(d => d.SoldAmount)) : "") +
+        Summary.Text = "Delivered " + Ui.Money(monthDays.Sum(d => d.DeliveredAmount)) +
+            (cafe.PaysForSold ? ", sold " + Ui.Money(monthDays.Sum(d => d.SoldAmount)) : "") +
             ", paid " + Ui.Money(paid) + " this month.   " +
             (owed > 0 ? $"{cafe.Name} owes {Ui.Money(owed)} in all." :
              owed < 0 ? $"{cafe.Name} has paid {Ui.Money(-owed)} ahead." :

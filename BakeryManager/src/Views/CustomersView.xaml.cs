@@ -45,8 +45,8 @@ public partial class CustomersView : UserControl, IRefreshable
 
     public void Refresh()
     {
-        // Void orders count toward neither the order total, the spend nor the last date; a
-        // customer with only void orders shows 0 orders and a blank last order.
+        // Cancelled orders count toward neither the order total, the spend nor the last date; a
+        // customer with only cancelled orders shows 0 orders and a blank last order.
         var byCustomer = Store.Orders.Where(o => o.Status != OrderStatus.Cancelled).GroupBy(o => o.CustomerId).ToDictionary(g => g.Key, g => g.ToList());
         _rows = [.. Store.Customers.Select(c =>
         {

@@ -76,7 +76,7 @@ namespace BakeryManager.Views
             var (fill, ink) = DocumentWindow.StateColors(state);
             // Only live invoices carry a balance, never below zero. For example, a total of 120
             // with 50 paid gives 70, and 150 paid gives 0.
-            var due = d.Kind == DocumentKind.Invoice && state != "Void"
+            var owed = d.Kind == DocumentKind.Invoice && state != "Void"
                 ? Math.Max(d.Total - paid, 0)
                 : 0;
 
@@ -90,8 +90,8 @@ namespace BakeryManager.Views
                 State: state, StateFill: fill, StateInk: ink,
                 Due: d.Kind == DocumentKind.Receipt ? "" : d.DueOn?.ToString("d MMM yyyy") ?? "",
                 Amount: Ui.Money(d.Total),
-                Balance: d.Kind == DocumentKind.Invoice ? Ui.Money(due) : "",
-                Owed: due);
+                Balance: d.Kind == DocumentKind.Invoice ? Ui.Money(owed) : "",
+                Owed: owed);
         }
 
         // The register's totals strip at the top: what's owed, what's overdue and which quotes await a reply.

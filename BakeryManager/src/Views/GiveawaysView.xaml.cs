@@ -122,14 +122,14 @@ public partial class GiveawaysView : UserControl, IRefreshable
         var waiting = _rows.Count(r => r.Entries == 0 && r.Status.StartsWith("Not paid"));
         // The "no orders" text shows only when nothing matches at all. If every row is unpaid,
         // this reads "0 entries from 0 customers" followed by the waiting note.
-        EntriesSummary.Text = counting.Count == 0 && _rows.Count == 0 ? "No orders match yet."
+        EntriesSummary.Text = _rows.Count == 0 ? "No orders match yet."
             : $"{counting.Sum(r => r.Entries)} entries from {counting.Select(r => r.Order.CustomerId).Distinct().Count()} customers." +
               (waiting > 0 ? $" {waiting} more {(waiting == 1 ? "order matches" : "orders match")} but {(waiting == 1 ? "isn't" : "aren't")} paid in full yet." : "");
 
         var drawn = giveaway.WinnerName is not null;
         AnnounceButton.Visibility = OpenWinnerButton.Visibility = drawn ? Visibility.Visible : Visibility.Collapsed;
         WinnerBox.Visibility = drawn ? Visibility.Visible : Visibility.Collapsed;
-        // DrawnAt is assumed set whenever WinnerName is set; the ! throws if a winner has no draw
+        // DrawnAt is assumed set whenever WinnerName is set; .Value throws if a winner has no draw
         // time.
         WinnerText.Text = drawn ? $"🎁 Winner: {giveaway.WinnerName} (order #{giveaway.WinnerOrderId}), drawn {giveaway.DrawnAt:d MMM yyyy}, {Prefs.Time(giveaway.DrawnAt!.Value)} by {giveaway.DrawnBy}." : "";
         DrawButton.Content = drawn ? "Draw again" : "Draw a winner";

@@ -24,7 +24,7 @@ public partial class PricesView : UserControl, IRefreshable
 
     private ObservableCollection<PriceEntry> _prices = new();
     private DateTime _month = new(DateTime.Today.Year, DateTime.Today.Month, 1);
-    private int _expenseLoad;
+    private int _expenseLoadVersion;
 
     public PricesView()
     {
@@ -202,12 +202,12 @@ public partial class PricesView : UserControl, IRefreshable
         var next = _month.AddMonths(1);
         // The month changes almost every click, so an older request can come back after a newer one —
         // and only the newest should paint, or a slow reply rewrites a month the owner already moved off.
-        int load = ++_expenseLoad;
+        int load = ++_expenseLoadVersion;
         var fetched = await Api.SendAsync<List<Expense>>(HttpMethod.Get,
             $"api/expenses?from={from:yyyy-MM-dd}&to={next:yyyy-MM-dd}");
         // Any LoadExpenses started after this one bumped the counter, so this reply is stale and
         // must not paint.
-        if (load != _expenseLoad) return;
+        if (load != _expenseLoadVersion) return;
         var list = fetched.OrderByDescending(e => e.Date).ToList();
         ExpenseGrid.ItemsSource = list;
         ExpenseMonthTitle.Text = _month.ToString("MMMM yyyy");
